@@ -6,7 +6,6 @@ using System.Text.Json.Nodes;
 using Sellanix.Launcher.Host;
 using Sellanix.Core;
 using Sellanix.Core.GameFiles;
-using Sellanix.Core.Install;
 using Sellanix.Logic;
 
 namespace Sellanix.Launcher;

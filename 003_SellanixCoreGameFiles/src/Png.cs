@@ -37,6 +37,34 @@ public static class Png
         return crc;
     }
 
+    /// <summary>RGBA8 pixels, top row first, as a PNG file: 8-bit RGBA, no interlacing, every
+    /// row stored with filter 0 in one zlib stream.</summary>
+    public static byte[] Encode(byte[] rgba, int width, int height, CompressionLevel level)
+    {
+        ImageLimits.Check(width, height);
+        int stride = width * 4;
+        var header = new byte[13];
+        BinaryPrimitives.WriteInt32BigEndian(header, width);
+        BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(4), height);
+        header[8] = 8;
+        header[9] = 6;
+        using var packed = new MemoryStream();
+        using (var z = new ZLibStream(packed, level, leaveOpen: true))
+        {
+            for (int y = 0; y < height; y++)
+            {
+                z.WriteByte(0);
+                z.Write(rgba, y * stride, stride);
+            }
+        }
+        using var png = new MemoryStream();
+        png.Write(Signature);
+        Chunk(png, "IHDR", header);
+        Chunk(png, "IDAT", packed.GetBuffer().AsSpan(0, (int)packed.Length));
+        Chunk(png, "IEND", ReadOnlySpan<byte>.Empty);
+        return png.ToArray();
+    }
+
     /// <summary>A PNG's width, height and pixels, four bytes each in the file's channel order
     /// (alpha 255 for RGB files), in top-down row order.</summary>
     public static (int Width, int Height, byte[] Bgra) Decode(byte[] png)
