@@ -127,3 +127,9 @@ public sealed class BuildHistory
         catch { }
     }
 }
+
+/// <summary>One build as build_times.json remembers it.</summary>
+public sealed record PastBuild(DateTime When, string Kind, int Modules, int Compiled, double CompileSeconds, double TotalSeconds);
+
+/// <summary>The seconds each stage of one build took, as launcher_stages.json remembers them.</summary>
+public sealed record PastStages(DateTime When, string Kind, IReadOnlyDictionary<string, double> Seconds);

@@ -59,7 +59,7 @@ public sealed class GameOptionsFile : IGameOptionValues
     public bool Exists { get; private set; }
 
     /// <summary>The display the derived rows are computed against; null when there is none.</summary>
-    public (int W, int H)? Screen => mainScreen;
+    public (int Width, int Height)? Screen => mainScreen;
 
     /// <summary>options_version, as the file writes it; 0 when it is missing.</summary>
     public int Version { get; private set; }

@@ -21,7 +21,7 @@ namespace Sellanix.Logic
         string NgxSdkFolder(string home);
         string SaveFolder(string game, string uid);
         string UserFolder(string game);
-        (string, string) EmulatorDataRoots { get; }
+        (string Data, string Config) EmulatorDataRoots { get; }
         IReadOnlyList<string> SteamRoots();
         string ShortcutPath(ShortcutPlace place);
         void CreateShortcut(ShortcutPlace place, Shortcut shortcut);

@@ -44,6 +44,4 @@ namespace Sellanix.Logic
     public enum StartScreen { Exit, Install, Check, Launch, Uninstall }
 
     public enum TexturePackHave { None, Partial, Installed }
-
-    public enum ToolsStep { Download, CheckBase, DownloadBase, Unpack, Done }
 }

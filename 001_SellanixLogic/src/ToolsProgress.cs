@@ -9,6 +9,12 @@ public enum ToolsStep
     /// <summary>Downloading the tools.</summary>
     Downloading,
 
+    /// <summary>Checking what was downloaded.</summary>
+    Verifying,
+
+    /// <summary>Unpacking the tools into place.</summary>
+    Unpacking,
+
     /// <summary>Fetching Python.</summary>
     Python,
 }

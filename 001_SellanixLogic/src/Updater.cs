@@ -219,7 +219,7 @@ namespace Sellanix.Logic
 
             ctx.Log.Write($"launcher {r.Tag} after the restart: " + (outcome switch
             {
-                Handover.Outcome.Arrived => "its window is up",
+                Handover.Outcome.Up => "its window is up",
                 Handover.Outcome.Failed => $"it did not start ({why})",
                 _ => "no sign of its window, left to itself",
             }));

@@ -46,7 +46,7 @@ public sealed class WindowsPlatform : PlatformBase
     public override string UserFolder(string game) => Path.Combine(game, "user");
 
     /// <summary>The roaming and local AppData roots, or their stand-ins under a test root.</summary>
-    public override (string Roaming, string Local) EmulatorDataRoots =>
+    public override (string Data, string Config) EmulatorDataRoots =>
         TestRoot == null
             ? (Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData))

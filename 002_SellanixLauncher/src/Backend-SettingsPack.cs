@@ -403,7 +403,7 @@ public sealed partial class Backend
         if (!TexturePack.Enabled && have == TexturePackHave.None) return new JsonObject { ["have"] = "nogame" };
         return new JsonObject
         {
-            ["have"] = have switch { TexturePackHave.Partial => "partial", TexturePackHave.Complete => "installed", _ => "none" },
+            ["have"] = have switch { TexturePackHave.Partial => "partial", TexturePackHave.Installed => "installed", _ => "none" },
             ["busy"] = packCts is not null,
             ["frac"] = packFrac,
             ["line"] = packLine,
@@ -422,7 +422,7 @@ public sealed partial class Backend
         var pack = new TexturePack(ctx, null);
         // With downloads off, only a complete pack can still be handled, which means it can be
         // removed.
-        if (!TexturePack.Enabled && pack.Have(game, null) != TexturePackHave.Complete)
+        if (!TexturePack.Enabled && pack.Have(game, null) != TexturePackHave.Installed)
         {
             Toast("The remastered textures download is turned off in this build.", "error");
             return;
@@ -432,7 +432,7 @@ public sealed partial class Backend
         {
             Log.Write("texture pack: no manifest from " + TexturePack.BaseUrl + ": " + e.Message);
             // If the manifest can't be fetched, a complete pack is still reported as installed.
-            Toast(pack.Have(game, null) == TexturePackHave.Complete
+            Toast(pack.Have(game, null) == TexturePackHave.Installed
                 ? "The remastered textures are installed. (The download page could not be reached to check for a newer pack.)"
                 : "The remastered textures could not be reached. Check your internet connection and try again.", "error");
             return;
@@ -440,7 +440,7 @@ public sealed partial class Backend
         var m = packManifest;
         var have = pack.Have(game, m);
         SendPack();
-        if (have == TexturePackHave.Complete)
+        if (have == TexturePackHave.Installed)
         {
             Ask("Remastered textures",
                 "<p>Evil HD's remastered textures are installed in your game folder. " +

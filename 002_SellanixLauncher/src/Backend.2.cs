@@ -158,7 +158,7 @@ public sealed partial class Backend
                 // A path that cannot be made into a game source is refused by its own folder name,
                 // whether it came from a file or a folder.
                 if (s is null) { bad = Path.GetFileName(Path.TrimEndingDirectorySeparator(path)) + " is not your game. Drop your .nup, or the folder with romfs and exefs in it."; return; }
-                if (s.Kind == SourceKind.Folder && s.Missing is { } missing)
+                if (s.Kind == SourceKind.Folders && s.Missing is { } missing)
                 {
                     // The partial folder is kept as the source, so a second drop of the missing
                     // half can complete it.

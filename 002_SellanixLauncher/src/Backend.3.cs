@@ -168,7 +168,7 @@ public sealed partial class Backend
                     () => host.Minimize(), cts.Token);
                 // Once the new launcher has taken over, this one closes at once and does none of
                 // the remaining steps.
-                if (outcome == SelfUpdateResult.HandedOver) { host.Close(); return; }
+                if (outcome == SelfUpdateResult.CloseNow) { host.Close(); return; }
             }
 
             if (plan.Tools)
@@ -190,7 +190,7 @@ public sealed partial class Backend
         { host.Activate(); WorkFailed("The new launcher did not start", ns.Message); }
         catch (OperationCanceledException)
         { WorkStopped(); }
-        catch (Exception e) { WorkFailed("The update stopped", Failure.Of(e).Note, e); }
+        catch (Exception e) { WorkFailed("The update stopped", Failure.Of(e, false).Note, e); }
         finally { workCts = null; }
     }
 

@@ -18,7 +18,7 @@ internal static class Program {
         StartupResult start = Startup.Run(ctx, args);
         Log.Write("startup: " + start.Screen + (start.Message != null ? " (" + start.Message + ")" : ""));
         // The Stop screen ends the launcher with the exit code startup chose.
-        if (start.Screen == StartScreen.Stop) return start.ExitCode;
+        if (start.Screen == StartScreen.Exit) return start.ExitCode;
 
         Content content = new();
         foreach (string lib in new[] { "libgtk-3.so.0", "libwebkit2gtk-4.1.so.0", "libnotify.so.4" }) {
