@@ -19,9 +19,11 @@ public sealed record BuildRequest
     public bool PrepareShaders { get; init; } = true;
     /// <summary>Extra options for building; none needed for a normal build.</summary>
     public IReadOnlyList<string> ExtraArgs { get; init; } = [];
+    /// <summary>Whether the build may go over a game already in its folder.</summary>
+    public bool ReplaceExisting { get; init; }
     /// <summary>A new build from <paramref name="source"/>'s game into <paramref name="outFolder"/> in the language.</summary>
-    public static BuildRequest New(GameSource source, string? outFolder, string language)
-        => new() { Source = source, OutFolder = outFolder, Language = language };
+    public static BuildRequest New(GameSource source, string? outFolder, string language, bool replaceExisting = false)
+        => new() { Source = source, OutFolder = outFolder, Language = language, ReplaceExisting = replaceExisting };
     /// <summary>Updates the build in <paramref name="folder"/>.</summary>
     public static BuildRequest Update(string folder) => new() { UpdateFolder = folder };
 

@@ -80,7 +80,7 @@ public sealed class GameIntake
         return null;
     }
     /// <summary>The exefs folder a game folder has, whichever spelling.</summary>
-    static string? ExefsBeside(string? folder)
+    internal static string? ExefsBeside(string? folder)
     {
         if(folder is null) return null;
         // The plain name is tried first, so it wins when several spellings exist.
@@ -219,6 +219,19 @@ public sealed class GameIntake
         }
         ctx.Log.Write("check " + string.Join(" ", args) + ": " + (result.Ok ? "OK " : "BAD ") + result.Text);
         return result;
+    }
+    /// <summary>
+    /// A built game checked before it is built again over itself: its kept files must be there and
+    /// read as the supported game, and pass the tools' check when the tools are here.
+    /// </summary>
+    public async Task<CheckResult> ValidateAsync(string game, CancellationToken token = default)
+    {
+        if(!Game.KeptFiles(game)) return new(false, "This game folder no longer holds your game's own files. Add your game again to build it.", null);
+        var s = GameSource.Folder(game);
+        var q = Quick(s);
+        if(!q.Ok) return new(false, q.Text, q.BuildId);
+        var r = await CheckAsync(s, token).ConfigureAwait(false);
+        return r.ToolsMissing ? new(true, q.Text, q.BuildId) : r;
     }
     static string? ParseBuildId(string text)
     {

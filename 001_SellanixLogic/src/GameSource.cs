@@ -23,5 +23,8 @@ public sealed record GameSource(SourceKind Kind, string Nup, string? Romfs, stri
     /// Missing folder paths are passed as empty arguments, so the list is always two or four items
     /// long.
     /// </summary>
+    /// <summary>A built game's kept romfs and exefs, as the source to build it again from.</summary>
+    public static GameSource Folder(string game) => new(SourceKind.Folders, null!, Path.Combine(game, "romfs"), GameIntake.ExefsBeside(game));
+
     public IReadOnlyList<string> Args => Kind == SourceKind.Nup ? ["--nup", Nup] : ["--romfs", Romfs ?? "", "--exefs", Exefs ?? ""];
 }

@@ -34,3 +34,25 @@ static class Stubs
     public static string GamePackage(string folder, params string[] args)
         => Run("python3", [Path("make_game_package.py"), folder, .. args]).Trim();
 }
+
+/// <summary>A stand-in server role, on 127.0.0.1 until disposed.</summary>
+sealed class StubServer : IDisposable
+{
+    readonly Process process;
+    public string Base { get; }
+
+    public StubServer(string role, params string[] args)
+    {
+        var psi = new ProcessStartInfo("python3") { RedirectStandardOutput = true };
+        foreach (var a in new[] { Stubs.Path("servers.py"), role }.Concat(args)) psi.ArgumentList.Add(a);
+        process = Process.Start(psi)!;
+        var line = process.StandardOutput.ReadLine() ?? throw new InvalidOperationException("the " + role + " server did not start");
+        Base = line["listening on ".Length..];
+    }
+
+    public void Dispose() { process.Kill(); process.Dispose(); }
+}
+
+/// <summary>Tests that run the stand-in tools set process-wide variables, so they run one at a time.</summary>
+[CollectionDefinition("stand-ins", DisableParallelization = true)]
+public class StandInCollection;
