@@ -8,9 +8,21 @@
         key is real, so the launcher refuses this list unless a test sets a key of its own.
         --linux-list writes the Linux list that names the tools zip as a local part.
 
+    servers.py gamebanana [--port N] [--catalogue DIR] [--per-page N]
+        GameBanana's API (v11) for the game's section (SELLANIX_GAMEBANANA_API): the Subfeed list,
+        the search (which refuses words shorter than three letters, as a cue for the name filter),
+        each mod's ProfilePage and the downloads, all made from a folder of mods (default
+        stubs/gamebanana): ids from the folder names, file sizes and dates from the files, the
+        zips made at each download.
+
+    servers.py texpack [--port N] [--textures DIR] [--parts N]
+        The texture pack's server (SELLANIX_TEXPACK_URL): manifest.json, with the sizes and SHA-256
+        of the zip parts it cuts from a folder of textures at start (default stubs/texpack); each
+        part is zipped again, uncompressed, when it is asked for.
+
 Each role prints "listening on http://127.0.0.1:PORT" once it serves, and runs until killed.
 """
-import argparse, base64, hashlib, io, json, os, sys, threading, time, zipfile
+import argparse, base64, hashlib, io, json, os, time, zipfile, zlib
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 STUBS = os.path.dirname(os.path.abspath(__file__))
@@ -93,16 +105,117 @@ def release_role(a, base):
     })
 
 
+def gamebanana_role(a, base):
+    catalogue = a.catalogue or os.path.join(STUBS, "gamebanana")
+    ids = lambda name: zlib.crc32(name.encode()) % 90000 + 10000
+
+    def mods():
+        out = []
+        for folder in sorted(os.listdir(catalogue)):
+            meta_file = os.path.join(catalogue, folder, "mod.json")
+            if os.path.isfile(meta_file):
+                out.append((folder, json.load(open(meta_file))))
+        return out
+
+    def files(folder):
+        root = os.path.join(catalogue, folder, "files")
+        return [(name, os.path.join(root, name)) for name in sorted(os.listdir(root))] if os.path.isdir(root) else []
+
+    def newest(path):
+        return max((int(os.stat(os.path.join(b, n)).st_mtime) for b, _, ns in os.walk(path) for n in ns), default=0)
+
+    def record(folder, meta):
+        return {"_idRow": ids(folder), "_sModelName": "Wip" if meta.get("wip") else "Mod",
+                "_sName": meta["name"], "_aSubmitter": {"_sName": meta.get("author", "")},
+                "_aRootCategory": {"_sName": meta.get("category", "")},
+                "_sProfileUrl": f"{base}/{'wips' if meta.get('wip') else 'mods'}/{ids(folder)}",
+                "_nLikeCount": len(meta["name"]), "_nViewCount": 10 * len(meta["name"]),
+                "_tsDateUpdated": newest(os.path.join(catalogue, folder))}
+
+    def paged(records, page):
+        per = a.per_page
+        return json.dumps({"_aMetadata": {"_nRecordCount": len(records), "_nPerpage": per,
+                                          "_bIsComplete": page * per >= len(records)},
+                           "_aRecords": records[(page - 1) * per:page * per]}).encode()
+
+    def query(path):
+        from urllib.parse import parse_qs, urlsplit
+        return {k: v[0] for k, v in parse_qs(urlsplit(path).query).items()}
+
+    def subfeed(h, _):
+        # The game's feed mixes other kinds of records in; a tool record stands for them.
+        records = [record(f, m) for f, m in mods()] + [{"_idRow": 1, "_sModelName": "Tool", "_sName": "A tool"}]
+        return 200, paged(records, int(query(h.path).get("_nPage", 1))), "application/json"
+
+    def search(h, _):
+        q = query(h.path)
+        words = q.get("_sSearchString", "")
+        if len(words) < 3:
+            return 400, b'{"_sErrorCode":"short"}', "application/json"
+        found = [record(f, m) for f, m in mods() if words.lower() in (m["name"] + " " + m.get("description", "")).lower()]
+        return 200, paged(found, int(q.get("_nPage", 1))), "application/json"
+
+    def profile(h, path):
+        kind, num = path.split("/")[1:3]
+        for folder, meta in mods():
+            if ids(folder) == int(num) and (kind == "Wip") == bool(meta.get("wip")):
+                listed = [{"_idRow": ids(folder + "/" + name), "_sFile": name.replace(" ", "_") + ".zip",
+                           "_sDescription": "The " + name + " files", "_sDownloadUrl": f"{base}/dl/{ids(folder + '/' + name)}",
+                           "_nFilesize": len(zip_folder(p)), "_tsDateAdded": newest(p)} for name, p in files(folder)]
+                body = {"_idRow": ids(folder), "_sName": meta["name"], "_sText": meta.get("description", ""),
+                        "_nDownloadCount": 7 * len(listed), "_aFiles": listed}
+                return 200, json.dumps(body).encode(), "application/json"
+        return 404, b"{}", "application/json"
+
+    def download(h, path):
+        for folder, _ in mods():
+            for name, p in files(folder):
+                if f"/dl/{ids(folder + '/' + name)}" == path:
+                    return 200, zip_folder(p), "application/zip"
+        return 404, b"", "text/plain"
+
+    Handler.routes.update({"/Game/*": subfeed, "/Util/Search/Results": search,
+                           "/Mod/*": profile, "/Wip/*": profile, "/dl/*": download})
+
+
+def texpack_role(a, base):
+    folder = a.textures or os.path.join(STUBS, "texpack")
+    names = sorted(n for n in os.listdir(folder) if n.endswith(".png"))
+    groups = [names[i::a.parts] for i in range(a.parts)]
+
+    def part(i):
+        out = io.BytesIO()
+        with zipfile.ZipFile(out, "w", zipfile.ZIP_STORED) as z:
+            for n in groups[i]:
+                z.writestr(zipfile.ZipInfo(n, (2026, 1, 1, 0, 0, 0)), open(os.path.join(folder, n), "rb").read())
+        return out.getvalue()
+
+    parts = [{"name": f"part{i + 1}.zip", "size": len(part(i)), "sha256": hashlib.sha256(part(i)).hexdigest(),
+              "files": len(groups[i]), "unpacked": sum(os.path.getsize(os.path.join(folder, n)) for n in groups[i])}
+             for i in range(a.parts)]
+    manifest = json.dumps({
+        "id": "standin-" + hashlib.sha256("".join(p["sha256"] for p in parts).encode()).hexdigest()[:12],
+        "textures": len(names), "files": len(names), "unpacked": sum(p["unpacked"] for p in parts),
+        "download": sum(p["size"] for p in parts), "parts": parts}, indent=1).encode()
+    Handler.routes["/manifest.json"] = lambda *_: (200, manifest, "application/json")
+    for i in range(a.parts):
+        Handler.routes[f"/part{i + 1}.zip"] = lambda h, p, i=i: (200, part(i), "application/zip")
+
+
 def main():
     p = argparse.ArgumentParser(description=__doc__.split("\n\n")[0])
-    p.add_argument("role", choices=["release"])
+    p.add_argument("role", choices=["release", "gamebanana", "texpack"])
     p.add_argument("--port", type=int, default=0)
     p.add_argument("--key")
     p.add_argument("--linux-list")
+    p.add_argument("--catalogue")
+    p.add_argument("--per-page", type=int, default=3)
+    p.add_argument("--textures")
+    p.add_argument("--parts", type=int, default=2)
     a = p.parse_args()
     server = ThreadingHTTPServer(("127.0.0.1", a.port), Handler)
     base = f"http://127.0.0.1:{server.server_address[1]}"
-    {"release": release_role}[a.role](a, base)
+    {"release": release_role, "gamebanana": gamebanana_role, "texpack": texpack_role}[a.role](a, base)
     print(f"listening on {base}", flush=True)
     server.serve_forever()
 

@@ -96,7 +96,7 @@ public sealed class GameBananaInstaller
 
     /// <summary>Download a mod and put it into the game's mods folder; a kit is unpacked beside the game and its installer started instead.</summary>
     public async Task<string> InstallAsync(HttpClient http, GbMod m, GbFile f, string game,
-        Action<DownloadProgress>? progress, CancellationToken token)
+        Action<DownloadProgress>? progress, CancellationToken token = default)
     {
         Kit? kit = Kits.Find(m.Wip, m.Id);
         if (kit != null) return await InstallKitAsync(http, m, f, game, kit, progress, token).ConfigureAwait(false);

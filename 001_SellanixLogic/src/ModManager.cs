@@ -456,7 +456,7 @@ public sealed class ModManager
             // its carried files and switch state.
             var mod = List(mods).FirstOrDefault(m => Same(m.Path, target))
                 ?? throw new ModsException("The mod was unpacked into " + target + ", but the game would not find it there.");
-            if (mod.Code) MarkChanged(Path.GetDirectoryName(Full(mods))!);
+            if (mod.Built) MarkChanged(Path.GetDirectoryName(Full(mods))!);
             ctx.Log.Write("mods: added " + mod.Rel + " from " + Path.GetFileName(archive));
             return mod;
         }
@@ -475,7 +475,7 @@ public sealed class ModManager
     }
 
     /// <summary>Unpacks into an empty folder, checking the archive before and after: zip by the launcher, 7z and rar with the PC's tar.</summary>
-    internal void Unpack(string mods, string archive, string into, Action<double>? progress)
+    internal void Unpack(string mods, string archive, string into, Action<double>? progress = null)
     {
         var kind = Path.GetExtension(archive).ToLowerInvariant();
         if (kind == ".zip") UnpackZip(mods, archive, into, progress);

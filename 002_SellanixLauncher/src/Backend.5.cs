@@ -86,7 +86,7 @@ public sealed partial class Backend
                 else if (kit) state = mine_ is null ? "kit" : "start";
                 else if (mine_ is null) state = "get";
                 else if (d is not null && game is not null
-                    && new GameBananaInstaller(ctx).State(game, c, d).Update) state = "update";
+                    && new GameBananaInstaller(ctx).State(game, c, d).Newer) state = "update";
                 else state = mine.Any(m => Ours(m, c) && m.On) ? "on" : "off";
 
                 string sub = string.Join(" · ",
@@ -336,7 +336,7 @@ public sealed partial class Backend
             // When the mod is already on disk and no newer file is known, the main action toggles
             // it instead of downloading. The main action only downloads when the card would show
             // Get or Update.
-            if (have is not null && !(already is not null && new GameBananaInstaller(ctx).State(game, card, already).Update))
+            if (have is not null && !(already is not null && new GameBananaInstaller(ctx).State(game, card, already).Newer))
             {
                 var mods = MineMods(game, carried: true).Where(m => Ours(m, card)).ToList();
                 bool on = mods.Any(m => m.On);
