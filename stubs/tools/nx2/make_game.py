@@ -157,7 +157,7 @@ def build(opts):
                or open(os.path.join(out, "romfs", n), "rb").read() != romfs[n]]
     say(f"@@plan {len(changed)} {len(romfs)}")
     game_src = os.path.join(HERE, "game", "sellanix.c")
-    subprocess.run(["gcc", "-O1", "-o", os.path.join(out, "bin", "sellanix"), game_src, "-ljpeg"],
+    subprocess.run(["gcc", "-O1", "-o", os.path.join(out, "bin", "sellanix"), game_src, "-ljpeg", "-lm"],
                    check=True)
     shutil.copy2(os.path.join(out, "bin", "sellanix"), os.path.join(out, "sellanix"))
     began = time.time()
