@@ -232,7 +232,7 @@ public sealed class Release
     private static bool Named(string name, string expected)
         => string.Equals(name, expected, StringComparison.OrdinalIgnoreCase);
 
-    internal static string? Str(JsonElement obj, string name)
+    public static string? Str(JsonElement obj, string name)
         => obj.TryGetProperty(name, out JsonElement element) && element.ValueKind == JsonValueKind.String
             ? element.GetString() : null;
 

@@ -558,8 +558,4 @@ public sealed partial class Backend
         /// </summary>
         public string? Raw(string k) => k == key ? value.ToString() : null;
     }
-
-    // A field that is missing or not a string reads as null.
-    private static string? FormField(string p, ref am a) =>
-        a.r.TryGetProperty(p, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 }

@@ -50,6 +50,9 @@ public sealed partial class Backend
             return;
         }
 
+        // --play names a folder whose game is played: it becomes the game folder when it holds one.
+        if (start.Args.PlayFolder is { } play && new Game(ctx).FindExe(Path.GetFullPath(play)) is not null)
+            ctx.Settings.GameFolder = Path.GetFullPath(play);
         if (GameDir is { } g)
         {
             UseMedia(g);
@@ -57,8 +60,9 @@ public sealed partial class Backend
             var playing = new Game(ctx).IsRunning(g);
             Go(playing ? "playing" : "home");
             // A game already running opens on the playing screen, and it is watched from the
-            // start.
+            // start; --play starts it otherwise.
             if (playing) WatchGame();
+            else if (start.Args.Play) Play();
         }
         else
         {
@@ -107,10 +111,10 @@ public sealed partial class Backend
 
         RefreshHome();
 
-        // An update starts only when a game is built and a release is known. An update folder
-        // given at start forces it even when the outcome is not UpdateAvailable.
+        // An update starts only when a game is built and a release is known, and the start asked
+        // for one: a merge start goes straight on, and an update folder given at start forces it.
         if (release is not null && GameDir is not null
-            && (decision.Outcome == CheckOutcome.UpdateAvailable || start.Args.UpdateFolder is not null))
+            && (decision.Outcome == CheckOutcome.Merge || start.Args.UpdateFolder is not null))
         {
             await UpdateNow(start.Args.UpdateFolder);
         }
@@ -468,7 +472,7 @@ public sealed partial class Backend
         return arr;
     }
 
-    void WorkScreen(string eyebrow, string title, double frac, JsonArray steps, string note, bool canStop,
+    void WorkScreen(string eyebrow, string title, double frac, JsonArray steps, string note, bool canStop = true,
                     (string Name, string State)[]? path = null)
     {
         var p = new JsonArray();
@@ -493,7 +497,7 @@ public sealed partial class Backend
         });
     }
 
-    void WorkFailed(string title, string text, Exception? e)
+    void WorkFailed(string title, string text, Exception? e = null)
     {
         if (e is not null) Log.Write("work failed: " + e);
 

@@ -319,7 +319,7 @@ public sealed partial class Backend
         }
         try
         {
-            IGameSource source = GameSource.Open(path);
+            IGameSource source = Sellanix.Core.GameFiles.GameSource.Open(path);
             var m = new GameMedia(source, Path.Combine(dataDir, "media"));
             var sw = Stopwatch.StartNew();
             // The logo and Saria's Song are extracted before the swap so the page can show art and

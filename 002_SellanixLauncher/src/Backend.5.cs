@@ -235,8 +235,8 @@ public sealed partial class Backend
         try
         {
             string text = BuildEstimator.Estimate(BuildHistory.Load(ctx.WorkFolder),
-                gui: true, cores: Environment.ProcessorCount,
-                gpuVendor: Gpus.Main()?.Vendor, windows: ctx.IsWindows).Text;
+                update: false, threads: Environment.ProcessorCount,
+                gpu: Gpus.Main()?.Vendor).Text;
             // The text is lower-cased after its leading word so that it reads inside the sentence
             // in the note, for example "About 12 minutes" becomes "about 12 minutes".
             rebuildTime = text.StartsWith("About ", StringComparison.Ordinal) ? "about " + text[6..] : text;
@@ -279,7 +279,7 @@ public sealed partial class Backend
             string f = Path.Combine(game, "kits", k.Folder, "sellanix_kit.json");
             if (!File.Exists(f)) return null;
             using JsonDocument doc = JsonDocument.Parse(File.ReadAllText(f));
-            string? page = Str(doc.RootElement, "page"), name = Str(doc.RootElement, "name");
+            string? page = Release.Str(doc.RootElement, "page"), name = Release.Str(doc.RootElement, "name");
             return new(name is { Length: > 0 } ? name : k.Folder,
                 page is not null && page.StartsWith("https://", StringComparison.Ordinal) ? page : null);
         }

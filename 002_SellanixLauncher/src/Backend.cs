@@ -155,7 +155,7 @@ public sealed partial class Backend
             var last = DateTime.MinValue;
             var ui = new Progress<BenchmarkProgress>(p =>
             {
-                var step = BenchLine(p.Place == null ? p.Phase : string.Format("{0} of {1}: {2}", p.Step, p.Total, p.Place));
+                var step = BenchLine(p.Place == null ? p.Phase : string.Format("{0} of {1}: {2}", p.Pass, p.Passes, p.Place));
                 // Progress updates are thinned to one every 400 ms so a fast stream of steps does
                 // not flood the page.
                 if (DateTime.UtcNow - last >= TimeSpan.FromMilliseconds(400)) { last = DateTime.UtcNow; Running(step); }
@@ -294,6 +294,9 @@ public sealed partial class Backend
     /// True only for the caller that flips the flag from 0 to 1; every other caller gets false
     /// until FreeWork resets it.
     /// </summary>
+    /// <summary>A stopwatch's reading: minutes and seconds.</summary>
+    private static string Clock(TimeSpan elapsed) => $"{(int)elapsed.TotalMinutes}:{elapsed.Seconds:00}";
+
     private bool TakeWork() => Interlocked.CompareExchange(ref workBusy, 1, 0) == 0;
     private void FreeWork() => Interlocked.Exchange(ref workBusy, 0);
 

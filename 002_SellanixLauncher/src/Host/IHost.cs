@@ -14,6 +14,10 @@ public interface IHost
     void Close();
     void Activate();
     void Attention(string title, string text);
+    /// <summary>Whether files dropped on the window are taken.</summary>
+    void Drop(bool on);
+    /// <summary>Brings the window to the front once <paramref name="delay"/> has passed.</summary>
+    void Raise(TimeSpan delay);
     string? PickFile(string title, string filterName, string pattern);
     string? PickFolder(string title);
     /// <summary>

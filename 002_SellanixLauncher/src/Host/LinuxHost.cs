@@ -10,6 +10,7 @@ public sealed class LinuxHost : IHost
     private readonly Content content;
     private readonly PhotinoWindow win;
     private bool pageReady;
+    private volatile bool drops = true;
 
     public string Origin => "app://localhost/";
     public bool CustomChrome => false;
@@ -38,7 +39,7 @@ public sealed class LinuxHost : IHost
         var hit = content.Get(path);
         // A miss still returns an empty text/plain stream rather than null, so every request to
         // the scheme gets a body.
-        if (hit is { } v) { contentType = v.type; return new MemoryStream(v.bytes); }
+        if (hit is { } v) { contentType = v.Type; return new MemoryStream(v.Bytes); }
         contentType = "text/plain"; return new MemoryStream(Array.Empty<byte>());
     }
 
@@ -48,7 +49,8 @@ public sealed class LinuxHost : IHost
     {
         // Messages posted before the page reports {"t":"ready"} wait in the queue until then.
         var files = new List<String>();
-        foreach (Match m in Regex.Matches(json, "\"file://([^\"]+)\"")) files.Add(Uri.UnescapeDataString(m.Groups[1].Value));
+        if (drops)
+            foreach (Match m in Regex.Matches(json, "\"file://([^\"]+)\"")) files.Add(Uri.UnescapeDataString(m.Groups[1].Value));
         // The queue is flushed in arrival order only on the first ready; a later ready finds it
         // empty and only sets the flag again.
         if (json.Contains("\"t\":\"ready\"")) { pageReady = true; foreach (var e in early) win.SendWebMessage(e); early.Clear(); }
@@ -84,10 +86,19 @@ public sealed class LinuxHost : IHost
     /// </summary>
     public void Attention(string title, string text) => Invoke(() => { try { win.SendNotification(title, text); } catch { } });
     public void Activate() => Invoke(() => win.SetMinimized(false));
+    /// <summary>With drops off, a dropped file's address is not passed on, so a drop does nothing.</summary>
+    public void Drop(bool on) => drops = on;
+    /// <summary>Un-minimised and put on top for a moment, which brings the window to the front.</summary>
+    public void Raise(TimeSpan delay) => Task.Delay(delay).ContinueWith(_ => Invoke(() =>
+    {
+        win.SetMinimized(false);
+        win.SetTopMost(true);
+        win.SetTopMost(false);
+    }));
 
     public string? PickFile(string title, string filterName, string pattern)
     {
-        var f = win.ShowOpenFile(title, null, false, (filterName, new[] { pattern }), ("All files", new[] { "*" }));
+        var f = win.ShowOpenFile(title, null, false, [(filterName, new[] { pattern }), ("All files", new[] { "*" })]);
         // Cancel or an empty selection yields null; with several results only the first is used.
         return f is { Length: > 0 } ? f[0] : null;
     }
