@@ -118,7 +118,8 @@ def build(opts):
     work = opts["--work"]
     delay = int(os.environ.get("STANDIN_FILE_MS", "0")) / 1000
     version = open(os.path.join(HERE, "..", "VERSION")).readline().strip()
-    if "--update" not in opts and "--replace" not in opts and os.path.exists(os.path.join(out, "image.bin")):
+    # A folder whose build never finished is carried on; one with a whole game is not built over.
+    if "--update" not in opts and "--replace" not in opts and os.path.exists(os.path.join(out, "sellanix_version.txt")):
         raise Failed(out + " already holds a game: choose an empty folder")
     start, steps = time.time(), {}
 

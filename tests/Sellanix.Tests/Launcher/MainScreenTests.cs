@@ -1,0 +1,88 @@
+using System.Diagnostics;
+using Sellanix.Logic;
+
+namespace Sellanix.Tests.Launcher;
+
+[Collection("stand-ins")]
+public class MainScreenTests : IDisposable
+{
+    readonly StandIns s = new();
+    public void Dispose() => s.Dispose();
+
+    [Fact]
+    public void A_dropped_package_is_revealed_and_built_to_the_done_screen()
+    {
+        using var page = new Page(s.Ctx);
+        page.Go("welcome");
+        page.Send(new { t = "drop", files = new[] { "file://" + s.Nup } }, s.Nup);
+        page.Next("check", m => (string?)m["st"] == "checking");
+        var reveal = page.State("reveal");
+        Assert.True((bool)reveal["canBuild"]!);
+        Assert.Contains("Where it goes", reveal["rows"]!.AsArray().Select(r => (string?)r!["label"]));
+        page.Go("reveal");
+
+        page.Cmd("build");
+        page.Go("work");
+        Assert.Contains("Built in", (string?)page.State("done")["eb"]);
+        page.Go("done");
+        Assert.NotNull(new Game(s.Ctx).Current);
+    }
+
+    [Fact]
+    public void A_stopped_build_goes_back_to_the_reveal_and_tries_again()
+    {
+        using var page = new Page(s.Ctx, "--launch", s.Root["nowhere"]);
+        page.Send(new { t = "drop", files = new[] { "file://" + s.Nup } }, s.Nup);
+        page.Go("reveal");
+        Environment.SetEnvironmentVariable("STANDIN_FILE_MS", "1500");
+        try
+        {
+            page.Cmd("build");
+            page.Next("work", m => m["steps"]?.AsArray().Any(x => (string?)x!["st"] == "n" && (string?)x["name"] is { } n && n.Length > 0) == true && (bool?)m["canStop"] == true);
+            page.Cmd("stop");
+            page.Go("reveal");
+        }
+        finally { Environment.SetEnvironmentVariable("STANDIN_FILE_MS", null); }
+        page.Cmd("retry");
+        page.Go("done", 60);
+    }
+
+    [Fact]
+    public void Play_shows_playing_and_home_comes_back_with_the_save_when_the_game_ends()
+    {
+        s.Ctx.Settings.GameFolder = s.Build().Folder;
+        using var page = new Page(s.Ctx);
+        page.Go("home");
+        page.Cmd("play");
+        page.Go("playing");
+        var game = new Game(s.Ctx);
+        Assert.True(SpinWait.SpinUntil(() => new Saves(s.Ctx).Newest(s.Ctx.Settings.GameFolder!) is not null, 5000));
+        foreach (var p in s.Ctx.Platform.FindProcesses(game.ProcessNames)) Process.GetProcessById(p.Id).Kill();
+        var files = page.Next("state", m => m["home"] is { } h && (bool?)h["off"] != true && m["files"]!.AsArray().Count > 0)["files"]!.AsArray();
+        page.Go("home");
+        Assert.Equal("File 1", (string?)files[0]!["label"]);
+        Assert.StartsWith("img/save1.jpg?v=", (string?)files[0]!["pic"]);
+    }
+
+    [Fact]
+    public void The_start_script_opens_the_window_on_the_welcome_screen()
+    {
+        var root = s.Root["window"];
+        var psi = new ProcessStartInfo("bash") { RedirectStandardOutput = true, RedirectStandardError = true };
+        psi.ArgumentList.Add(Stubs.Path("start.sh"));
+        psi.Environment["SELLANIX_TEST_ROOT"] = root;
+        psi.Environment.Remove("DISPLAY");
+        var p = s.Ctx.Platform.StartTree(psi);
+        p.OutputDataReceived += (_, _) => { };
+        p.ErrorDataReceived += (_, _) => { };
+        p.BeginOutputReadLine();
+        p.BeginErrorReadLine();
+        var log = Path.Combine(root, "launcher", "launcher.log");
+        try
+        {
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(log) && File.ReadAllText(log).Contains("page: shows welcome"), TimeSpan.FromMinutes(3)),
+                File.Exists(log) ? File.ReadAllText(log) : "no launcher log");
+        }
+        finally { s.Ctx.Platform.KillTree(p); }
+    }
+}
