@@ -57,11 +57,22 @@ public class MainScreenTests : IDisposable
         page.Go("playing");
         var game = new Game(s.Ctx);
         Assert.True(SpinWait.SpinUntil(() => new Saves(s.Ctx).Newest(s.Ctx.Settings.GameFolder!) is not null, 5000));
-        foreach (var p in s.Ctx.Platform.FindProcesses(game.ProcessNames)) Process.GetProcessById(p.Id).Kill();
+        foreach (var p in s.Ctx.Platform.FindProcesses(game.ProcessNames).Where(p => p.Exe?.StartsWith(s.Root.Path) == true)) Process.GetProcessById(p.Id).Kill();
         var files = page.Next("state", m => m["home"] is { } h && (bool?)h["off"] != true && m["files"]!.AsArray().Count > 0)["files"]!.AsArray();
         page.Go("home");
         Assert.Equal("File 1", (string?)files[0]!["label"]);
         Assert.StartsWith("img/save1.jpg?v=", (string?)files[0]!["pic"]);
+    }
+
+    [Fact]
+    public void Started_with_play_the_launcher_plays_that_folders_game()
+    {
+        var folder = s.Build("games/two").Folder!;
+        using var page = new Page(s.Ctx, "--play", folder);
+        page.Go("playing");
+        Assert.Equal(folder, s.Ctx.Settings.GameFolder);
+        Assert.True(SpinWait.SpinUntil(() => new Game(s.Ctx).IsRunning(folder), 5000));
+        foreach (var p in s.Ctx.Platform.FindProcesses(new Game(s.Ctx).ProcessNames).Where(p => p.Exe?.StartsWith(s.Root.Path) == true)) Process.GetProcessById(p.Id).Kill();
     }
 
     [Fact]
