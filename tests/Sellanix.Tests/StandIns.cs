@@ -35,6 +35,16 @@ sealed class StandIns : IDisposable
     public BuildResult Build(string folder = "games/one", BuildRunner? runner = null, CancellationToken token = default) =>
         (runner ?? new BuildRunner(Ctx)).RunAsync(BuildRequest.New(GameIntake.Normalize(Nup)!, Root[folder], "fr"), token).GetAwaiter().GetResult();
 
+    /// <summary>Plays the built game until it has saved once, then closes it.</summary>
+    public void PlayOnce(string game)
+    {
+        var g = new Game(Ctx);
+        using var p = g.Play(game)!;
+        Assert.True(SpinWait.SpinUntil(() => new Saves(Ctx).Newest(game) is not null, 5000));
+        Ctx.Platform.KillTree(p);
+        Assert.True(SpinWait.SpinUntil(() => !g.IsRunning(game), 5000));
+    }
+
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("SELLANIX_TEST_ROOT", null);

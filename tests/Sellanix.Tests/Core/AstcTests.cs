@@ -47,12 +47,16 @@ public class AstcTests : IDisposable
         File.WriteAllBytes(Path.Combine(dir, "in.png"), Png.Encode(Picture(w, h), w, h, CompressionLevel.Fastest));
         var astc = Path.Combine(dir, "out.astc");
         Astcenc("-cl", Path.Combine(dir, "in.png"), astc, $"{bw}x{bh}", quality, "-silent");
+        SameAsAstcenc(astc, w, h, bw, bh);
+    }
+
+    /// <summary>The .astc file decoded here and by astcenc: within 1 a channel, pixel by pixel.</summary>
+    void SameAsAstcenc(string astc, int w, int h, int bw, int bh)
+    {
         Astcenc("-dl", astc, Path.Combine(dir, "ref.png"), "-silent");
         var (rw, rh, expected) = Png.Decode(File.ReadAllBytes(Path.Combine(dir, "ref.png")));
         Assert.Equal((w, h), (rw, rh));
-
-        var blocks = File.ReadAllBytes(astc)[16..];       // after the .astc header
-        var got = Astc.Decompress(blocks, w, h, bw, bh);
+        var got = Astc.Decompress(File.ReadAllBytes(astc)[16..], w, h, bw, bh);       // after the .astc header
         for (int i = 0; i < got.Length; i++)
             Assert.True(Math.Abs(got[i] - expected[i]) <= 1,
                 $"pixel ({i / 4 % w}, {i / 4 / w}) channel {i % 4}: {got[i]}, astcenc {expected[i]}");
@@ -69,12 +73,7 @@ public class AstcTests : IDisposable
         byte[] header = [0x13, 0xAB, 0xA1, 0x5C, bw, bh, 1, w & 0xFF, w >> 8, 0, h & 0xFF, h >> 8, 0, 1, 0, 0];
         var astc = Path.Combine(dir, "random.astc");
         File.WriteAllBytes(astc, [.. header, .. blocks]);
-        Astcenc("-dl", astc, Path.Combine(dir, "ref.png"), "-silent");
-        var (_, _, expected) = Png.Decode(File.ReadAllBytes(Path.Combine(dir, "ref.png")));
-        var got = Astc.Decompress(blocks, w, h, bw, bh);
-        for (int i = 0; i < got.Length; i++)
-            Assert.True(Math.Abs(got[i] - expected[i]) <= 1,
-                $"block {i / 4 % w / bw + i / 4 / w / bh * across}: {got[i]}, astcenc {expected[i]}");
+        SameAsAstcenc(astc, w, h, bw, bh);
     }
 
     [Fact]

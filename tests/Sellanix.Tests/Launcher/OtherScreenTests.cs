@@ -19,14 +19,6 @@ public class OtherScreenTests : IDisposable
 
     public void Dispose() => s.Dispose();
 
-    void PlayOnce()
-    {
-        using var p = new Game(s.Ctx).Play(game)!;
-        Assert.True(SpinWait.SpinUntil(() => new Saves(s.Ctx).Newest(game) is not null, 5000));
-        s.Ctx.Platform.KillTree(p);
-        Assert.True(SpinWait.SpinUntil(() => !new Game(s.Ctx).IsRunning(game), 5000));
-    }
-
     static JsonObject Row(JsonNode settings, string id) => settings.AsArray().Select(r => r!.AsObject()).First(r => (string?)r["id"] == id);
 
     [Fact]
@@ -76,7 +68,7 @@ public class OtherScreenTests : IDisposable
     [Fact]
     public void The_benchmark_runs_shows_its_results_and_applies_them()
     {
-        PlayOnce();
+        s.PlayOnce(game);
         Environment.SetEnvironmentVariable("STANDIN_BENCH_MS", "20");
         try
         {
@@ -121,7 +113,7 @@ public class OtherScreenTests : IDisposable
     [Fact]
     public void Saves_are_listed_and_brought_in_after_the_ask()
     {
-        PlayOnce();
+        s.PlayOnce(game);
         var emulator = s.Root["data/eden/nand/user/save/0000000000000000/0123456789abcdef0123456789abcdef/0400486024DEC000/slot_03"];
         Directory.CreateDirectory(emulator);
         File.WriteAllText(Path.Combine(emulator, "progress.sav"), "plays=9\n");

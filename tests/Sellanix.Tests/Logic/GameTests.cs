@@ -13,16 +13,6 @@ public class GameTests : IDisposable
     public GameTests() => game = s.Build().Folder!;
     public void Dispose() => s.Dispose();
 
-    /// <summary>Plays the game until it has saved once.</summary>
-    void PlayOnce()
-    {
-        var g = new Game(s.Ctx);
-        using var p = g.Play(game)!;
-        Assert.True(SpinWait.SpinUntil(() => new Saves(s.Ctx).Newest(game) is not null, 5000));
-        s.Ctx.Platform.KillTree(p);
-        Assert.True(SpinWait.SpinUntil(() => !g.IsRunning(game), 5000));
-    }
-
     [Fact]
     public void Game_options_read_their_defaults_and_save_in_place()
     {
@@ -52,7 +42,7 @@ public class GameTests : IDisposable
     [Fact]
     public async Task A_benchmark_run_recommends_and_applies_and_a_stopped_one_changes_nothing()
     {
-        PlayOnce();
+        s.PlayOnce(game);
         File.WriteAllText(Ini, "frame_rate_cap=0\nsteady_frame_rate=0\noptions_version=9\n");
         var before = File.ReadAllText(Ini);
         var ctx = s.Root.Context(("SELLANIX_BENCH_GAME_ENV", "STANDIN_BENCH_MS=20"));
@@ -88,7 +78,7 @@ public class GameTests : IDisposable
     [Fact]
     public async Task Saves_come_in_from_an_emulator_and_a_folder_and_go_out_with_backups()
     {
-        PlayOnce();
+        s.PlayOnce(game);
         var saves = new Saves(s.Ctx);
         var emulator = s.Root["data/yuzu/nand/user/save/0000000000000000/0123456789abcdef0123456789abcdef/0400486024DEC000"];
         Directory.CreateDirectory(Path.Combine(emulator, "slot_00"));
