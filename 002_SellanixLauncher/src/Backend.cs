@@ -290,13 +290,13 @@ public sealed partial class Backend
         return row.Label(v);
     }
 
+    /// <summary>A stopwatch's reading: minutes and seconds.</summary>
+    private static string Clock(TimeSpan elapsed) => $"{(int)elapsed.TotalMinutes}:{elapsed.Seconds:00}";
+
     /// <summary>
     /// True only for the caller that flips the flag from 0 to 1; every other caller gets false
     /// until FreeWork resets it.
     /// </summary>
-    /// <summary>A stopwatch's reading: minutes and seconds.</summary>
-    private static string Clock(TimeSpan elapsed) => $"{(int)elapsed.TotalMinutes}:{elapsed.Seconds:00}";
-
     private bool TakeWork() => Interlocked.CompareExchange(ref workBusy, 1, 0) == 0;
     private void FreeWork() => Interlocked.Exchange(ref workBusy, 0);
 
