@@ -22,7 +22,7 @@ dotnet build "$repo/002_SellanixLauncher/SellanixLauncher.csproj" -v q -nologo -
 # Photino's library, built for glibc 2.38 and GCC 13, loads on older systems with its two version
 # needs made weak and the three symbols it takes from them supplied first.
 native="$run/app/runtimes/linux-$(uname -m | sed 's/x86_64/x64/;s/aarch64/arm64/')/native/Photino.Native.so"
-if ldd "$native" 2>&1 | grep -q "not found"; then
+if [[ $(ldd "$native" 2>&1) == *"not found"* ]]; then
     python3 "$here/photino/weaken.py" "$native" >/dev/null
     g++ -shared -fPIC -O2 -o "$run/libphotino-shim.so" "$here/photino/shim.cpp"
     export LD_PRELOAD="$run/libphotino-shim.so${LD_PRELOAD:+:$LD_PRELOAD}"

@@ -127,7 +127,7 @@ namespace Sellanix.Logic
             // A launcher that was just started by a self-update does not update itself again in
             // the same run.
             bool launcher = !args.Relaunched && LauncherNewer(r);
-            bool tools = ctx.IsWindows && UpdateTrust.Newer(r.Tag, this.tools.InstalledVersion);
+            bool tools = ToolsNewer(r);
             string folder = RebuildFolderNow(args);
             // Tools are needed only when nothing is to be rebuilt and the chosen folder has no
             // game executable.

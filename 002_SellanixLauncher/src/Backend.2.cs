@@ -40,6 +40,8 @@ public sealed partial class Backend
         SendState(state);
         // Startup is signalled only after the first state is sent.
         if (start.SignalUpWhenShown) Startup.SignalUp(ctx);
+        // With the window up, a second start's call brings it to the front.
+        start.Lock?.Listen(() => host.Raise(TimeSpan.Zero));
 
         if (start.Screen == StartScreen.Uninstall)
         {
@@ -50,9 +52,14 @@ public sealed partial class Backend
             return;
         }
 
-        // --play names a folder whose game is played: it becomes the game folder when it holds one.
-        if (start.Args.PlayFolder is { } play && new Game(ctx).FindExe(Path.GetFullPath(play)) is not null)
-            ctx.Settings.GameFolder = Path.GetFullPath(play);
+        // --play names a folder whose game is played: it becomes the game folder when it holds one,
+        // and a folder without one plays nothing, as --launch refuses it.
+        bool play = start.Args.Play;
+        if (start.Args.PlayFolder is { } named && Path.GetFullPath(named) is var full)
+        {
+            if (new Game(ctx).FindExe(full) is not null) ctx.Settings.GameFolder = full;
+            else { play = false; Log.Write("start: --play " + full + " holds no game: nothing is played"); }
+        }
         if (GameDir is { } g)
         {
             UseMedia(g);
@@ -62,7 +69,7 @@ public sealed partial class Backend
             // A game already running opens on the playing screen, and it is watched from the
             // start; --play starts it otherwise.
             if (playing) WatchGame();
-            else if (start.Args.Play) Play();
+            else if (play) Play();
         }
         else
         {
@@ -345,7 +352,7 @@ public sealed partial class Backend
             catch (OperationCanceledException) { WorkStopped(); }
             catch (Exception e) { WorkFailed("The build stopped", Failure.Of(e, false).Note, e); }
             finally { workCts = null; }
-        });
+        }).ContinueWith(_ => { host.Drop(true); FreeWork(); });
     }
 
     // ---------------------------------------------------------------------------------

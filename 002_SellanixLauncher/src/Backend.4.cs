@@ -198,11 +198,12 @@ public sealed partial class Backend
             return;
         }
         file.Set(key, v);
-        file.Save();
         // The file may adjust other keys when one changes; those side changes are logged beside
-        // the requested one.
-        Log.Write("game option " + key + "=" + file.Get(key) + (file.Changes.Count > 1
-            ? " (with " + string.Join(", ", file.Changes.Where(c => c.Key != key).Select(c => c.Key + "=" + c.Value)) + ")"
+        // the requested one, read before Save clears them.
+        var changes = file.Changes.ToList();
+        file.Save();
+        Log.Write("game option " + key + "=" + file.Get(key) + (changes.Count > 1
+            ? " (with " + string.Join(", ", changes.Where(c => c.Key != key).Select(c => c.Key + "=" + c.Value)) + ")"
             : ""));
         RefreshSettingsState();
     }

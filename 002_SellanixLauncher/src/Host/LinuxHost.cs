@@ -11,6 +11,7 @@ public sealed class LinuxHost : IHost
     private readonly PhotinoWindow win;
     private bool pageReady;
     private volatile bool drops = true;
+    private volatile bool closing;
 
     public string Origin => "app://localhost/";
     public bool CustomChrome => false;
@@ -27,7 +28,15 @@ public sealed class LinuxHost : IHost
             .SetGrantBrowserPermissions(true)
             .SetTemporaryFilesPath(dataDir)
             .RegisterCustomSchemeHandler("app", Serve)
-            .RegisterWebMessageReceivedHandler((_, m) => OnMessage(m));
+            .RegisterWebMessageReceivedHandler((_, m) => OnMessage(m))
+            // The title bar's close asks the Backend, as the page's close does; a close it
+            // confirms (Close) goes through.
+            .RegisterWindowClosingHandler((_, _) =>
+            {
+                if (closing) return false;
+                Task.Run(() => Message?.Invoke("{\"t\":\"win\",\"a\":\"close\"}", []));
+                return true;
+            });
         String icon = Path.Combine(AppContext.BaseDirectory, "sellanix.png");
         if (File.Exists(icon)) win.SetIconFile(icon);
     }
@@ -80,7 +89,7 @@ public sealed class LinuxHost : IHost
 
     public void Minimize() => Invoke(() => win.SetMinimized(true));
     public void ToggleMaximize() => Invoke(() => win.SetMaximized(!win.Maximized));
-    public void Close() => Invoke(() => win.Close());
+    public void Close() { closing = true; Invoke(() => win.Close()); }
     /// <summary>
     /// Notification failures are swallowed so an alert can never take down the UI thread.
     /// </summary>

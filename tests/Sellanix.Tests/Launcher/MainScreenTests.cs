@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Security.Cryptography;
 using Sellanix.Logic;
 
 namespace Sellanix.Tests.Launcher;
@@ -65,9 +66,38 @@ public class MainScreenTests : IDisposable
     }
 
     [Fact]
-    public void Started_with_play_the_launcher_plays_that_folders_game()
+    public void Update_brings_the_tools_and_the_game_to_the_new_release()
+    {
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        File.WriteAllText(s.Root["key.pem"], key.ExportPkcs8PrivateKeyPem());
+        var list = s.Root["linux/sellanix-linux.txt"];
+        using var server = new StubServer("release", "--key", s.Root["key.pem"], "--linux-list", list);
+        var ctx = s.Root.Context(("SELLANIX_RELEASE_API", server.Base + "/releases.json"), ("HOOKSHOT_LINUX_LIST", list));
+        ctx.UpdateKey = Convert.ToBase64String(key.ExportSubjectPublicKeyInfo());
+        File.WriteAllText(Path.Combine(ctx.ToolsFolder, "VERSION"), "v0.8.0\n");
+        var folder = s.Build().Folder!;
+        ctx.Settings.GameFolder = folder;
+
+        using var page = new Page(ctx);
+        page.State("home", h => (string?)h["mode"] == "update");
+        page.Cmd("update");
+        page.Go("home", 60);
+        page.Toast("Updated to " + s.Tag);
+        Assert.Equal((s.Tag, s.Tag), (new Tools(ctx).InstalledVersion, Game.BuiltVersion(folder)));
+    }
+
+    [Fact]
+    public void Started_with_play_the_launcher_plays_that_folders_game_and_nothing_for_a_folder_without_one()
     {
         var folder = s.Build("games/two").Folder!;
+        s.Ctx.Settings.GameFolder = folder;
+        using (var none = new Page(s.Ctx, "--play", s.Root["games/none"]))
+        {
+            none.Go("home");
+            Assert.Throws<TimeoutException>(() => none.Go("playing", 3));
+            Assert.False(new Game(s.Ctx).IsRunning(folder));
+        }
+        s.Ctx.Settings.GameFolder = null;
         using var page = new Page(s.Ctx, "--play", folder);
         page.Go("playing");
         Assert.Equal(folder, s.Ctx.Settings.GameFolder);

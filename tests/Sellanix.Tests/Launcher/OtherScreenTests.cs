@@ -164,6 +164,23 @@ public class OtherScreenTests : IDisposable
     }
 
     [Fact]
+    public void A_rebuild_after_a_code_mod_ends_done_with_the_mods_note_gone_and_drops_taken_again()
+    {
+        var patch = Path.Combine(Mods.FolderOf(game), "Faster Ferry", "exefs", "boat.ips");
+        Directory.CreateDirectory(Path.GetDirectoryName(patch)!);
+        File.Copy(Stubs.Path("gamebanana", "faster-boat", "files", "Faster Ferry", "exefs", "boat.ips"), patch);
+        using var page = new Page(s.Ctx);
+        page.Cmd("mods.list", new { tab = "mine" });
+        Assert.Contains("built again", (string?)page.State("mods", m => (string?)m["tab"] == "mine")["note"]);
+
+        page.Cmd("setting", new { id = "rebuild" });
+        page.Go("done", 60);
+        page.Cmd("mods.list", new { tab = "mine" });
+        Assert.DoesNotContain("built again", (string?)page.State("mods", m => (string?)m["tab"] == "mine")["note"] ?? "");
+        Assert.True(SpinWait.SpinUntil(() => page.Drops, 5000));
+    }
+
+    [Fact]
     public void The_randomizer_makes_a_seed_that_is_used_switched_off_and_removed()
     {
         var rando = new Randomizer(s.Ctx);

@@ -17,6 +17,8 @@ sealed class Page : IHost, IDisposable
     public Backend Backend { get; }
     public string? Picked { get; set; }
     public bool Closed { get; private set; }
+    public bool Drops { get; private set; } = true;
+    public int Raised;
 
     public Page(SellanixContext ctx, params string[] args)
     {
@@ -71,8 +73,8 @@ sealed class Page : IHost, IDisposable
     public void Close() => Closed = true;
     public void Activate() { }
     public void Attention(string title, string text) { }
-    public void Drop(bool on) { }
-    public void Raise(TimeSpan delay) { }
+    public void Drop(bool on) => Drops = on;
+    public void Raise(TimeSpan delay) => Interlocked.Increment(ref Raised);
     public string? PickFile(string title, string filterName, string pattern) => Picked;
     public string? PickFolder(string title) => Picked;
     public bool CustomChrome => false;

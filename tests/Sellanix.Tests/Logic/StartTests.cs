@@ -29,19 +29,17 @@ public class StartTests : IDisposable
     [Fact]
     public void Uninstall_is_refused_while_another_copy_runs_and_a_second_start_calls_it_forward()
     {
-        var first = Startup.Run(root.Context(), []);
-        Assert.Equal(StartScreen.Check, first.Screen);
-        using var called = new ManualResetEventSlim();
-        first.Lock!.Listen(called.Set);
+        var first = new Sellanix.Tests.Launcher.Page(root.Context(("SELLANIX_RELEASE_API", "http://127.0.0.1:9/releases.json")));
+        first.Go("welcome");
 
         var second = Startup.Run(root.Context(), []);
         Assert.Equal((StartScreen.Exit, 0), (second.Screen, second.ExitCode));
-        Assert.True(called.Wait(TimeSpan.FromSeconds(5)));
+        Assert.True(SpinWait.SpinUntil(() => first.Raised > 0, 5000));
 
         var uninstall = Startup.Run(root.Context(), ["--uninstall"]);
         Assert.Equal((StartScreen.Exit, 1), (uninstall.Screen, uninstall.ExitCode));
 
-        first.Lock.Dispose();
+        first.Dispose();
         var again = Startup.Run(root.Context(), ["--uninstall"]);
         Assert.Equal(StartScreen.Uninstall, again.Screen);
         again.Lock!.Dispose();
