@@ -13,16 +13,17 @@
         the search (which refuses words shorter than three letters, as a cue for the name filter),
         each mod's ProfilePage and the downloads, all made from a folder of mods (default
         stubs/gamebanana): ids from the folder names, file sizes and dates from the files, the
-        zips made at each download.
+        zips made at each download. A mod.json's "kind" lists a record of another kind (a Tool).
 
     servers.py texpack [--port N] [--textures DIR] [--parts N]
         The texture pack's server (SELLANIX_TEXPACK_URL): manifest.json, with the sizes and SHA-256
         of the zip parts it cuts from a folder of textures at start (default stubs/texpack); each
-        part is zipped again, uncompressed, when it is asked for.
+        part is zipped again, uncompressed, when it is asked for, with its SHA-256 as its ETag, and
+        a range of an unchanged part is answered with the rest of it (206).
 
 Each role prints "listening on http://127.0.0.1:PORT" once it serves, and runs until killed.
 """
-import argparse, base64, hashlib, io, json, os, time, zipfile, zlib
+import argparse, base64, hashlib, io, json, os, sys, time, zipfile, zlib
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 STUBS = os.path.dirname(os.path.abspath(__file__))
@@ -51,9 +52,11 @@ class Handler(BaseHTTPRequestHandler):
         path = self.path.split("?")[0]
         answer = self.routes.get(path) or next(
             (f for p, f in self.routes.items() if p.endswith("*") and path.startswith(p[:-1])), None)
-        status, body, kind = answer(self, path) if answer else (404, b"not here", "text/plain")
+        status, body, kind, *headers = answer(self, path) if answer else (404, b"not here", "text/plain")
         self.send_response(status)
         self.send_header("Content-Type", kind)
+        for name, value in headers:
+            self.send_header(name, value)
         self.send_header("Content-Length", str(len(body)))
         self.end_headers()
         self.wfile.write(body)
@@ -125,11 +128,12 @@ def gamebanana_role(a, base):
         return max((int(os.stat(os.path.join(b, n)).st_mtime) for b, _, ns in os.walk(path) for n in ns), default=0)
 
     def record(folder, meta):
-        return {"_idRow": ids(folder), "_sModelName": "Wip" if meta.get("wip") else "Mod",
+        model = meta.get("kind") or ("Wip" if meta.get("wip") else "Mod")
+        return {"_idRow": ids(folder), "_sModelName": model,
                 "_sName": meta["name"], "_aSubmitter": {"_sName": meta.get("author", "")},
                 "_aRootCategory": {"_sName": meta.get("category", "")},
-                "_sProfileUrl": f"{base}/{'wips' if meta.get('wip') else 'mods'}/{ids(folder)}",
-                "_nLikeCount": len(meta["name"]), "_nViewCount": 10 * len(meta["name"]),
+                # Only shown and opened, never fetched: the address GameBanana gives.
+                "_sProfileUrl": f"https://gamebanana.com/{model.lower()}s/{ids(folder)}",
                 "_tsDateUpdated": newest(os.path.join(catalogue, folder))}
 
     def paged(records, page):
@@ -143,8 +147,7 @@ def gamebanana_role(a, base):
         return {k: v[0] for k, v in parse_qs(urlsplit(path).query).items()}
 
     def subfeed(h, _):
-        # The game's feed mixes other kinds of records in; a tool record stands for them.
-        records = [record(f, m) for f, m in mods()] + [{"_idRow": 1, "_sModelName": "Tool", "_sName": "A tool"}]
+        records = [record(f, m) for f, m in mods()]
         return 200, paged(records, int(query(h.path).get("_nPage", 1))), "application/json"
 
     def search(h, _):
@@ -163,7 +166,7 @@ def gamebanana_role(a, base):
                            "_sDescription": "The " + name + " files", "_sDownloadUrl": f"{base}/dl/{ids(folder + '/' + name)}",
                            "_nFilesize": len(zip_folder(p)), "_tsDateAdded": newest(p)} for name, p in files(folder)]
                 body = {"_idRow": ids(folder), "_sName": meta["name"], "_sText": meta.get("description", ""),
-                        "_nDownloadCount": 7 * len(listed), "_aFiles": listed}
+                        "_aFiles": listed}
                 return 200, json.dumps(body).encode(), "application/json"
         return 404, b"{}", "application/json"
 
@@ -198,8 +201,21 @@ def texpack_role(a, base):
         "textures": len(names), "files": len(names), "unpacked": sum(p["unpacked"] for p in parts),
         "download": sum(p["size"] for p in parts), "parts": parts}, indent=1).encode()
     Handler.routes["/manifest.json"] = lambda *_: (200, manifest, "application/json")
+
+    def serve_part(h, i):
+        # A range asked for on an unchanged part (its ETag as If-Range, or none) is answered with
+        # 206 and the rest of it from there.
+        body, etag = part(i), '"' + parts[i]["sha256"] + '"'
+        asked = h.headers.get("Range", "")
+        if asked.startswith("bytes=") and asked.endswith("-") and h.headers.get("If-Range", etag) == etag:
+            start = int(asked[6:-1])
+            print(f"part{i + 1}.zip: {asked}, {len(body) - start} of {len(body)} bytes sent", file=sys.stderr, flush=True)
+            return (206, body[start:], "application/zip", ("ETag", etag),
+                    ("Content-Range", f"bytes {start}-{len(body) - 1}/{len(body)}"))
+        return 200, body, "application/zip", ("ETag", etag)
+
     for i in range(a.parts):
-        Handler.routes[f"/part{i + 1}.zip"] = lambda h, p, i=i: (200, part(i), "application/zip")
+        Handler.routes[f"/part{i + 1}.zip"] = lambda h, p, i=i: serve_part(h, i)
 
 
 def main():

@@ -155,7 +155,7 @@ public sealed partial class Backend
             var last = DateTime.MinValue;
             var ui = new Progress<BenchmarkProgress>(p =>
             {
-                var step = BenchLine(string.IsNullOrEmpty(p.Place) ? p.Phase : string.Format("{0} of {1}: {2}", p.Pass, p.Passes, p.Place));
+                var step = BenchLine(string.IsNullOrEmpty(p.Place) ? p.Text : string.Format("{0} of {1}: {2}", p.Pass, p.Passes, p.Place));
                 // Progress updates are thinned to one every 400 ms so a fast stream of steps does
                 // not flood the page.
                 if (DateTime.UtcNow - last >= TimeSpan.FromMilliseconds(400)) { last = DateTime.UtcNow; Running(step); }

@@ -201,7 +201,7 @@ $('showgame').onclick = () => cmd('showgame');
 function work(m) {
   text('work-eb', m.eb); text('work-title', m.title); text('work-lead', m.error ? m.error.msg : m.lead);
   $('work-bar').style.width = Math.round((m.frac || 0) * 100) + '%';
-  fill('work-path', ...(m.path || []).map(p => el('li', { className: p.st || p.State || '', textContent: p.name || p.Name })));
+  fill('work-path', ...(m.path || []).map(p => el('li', { className: p.st || '', textContent: p.name })));
   fill('work-steps', ...(m.steps || []).map(s => el('li', { className: s.st }, el('span', { textContent: s.name }), el('span', { textContent: s.right || '' }))));
   text('work-note', m.note);
   const b = [];
@@ -273,7 +273,7 @@ function saveCard(f) {
 
 // ---------------------------------------------------------------- settings
 
-$('color').onchange = e => cmd('color', { hex: e.target.value });
+$('color').onchange = e => { S.color = e.target.value; parts.color(); cmd('color', { hex: e.target.value }); };
 $('muted').onchange = e => sendSound({ muted: e.target.checked });
 
 function settings() {
@@ -326,7 +326,6 @@ function gameopts() {
 
 // ---------------------------------------------------------------- benchmark
 
-let benchClock = null;
 $('brun-stop').onclick = () => cmd('benchstop');
 $('bres-apply').onclick = () => cmd('benchapply');
 $('bres-compare').onclick = () => cmd('bench.compare');
@@ -349,20 +348,21 @@ function graph(times, second) {
 
 function bench(m) {
   if (m.phase === 'running') {
-    if (screen !== 'brun') { show('brun', true); clearInterval(benchClock); const t0 = Date.now(); benchClock = setInterval(() => {
-      const s = Math.floor((Date.now() - t0) / 1000); text('brun-time', Math.floor(s / 60) + ':' + String(s % 60).padStart(2, '0')); }, 1000); }
+    if (screen !== 'brun') show('brun', true);
+    text('brun-time', m.elapsed);
     text('brun-step', m.step);
     const pic = $('brun-pic');
     pic.hidden = !m.pic; if (m.pic) pic.src = m.pic;
   } else if (m.phase === 'stopped') {
-    clearInterval(benchClock);
     show('settings');
   } else if (m.phase === 'done') {
-    clearInterval(benchClock);
     text('bres-eb', m.eb);
     $('bres-verdict').innerHTML = m.verdict;
+    // Each column's figures carry its name; a comparison's first column is the settings in use.
+    const first = m.first || (m.second ? 'Your settings' : '');
     fill('bres-places', ...m.places.map(p => el('div', { className: 'card' }, el('b', { textContent: p.name }),
-      el('div', { textContent: p.fps + ' fps · low ' + p.low + (p.fps2 != null ? ' | ' + p.fps2 + ' fps · low ' + p.low2 : '') }),
+      el('div', { textContent: (first ? first + ': ' : '') + p.fps + ' fps · low ' + p.low }),
+      p.fps2 != null ? el('div', { textContent: (m.second ? m.second + ': ' : '') + p.fps2 + ' fps · low ' + p.low2 }) : null,
       graph(p.graph, p.graph2))));
     const head = m.first || m.second ? el('tr', {}, el('th'), el('th', { textContent: 'Now' }), el('th', { textContent: 'Suggested' })) : null;
     fill('bres-recs', head, ...m.recs.map(r => el('tr', { className: r.same ? 'muted' : '' },
@@ -401,7 +401,7 @@ function mods() {
     el('div', { className: 'body' }, el('b', { textContent: i.name }), el('div', { className: 'muted', textContent: i.sub }),
       i.desc ? el('div', { className: 'desc', textContent: i.desc }) : null),
     el('div', {},
-      i.state === 'busy' ? null : button(labels[i.state] || i.state, () => cmd(i.state === 'page' ? 'mods.page' : 'mods.main', { id: i.id }), i.state === 'get' || i.state === 'update' ? 'main' : ''),
+      i.state === 'busy' || (i.state === 'page' && !i.page) ? null : button(labels[i.state] || i.state, () => cmd(i.state === 'page' ? 'mods.page' : 'mods.main', { id: i.id }), i.state === 'get' || i.state === 'update' ? 'main' : ''),
       i.removable ? button('Remove', () => cmd('mods.remove', { id: i.id }), 'danger') : null,
       i.page && i.state !== 'page' ? button('Page', () => cmd('mods.page', { id: i.id })) : null))));
 }
@@ -415,6 +415,7 @@ $('rando-decode').onclick = () => cmd('rando.decode', { text: $('rando-string').
 $('rando-make').onclick = () => cmd('rando.make');
 $('rando-stop').onclick = () => cmd('rando.stop');
 $('rando-off').onclick = () => cmd('rando.off');
+$('rando-page').onclick = e => { e.preventDefault(); cmd('rando.page'); };
 
 const cosmetics = { music: ['off', 'shuffle'], sfx: ['off', 'shuffle'], colors: ['off', 'random'] };
 

@@ -75,11 +75,12 @@ public class OtherScreenTests : IDisposable
             using var page = new Page(s.Ctx);
             page.Cmd("bench");
             var ask = page.Next("ask");
-            page.Cmd((string)ask["reply"]!, new { id = "go" });
+            page.Cmd((string)ask["reply"]!, new { id = "helpers" });
             page.Next("bench", m => (string?)m["phase"] == "running");
             var done = page.Next("bench", m => (string?)m["phase"] == "done", 60);
             Assert.Equal(4, done["places"]!.AsArray().Count);
             Assert.NotEmpty(done["places"]![0]!["graph"]!.AsArray());
+            Assert.Equal(("Helpers off", "Helpers on"), ((string?)done["first"], (string?)done["second"]));
             Assert.True((bool)done["apply"]!);
             page.Cmd("benchapply");
             page.Go("settings");
@@ -144,6 +145,7 @@ public class OtherScreenTests : IDisposable
             using var page = new Page(s.Ctx);
             page.Cmd("mods.list", new { tab = "browse", q = "" });
             var hud = page.State("mods", m => (bool)m["loaded"]!)["items"]!.AsArray().Select(i => i!.AsObject()).First(i => (string?)i["name"] == "HUD Pack");
+            Assert.Matches("^https://gamebanana.com/mods/[0-9]+$", (string?)hud["page"]);
             page.Cmd("mods.main", new { id = (string?)hud["id"] });
             var choice = page.Next("choice");
             Assert.Equal(2, choice["options"]!.AsArray().Count);
