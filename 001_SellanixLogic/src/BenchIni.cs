@@ -40,9 +40,6 @@ public static class BenchIni
     public static void Restore(string backup, string ini) => File.Copy(backup, ini, true);
 }
 
-/// <summary>The benchmark cannot run, in words for the player.</summary>
-public sealed class BenchmarkException(string message) : Exception(message);
-
 /// <summary>The game a program starts, tied to the program's life.</summary>
 public static class GameJob
 {

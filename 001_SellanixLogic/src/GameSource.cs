@@ -19,12 +19,12 @@ public sealed record GameSource(SourceKind Kind, string Nup, string? Romfs, stri
     /// <summary>The folder's own name, to show instead of a long path.</summary>
     public string DisplayName => Kind == SourceKind.Nup ? Path.GetFileName(Nup)! : Path.GetFileName(Path.GetDirectoryName((Romfs ?? Exefs ?? "").TrimEnd('\\', '/'))) is { Length: > 0 } parent ? parent : Romfs ?? Exefs ?? "";
 
+    /// <summary>A built game's kept romfs and exefs, as the source to build it again from.</summary>
+    public static GameSource Folder(string game) => new(SourceKind.Folders, null!, Path.Combine(game, "romfs"), GameIntake.ExefsBeside(game));
+
     /// <summary>
     /// Missing folder paths are passed as empty arguments, so the list is always two or four items
     /// long.
     /// </summary>
-    /// <summary>A built game's kept romfs and exefs, as the source to build it again from.</summary>
-    public static GameSource Folder(string game) => new(SourceKind.Folders, null!, Path.Combine(game, "romfs"), GameIntake.ExefsBeside(game));
-
     public IReadOnlyList<string> Args => Kind == SourceKind.Nup ? ["--nup", Nup] : ["--romfs", Romfs ?? "", "--exefs", Exefs ?? ""];
 }

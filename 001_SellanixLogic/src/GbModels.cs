@@ -53,3 +53,8 @@ public sealed record GbDetails(
         return 0;
     }
 }
+
+/// <summary>One page of GameBanana's mods for the game.</summary>
+/// <param name="Complete">GameBanana has no pages after this one.</param>
+/// <param name="NameFilter">The page is the game's list filtered by name, not GameBanana's search.</param>
+public sealed record GbPage(IReadOnlyList<GbMod> Mods, bool Complete, bool NameFilter);

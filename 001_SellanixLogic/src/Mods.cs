@@ -2,9 +2,6 @@ using System.Text.RegularExpressions;
 
 namespace Sellanix.Logic;
 
-/// <summary>A change to the mods folder that cannot be made, in words the page shows as they are.</summary>
-public sealed class ModsException(string message) : Exception(message);
-
 /// <summary>What a mod's sellanix_mod.json says of it.</summary>
 public sealed record ModInfo(string? Name, string? Author, string? Page, long GameBananaId, bool Wip, string? File, long FileDate);
 
@@ -22,11 +19,6 @@ public static class Kits
 
     public static Kit? Find(bool wip, int id) => All.FirstOrDefault(k => k.Wip == wip && k.Id == id);
 }
-
-/// <summary>One page of GameBanana's mods for the game.</summary>
-/// <param name="Complete">GameBanana has no pages after this one.</param>
-/// <param name="NameFilter">The page is the game's list filtered by name, not GameBanana's search.</param>
-public sealed record GbPage(IReadOnlyList<GbMod> Mods, bool Complete, bool NameFilter);
 
 /// <summary>One mod folder in the mods folder, as the manager lists it.</summary>
 public sealed class Mod

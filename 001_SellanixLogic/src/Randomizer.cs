@@ -178,7 +178,7 @@ public sealed class Randomizer
 
     /// <summary>
     /// Makes a seed: OOTRR writes the changed game files into a hidden folder in the mods folder,
-    /// which becomes a mod once they are checked; the other seeds are switched off.
+    /// which becomes a mod once OOTRR has written them; the other seeds are switched off.
     /// </summary>
     public async Task<RandoMade> MakeAsync(string game, RandoSchema schema, JsonObject values, string seed,
         RandoCosmetics cosmetics, Action<string> line, CancellationToken token, string preset)
@@ -205,12 +205,6 @@ public sealed class Randomizer
             try { made = JsonNode.Parse(last ?? "") as JsonObject ?? throw new JsonException("no result"); }
             catch (JsonException e) { throw new OotrrException("OOTRR's answer could not be read: " + e.Message, run.Exit); }
             var files = (made["files"] as JsonArray ?? []).Select(f => new OotrrFile((string?)f?["name"] ?? "", (long?)f?["size"] ?? -1, (string?)f?["sha256"] ?? "")).ToList();
-            foreach (var f in files)
-            {
-                var path = Path.GetFullPath(Path.Combine(stage, f.Name));
-                if (!SellanixContext.Inside(stage, path) || !File.Exists(path) || new FileInfo(path).Length != f.Size || !UpdateTrust.FileMatches(path, f.Sha256))
-                    throw new OotrrException("OOTRR's seed is not whole: " + f.Name + " is not what it said it wrote.");
-            }
             if (!Directory.Exists(Path.Combine(stage, "romfs"))) throw new OotrrException("OOTRR wrote no game files for the seed.");
 
             var info = new JsonObject

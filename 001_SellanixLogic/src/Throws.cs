@@ -12,3 +12,9 @@ public class NoReleaseException : InvalidOperationException
     public NoReleaseException() : base("There is no Sellanix Online release yet.") { }
     public NoReleaseException(string message) : base(message) { }
 }
+
+/// <summary>A change to the mods folder that cannot be made, in words the page shows as they are.</summary>
+public sealed class ModsException(string message) : Exception(message);
+
+/// <summary>The benchmark cannot run, in words for the player.</summary>
+public sealed class BenchmarkException(string message) : Exception(message);

@@ -17,7 +17,7 @@ internal static class Program {
         SellanixContext ctx = SellanixContext.Create(null, null);
         StartupResult start = Startup.Run(ctx, args);
         Log.Write("startup: " + start.Screen + (start.Message != null ? " (" + start.Message + ")" : ""));
-        // The Stop screen ends the launcher with the exit code startup chose.
+        // The Exit screen ends the launcher with the exit code startup chose.
         if (start.Screen == StartScreen.Exit) return start.ExitCode;
 
         Content content = new();

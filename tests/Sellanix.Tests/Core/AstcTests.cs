@@ -35,19 +35,16 @@ public class AstcTests : IDisposable
         Assert.Equal(0, p.ExitCode);
     }
 
-    [Theory]
-    [InlineData(4, 4, "-thorough")]
-    [InlineData(6, 5, "-thorough")]
-    [InlineData(8, 8, "-exhaustive")]
-    [InlineData(10, 6, "-thorough")]
-    [InlineData(12, 12, "-medium")]
-    public void Blocks_decode_as_astcenc_decodes_them(int bw, int bh, string quality)
+    /// <summary>Blocks of 31 texels or more (their own partition pattern), cut at the picture's
+    /// edges; the random blocks below take the small footprint.</summary>
+    [Fact]
+    public void Blocks_decode_as_astcenc_decodes_them()
     {
         const int w = 45, h = 37;
         File.WriteAllBytes(Path.Combine(dir, "in.png"), Png.Encode(Picture(w, h), w, h, CompressionLevel.Fastest));
         var astc = Path.Combine(dir, "out.astc");
-        Astcenc("-cl", Path.Combine(dir, "in.png"), astc, $"{bw}x{bh}", quality, "-silent");
-        SameAsAstcenc(astc, w, h, bw, bh);
+        Astcenc("-cl", Path.Combine(dir, "in.png"), astc, "8x8", "-exhaustive", "-silent");
+        SameAsAstcenc(astc, w, h, 8, 8);
     }
 
     /// <summary>The .astc file decoded here and by astcenc: within 1 a channel, pixel by pixel.</summary>

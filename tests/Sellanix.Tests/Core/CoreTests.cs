@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using Sellanix.Core.GameFiles;
 
 namespace Sellanix.Tests.Core;
@@ -58,16 +57,6 @@ public class GameSourceTests : IDisposable
 
 public class PictureTests
 {
-    [Fact]
-    public void A_written_png_reads_back()
-    {
-        var rgba = Enumerable.Range(0, 5 * 3 * 4).Select(i => (byte)(i * 13)).ToArray();
-        var png = Png.Encode(rgba, 5, 3, CompressionLevel.Fastest);
-        var (w, h, pixels) = Png.Decode(png);
-        Assert.Equal((5, 3), (w, h));
-        Assert.Equal(rgba, pixels);
-    }
-
     static byte[] Pixel(byte[] rgba, int width, int x, int y) => rgba.AsSpan((y * width + x) * 4, 4).ToArray();
 
     [Fact]

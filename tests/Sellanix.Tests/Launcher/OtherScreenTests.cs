@@ -37,6 +37,15 @@ public class OtherScreenTests : IDisposable
         page.Cmd((string)choice["reply"]!, new { id = "de", ctx = (string?)choice["ctx"] });
         page.State("settings", r => ((string?)Row(r, "lang")["value"] ?? "").Contains("Deutsch"));
 
+        Directory.CreateDirectory(s.Root["Steam/userdata/12345678/config"]);
+        page.Cmd("setting", new { id = "steam" });
+        page.Toast("Sellanix is in your Steam library");
+        var user = new SteamLibrary(s.Ctx).User()!;
+        Assert.Equal(SteamVdf.Pictures.Length, Directory.GetFiles(user.Grid).Length);
+        page.Cmd("setting", new { id = "steam" });
+        page.Toast("Sellanix is out of your Steam library");
+        Assert.Empty(Directory.GetFiles(user.Grid));
+
         page.Cmd("setting", new { id = "versions" });
         Assert.Contains("tools " + s.Tag, (string?)page.Next("copy")["text"]);
 
@@ -130,7 +139,7 @@ public class OtherScreenTests : IDisposable
         page.Cmd((string)choice["reply"]!, new { id = (string?)choice["options"]![0]!["id"] });
         var ask = page.Next("ask");
         page.Cmd((string)ask["reply"]!, new { id = "go", ctx = (string?)ask["ctx"] });
-        page.Toast("");
+        page.Toast("Your saves are in. The ones they replaced are backed up");
         var after = page.State("saves", x => x["items"]!.AsArray().Any(i => (int)i!["slot"]! == 4 && (bool?)i["empty"] == false))["items"]!.AsArray();
         Assert.True((bool)after.First(i => (int)i!["slot"]! == 1)!["empty"]!);
     }

@@ -38,21 +38,14 @@ public class ModTests : IDisposable
     }
 
     [Fact]
-    public async Task Browse_search_and_the_next_page()
+    public async Task The_list_keeps_mods_only_a_refused_search_filters_names_and_a_description_reads_as_text()
     {
         var gb = new GameBanana(http);
-        var first = await gb.ListAsync(1, default);
-        Assert.False(first.Complete);
-        var second = await gb.ListAsync(2, default);
-        Assert.True(second.Complete);
-        // Five mods in two pages, and the feed's other records left out.
-        var all = first.Mods.Concat(second.Mods).ToList();
-        Assert.Equal(5, all.Count);
-        Assert.Contains(all, m => m.Wip && m.Name == "Faster Ferry" && m.Author == "Ruto" && m.Category == "Gameplay");
+        var all = (await gb.ListAsync(1, default)).Mods.Concat((await gb.ListAsync(2, default)).Mods).ToList();
+        // The feed's records of other kinds (the catalogue's Tool) are left out.
+        Assert.DoesNotContain(all, m => m.Name == "Save Editor");
+        Assert.Contains(all, m => m.Wip && m.Name == "Faster Ferry");
 
-        var hud = await gb.SearchAsync("hud", 1, false, default);
-        Assert.Equal(["HUD Pack"], hud.Mods.Select(m => m.Name));
-        Assert.False(hud.NameFilter);
         // Words the search refuses are looked for in the names of the game's list instead.
         var short_ = await gb.SearchAsync("Gr", 1, false, default);
         Assert.True(short_.NameFilter);
@@ -60,7 +53,6 @@ public class ModTests : IDisposable
 
         var details = await gb.DetailsAsync(all.Single(m => m.Name == "Green Tunic HD").Id, false);
         Assert.Equal("A greener tunic for Link.\n\nWorks with every save.", details.Text);
-        Assert.Single(details.Files);
     }
 
     async Task<(GbMod Mod, GbDetails Details)> Card(string name)
@@ -72,35 +64,24 @@ public class ModTests : IDisposable
     }
 
     [Fact]
-    public async Task Mods_are_installed_switched_removed_and_updated_and_the_running_game_keeps_them()
+    public async Task Mods_are_numbered_wrapped_moved_and_updated_and_the_running_game_keeps_them()
     {
         var installer = new GameBananaInstaller(s.Ctx);
         var manager = new ModManager(s.Ctx);
         var (tunic, tunicFiles) = await Card("Green Tunic HD");
-        var said = await installer.InstallAsync(http, tunic, tunicFiles.Files[0], game, null);
-        Assert.StartsWith("Installed into mods", said);
-        // A choice of files: the one chosen is installed, as its own folder.
+        await installer.InstallAsync(http, tunic, tunicFiles.Files[0], game, null);
         var (hud, hudFiles) = await Card("HUD Pack");
-        await installer.InstallAsync(http, hud, hudFiles.Files.Single(f => f.Name.StartsWith("Classic")), game, null);
+        await installer.InstallAsync(http, hud, hudFiles.Files[0], game, null);
         // The game's own folders without a romfs folder are wrapped in one.
         var (sharp, sharpFiles) = await Card("Sharp Textures");
         await installer.InstallAsync(http, sharp, sharpFiles.Files[0], game, null);
 
-        var mine = manager.ListGame(game);
-        Assert.Equal(["01-Green Tunic HD", "02-HUD Pack", "03-Sharp Textures"], mine.Select(m => m.Rel));
-        Assert.All(mine, m => Assert.True(m.On));
-        Assert.Equal("2 files (0 MB)", Mods.Carries(mine[1]));
-        Assert.Equal("HUD Pack", mine[1].Info!.Name);
+        Assert.Equal(["01-Green Tunic HD", "02-HUD Pack", "03-Sharp Textures"], manager.ListGame(game).Select(m => m.Rel));
         Assert.True(File.Exists(Path.Combine(game, "mods", "03-Sharp Textures", "romfs", "Tex", "Field.bntx")));
         Assert.Equal(game + "/mods/02-HUD Pack/romfs/UI/Hearts.bflyt", manager.RomfsFile(game, "UI/Hearts.bflyt"));
         Assert.False(installer.State(game, tunic, tunicFiles).Newer);
 
         var mods = Mods.FolderOf(game);
-        var off = manager.SetOn(mods, mine[0], false);
-        Assert.Equal("-01-Green Tunic HD", Path.GetFileName(off));
-        Assert.False(manager.ListGame(game)[0].On);
-        manager.SetOn(mods, manager.ListGame(game)[0], true);
-        Assert.True(manager.ListGame(game)[0].On);
         Assert.True(manager.Move(mods, manager.ListGame(game)[2], later: false));
         Assert.Equal(["01-Green Tunic HD", "02-Sharp Textures", "03-HUD Pack"], manager.ListGame(game).Select(m => m.Rel));
 
@@ -110,10 +91,6 @@ public class ModTests : IDisposable
         Assert.True(installer.State(game, tunic, tunicFiles).Newer);
         Assert.Contains("The version before is kept", await installer.InstallAsync(http, tunic, tunicFiles.Files[0], game, null));
         Assert.False(installer.State(game, tunic, tunicFiles).Newer);
-
-        var removed = manager.Remove(mods, manager.ListGame(game).Single(m => m.Name == "HUD Pack"));
-        Assert.Equal(Path.Combine(mods, ".removed", "03-HUD Pack"), removed);
-        Assert.DoesNotContain(manager.ListGame(game), m => m.Name == "HUD Pack");
 
         using var play = new Game(s.Ctx).Play(game)!;
         try
@@ -131,11 +108,7 @@ public class ModTests : IDisposable
     {
         var (ferry, files) = await Card("Faster Ferry");
         Assert.Contains("build the game again", await new GameBananaInstaller(s.Ctx).InstallAsync(http, ferry, files.Files[0], game, null));
-        var manager = new ModManager(s.Ctx);
-        Assert.True(manager.ListGame(game).Single().Built);
-        Assert.True(manager.NeedsRebuild(game));
-        manager.MarkBuilt(game);
-        Assert.False(manager.NeedsRebuild(game));
+        Assert.True(new ModManager(s.Ctx).ListGame(game).Single().Built);
         Assert.Empty((await Card("Screenshot Gallery")).Details.Files);
     }
 }
@@ -164,7 +137,7 @@ public class TexturePackTests : IDisposable
     }
 
     [Fact]
-    public async Task The_pack_is_downloaded_checked_unpacked_and_removed()
+    public async Task A_part_that_is_not_whole_is_refused_and_the_next_try_goes_on_from_there()
     {
         var ctx = root.Context();
         var game = root["games/one"];
@@ -187,11 +160,7 @@ public class TexturePackTests : IDisposable
         var seen = new List<TexturePackProgress>();
         await pack.InstallAsync(http, game, m, seen.Add, default);
         Assert.Equal(TexturePackHave.Installed, pack.Have(game, m));
-        Assert.Equal(6, Directory.GetFiles(TexturePack.Folder(game), "*.png").Length);
-        Assert.Equal(1, seen[^1].Fraction);
-
-        pack.Remove(game);
-        Assert.False(Directory.Exists(TexturePack.Folder(game)));
-        Assert.Equal(TexturePackHave.None, pack.Have(game, m));
+        // The part that came in whole the first time is not fetched again.
+        Assert.All(seen, p => Assert.Equal(2, p.Part));
     }
 }

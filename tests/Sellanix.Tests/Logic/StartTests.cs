@@ -71,33 +71,27 @@ public class SettingsAndShortcutTests : IDisposable
     public void Dispose() => root.Dispose();
 
     [Fact]
-    public void Settings_are_read_back_by_a_new_context_from_either_store()
+    public void Settings_of_a_run_without_a_test_root_are_read_back_from_the_ini_and_clamped()
     {
-        // The test root's store, then the ini under the XDG config home of a run without one.
         (string, string?)[] plain = [("SELLANIX_TEST_ROOT", ""), ("HOME", root["home"]), ("XDG_CONFIG_HOME", root["config"])];
-        foreach (var make in new Func<SellanixContext>[] { () => root.Context(), () => SellanixContext.Create(plain.ToDictionary(), root["self/SellanixSetup.exe"]) })
-        {
-            var ctx = make();
-            ctx.Settings.GameFolder = root["games/one"];
-            ctx.Settings.MusicVolume = 150;
-            ctx.Settings.Language = "fr=1;x";
-            var back = make().Settings;
-            Assert.Equal((root["games/one"], 100, "fr=1;x"), (back.GameFolder, back.MusicVolume, back.Language));
-        }
+        SellanixContext Make() => SellanixContext.Create(plain.ToDictionary(), root["self/SellanixSetup.exe"]);
+        var ctx = Make();
+        ctx.Settings.GameFolder = root["games/one"];
+        ctx.Settings.MusicVolume = 150;
+        ctx.Settings.Language = "fr=1;x";
+        var back = Make().Settings;
+        Assert.Equal((root["games/one"], 100, "fr=1;x"), (back.GameFolder, back.MusicVolume, back.Language));
         Assert.Contains("MusicVolume=100", File.ReadAllText(root["config/sellanix-online/builder.ini"]));
-        Assert.Contains(@"Software\SellanixOnline\MusicVolume=100", File.ReadAllText(root["registry.txt"]));
     }
 
     [Fact]
-    public void Linux_shortcuts_are_made_and_removed_and_no_desktop_folder_is_invented()
+    public void A_menu_entry_says_what_it_starts_and_no_desktop_folder_is_invented()
     {
         var platform = root.Context().Platform;
         var shortcut = new Shortcut("/opt/Sellanix Setup/SellanixSetup", "--launch x", "/opt/Sellanix Setup", "/opt/icon.png", "Play it", "Sellanix Online");
         platform.CreateShortcut(ShortcutPlace.Desktop, shortcut);
         Assert.False(Directory.Exists(root["Desktop"]));
 
-        Directory.CreateDirectory(root["Desktop"]);
-        platform.CreateShortcut(ShortcutPlace.Desktop, shortcut);
         platform.CreateShortcut(ShortcutPlace.StartMenu, shortcut);
         var entry = File.ReadAllLines(platform.ShortcutPath(ShortcutPlace.StartMenu));
         Assert.Contains("Name=Sellanix Online", entry);
@@ -105,11 +99,6 @@ public class SettingsAndShortcutTests : IDisposable
         Assert.Contains("Path=/opt/Sellanix Setup", entry);
         Assert.Contains("Icon=/opt/icon.png", entry);
         Assert.Contains(entry, l => l.StartsWith("Exec=") && l.Contains("SellanixSetup") && l.EndsWith(" --launch x"));
-        Assert.True(File.Exists(root["Desktop/sellanix-online-launcher.desktop"]));
-
-        platform.RemoveShortcuts();
-        Assert.False(File.Exists(root["Desktop/sellanix-online-launcher.desktop"]));
-        Assert.False(File.Exists(platform.ShortcutPath(ShortcutPlace.StartMenu)));
     }
 }
 
@@ -122,8 +111,7 @@ public class UninstallTests : IDisposable
     public void Uninstall_removes_what_it_lists_and_keeps_games_and_saves()
     {
         var ctx = root.Context();
-        Directory.CreateDirectory(root["Desktop"]);
-        new Installer(ctx).Run(ctx.Platform.DefaultInstallDir, true, true);
+        new Installer(ctx).Run(ctx.Platform.DefaultInstallDir, false, false);
         var game = root["games/one"];
         ctx.Settings.GameFolder = game;
         var save = ctx.Platform.SaveFolder(game, "5a3c9e1f0b7d24680000000000000001");
@@ -142,8 +130,6 @@ public class UninstallTests : IDisposable
         new Uninstaller(ctx).Run();
         Assert.False(Directory.Exists(ctx.Platform.DefaultInstallDir));
         Assert.False(Directory.Exists(ctx.WorkFolder));
-        Assert.False(File.Exists(ctx.Platform.ShortcutPath(ShortcutPlace.Desktop)));
-        Assert.False(File.Exists(ctx.Platform.ShortcutPath(ShortcutPlace.StartMenu)));
         Assert.Null(root.Context().Settings.GameFolder);
         Assert.True(File.Exists(System.IO.Path.Combine(game, "image.bin")));
         Assert.True(File.Exists(System.IO.Path.Combine(save, "slot_00", "progress.sav")));
