@@ -202,7 +202,7 @@ public sealed partial class Backend
         // the requested one, read before Save clears them.
         var changes = file.Changes.ToList();
         file.Save();
-        Log.Write("game option " + key + "=" + file.Get(key) + (changes.Count > 1
+        Log.Write("game option " + key + "=" + file.Get(key) + (changes.Any(c => c.Key != key)
             ? " (with " + string.Join(", ", changes.Where(c => c.Key != key).Select(c => c.Key + "=" + c.Value)) + ")"
             : ""));
         RefreshSettingsState();
