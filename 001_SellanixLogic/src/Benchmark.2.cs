@@ -213,7 +213,7 @@ public sealed class Benchmark : IBenchmarkRunner
                 int at = line.IndexOf("bench: ", StringComparison.Ordinal);
                 if (at >= 0) state = line[(at + 7)..].Trim();
             }
-            Process p = Process.Start(psi) ?? throw new BenchmarkException("The game would not start.");
+            using Process p = Process.Start(psi) ?? throw new BenchmarkException("The game would not start.");
             GameJob.Tie(p);   // closing the program closes the game
             p.ErrorDataReceived += (_, e) => OnLine(e.Data);
             p.OutputDataReceived += (_, e) => OnLine(e.Data);
@@ -320,6 +320,8 @@ public sealed class Benchmark : IBenchmarkRunner
         IProgress<BenchmarkProgress>? progress,
         CancellationToken token)
     {
+        // A cut-off run's options are put back before they are read as the player's.
+        RestoreIfLeft();
         var now = BenchIni.Read(OptionsOf(request.GameFolder));
         var first = await RunOnceAsync(request.GameFolder, null, progress, token);
         var changes = Recommend(now, first.Scenes, null, null, DisplayHz());

@@ -58,7 +58,7 @@ public static class BuildProtocol
                 // Exactly three words, so a file name holding a space fails and the line falls
                 // through as plain text.
                 case "file" when p.Length == 3 && double.TryParse(p[1], NumberStyles.Float, Inv, out var fs):
-                    return new BuildEvent.FileBuilt(p[0], fs, p[2]);
+                    return new BuildEvent.FileBuilt(p[2], fs, p[0]);
                 case "eta" when p.Length >= 1 && double.TryParse(p[0], NumberStyles.Float, Inv, out var e):
                     // Rounds to the nearest whole second, with ties going to the even number: 12.5
                     // gives 12 and 13.5 gives 14.

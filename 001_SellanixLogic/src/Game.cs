@@ -229,6 +229,6 @@ public sealed class Game(SellanixContext ctx)
         Directory.CreateDirectory(dir);
         File.WriteAllText(Path.Combine(dir, "sellanix-online.desktop"),
             LinuxPlatform.DesktopEntry("Sellanix Online", "The Legend of Zelda: Ocarina of Time, built from your copy",
-                Path.Combine(folder, "sellanix"), "", folder, icon, wmClass: LinuxAppId));
+                FindExe(folder) ?? Path.Combine(folder, "sellanix"), "", folder, icon, wmClass: LinuxAppId));
     }
 }

@@ -154,7 +154,15 @@ public sealed class GameBananaInstaller
                         Directory.Move(o, into);
                         aside.Add((o, into));
                     }
-                    catch (Exception ex) { ctx.Log.Write("mods: the old " + o + " could not be moved aside: " + ex.Message); }
+                    catch (Exception ex)
+                    {
+                        ctx.Log.Write("mods: the old " + o + " could not be moved aside: " + ex.Message);
+                        // Installing beside a copy that stays would leave the mod in twice: what was
+                        // set aside goes back, and nothing is installed.
+                        foreach (var (old, moved) in aside)
+                            try { Directory.Move(moved, old); } catch (Exception) { }
+                        throw new ModsException("It could not be installed: the one installed before could not be moved aside (" + ex.Message + ").");
+                    }
                 }
 
                 string collapse = SafeName(m.Name);
@@ -197,7 +205,9 @@ public sealed class GameBananaInstaller
                 ctx.Log.Write("mods: installed " + m.Name + " (" + m.Id + ") into " + made.Count + " folder(s), the first " + made[0]);
                 string answer = "Installed into mods" + Path.DirectorySeparatorChar + Path.GetFileName(made[0]) + ".";
                 if (made.Count > 1)
-                    answer += " It came with " + made.Count + " options: the first is on, the others are off. Choose on the Mods page.";
+                    answer += " It came with " + made.Count + " options: " + (off ? "all are off, as the one before was" : "the first is on, the others are off") + ". Choose on the Mods page.";
+                if (fail != null)
+                    answer += " The other options could not be installed: " + fail + ".";
                 if (aside.Count > 0)
                     answer += " The version before is kept in mods" + Path.DirectorySeparatorChar + ".removed.";
                 if (made.Any(p => Directory.Exists(Path.Combine(p, "exefs")) && Directory.EnumerateFileSystemEntries(Path.Combine(p, "exefs")).Any()))

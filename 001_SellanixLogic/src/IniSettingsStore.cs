@@ -18,7 +18,11 @@ internal sealed class IniSettingsStore : ISettingsStore {
 	/// <summary>The key a setting is stored under in the file. An unknown name keeps its name.</summary>
 	private static string KeyOf(string name) => name switch { "GameFolder" => "out", "Language" => "language", "Dlss" => "dlss", _ => name };
 
-	private List<(string Key, string Value)> Load() {
+	/// <summary>
+	/// A missing file reads as no settings. Other read errors read as none too, except for Set, which must not
+	/// write the one key over settings it could not read.
+	/// </summary>
+	private List<(string Key, string Value)> Load(bool forSet = false) {
 		var all = new List<(string, string)>();
 		try {
 			foreach (var line in File.ReadAllLines(this.file, Encoding.UTF8)) {
@@ -30,7 +34,7 @@ internal sealed class IniSettingsStore : ISettingsStore {
 				all.RemoveAll(kv => kv.Item1 == k); // last one wins if there are two of a key
 				all.Add((k, line[(eq + 1)..]));
 			}
-		} catch (Exception) { }
+		} catch (Exception e) when (!forSet || e is FileNotFoundException or DirectoryNotFoundException) { }
 		return all;
 	}
 
@@ -51,7 +55,7 @@ internal sealed class IniSettingsStore : ISettingsStore {
 		if (value.IndexOfAny(['\n', '\r']) >= 0) throw new ArgumentException("A setting cannot hold a line break.");
 		lock (this.gate) {
 		var k = KeyOf(name);
-		var all = this.Load();
+		var all = this.Load(forSet: true);
 		var i = all.FindIndex(kv => kv.Key == k);
 		if (i >= 0) all[i] = (k, value); else all.Add((k, value));
 		this.Save(all);

@@ -190,6 +190,9 @@ public sealed class InstanceLock : IDisposable
 
     public void Release()
     {
+        // The listener goes first: disposing it throws the waiting thread out of Accept.
+        try { listener?.Dispose(); } catch (Exception) { }
+        listener = null;
         try
         {
             quit?.Set();
@@ -197,18 +200,16 @@ public sealed class InstanceLock : IDisposable
             waiting?.Join(2000);
         }
         catch (Exception) { }
-        try { listener?.Dispose(); } catch (Exception) { }
-        listener = null;
         waiting = null; quit = null;
         try { call?.Dispose(); } catch (Exception) { }
         call = null;
         if (lockFile != null)
         {
+            // The socket file is removed only by the process that holds the lock file, and before it
+            // lets go of it, so a launch that takes the lock next never loses its own socket.
+            try { File.Delete(SocketPath(folder, testRoot)); } catch (Exception) { }
             try { lockFile.Dispose(); } catch (Exception) { }
             lockFile = null;
-            // The socket file is removed only by the process that held the lock file, so a second
-            // launch never deletes the first one's socket.
-            try { File.Delete(SocketPath(folder, testRoot)); } catch (Exception) { }
         }
         // Only the owner thread may release the mutex, so the release is queued there.
         if (held == null || asks == null) return;

@@ -426,8 +426,11 @@ public sealed class Saves
         // path.
         var safe = string.Concat(label.Select(c => Path.GetInvalidFileNameChars().Contains(c) || c == ' ' ? '-' : c));
         // Local time at one-second resolution; the folder backup and the -newest backup share this
-        // stamp so they sort and pair together.
+        // stamp so they sort and pair together. A stamp an earlier copy took in the same second gets
+        // a number, so no backup is written over.
         var stamp = DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss");
+        for (int n = 2, at = stamp.Length; Directory.Exists(Path.Combine(backupRoot, stamp + "_" + safe)) || Directory.Exists(Path.Combine(backupRoot, stamp + "_" + safe + "-newest")); n++)
+            stamp = stamp[..at] + "-" + n;
         try
         {
             // back up what the destination holds, under one stamp

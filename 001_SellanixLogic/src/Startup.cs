@@ -90,7 +90,8 @@ public sealed record StartArgs
 
     /// <summary>
     /// Builds the arguments handed to another copy: the tag only travels with an update folder, and
-    /// --merge only without one, since --update already means a merge there.
+    /// --merge only without one, since --update already means a merge there; the launch and play
+    /// folders travel as asked.
     /// </summary>
     public IReadOnlyList<string> PassOn(bool afterSelfUpdate)
     {
@@ -99,6 +100,9 @@ public sealed record StartArgs
         if (Tag is not null && UpdateFolder is not null) { a.Add("--tag"); a.Add(Tag); }
         if (afterSelfUpdate) a.Add("--relaunched");
         if (Merge && UpdateFolder is null) a.Add("--merge");
+        if (LaunchFolder is not null) { a.Add("--launch"); a.Add(LaunchFolder); }
+        if (Fetched) a.Add("--fetched");
+        if (Play) { a.Add("--play"); if (PlayFolder is not null) a.Add(PlayFolder); }
         return a;
     }
 

@@ -463,7 +463,7 @@ public sealed class SteamLibrary
     /// <summary>What the new shortcut starts: the launcher itself, so it reads the settings the user changed in it.</summary>
     public string ShortcutTarget(string gameFolder) => ctx.IsWindows
         ? new Game(ctx).FindExe(gameFolder) ?? Path.Combine(gameFolder, "Sellanix.exe")
-        : Path.Combine(gameFolder, "sellanix");
+        : new Game(ctx).FindExe(gameFolder) ?? Path.Combine(gameFolder, "sellanix");
  
     // ------------------------------------------------------------------ writing
  

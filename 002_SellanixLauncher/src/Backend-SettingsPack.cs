@@ -225,12 +225,14 @@ public sealed partial class Backend
                     : (ctx.Env("APPIMAGE") ?? ctx.SelfPath);
                 ctx.Platform.CreateShortcut(place, new Shortcut(setup, "", Path.GetDirectoryName(setup),
                     setup, "Play Sellanix Online", "Sellanix Online"));
-                if (place == ShortcutPlace.Desktop) ctx.Settings.Desktop = true;
-                else ctx.Settings.StartMenu = true;
                 // The file is checked again after creating it, because a creation call that
-                // doesn't throw is not taken as proof that the shortcut exists.
-                Toast(File.Exists(path) ? "The shortcut is made." : "The shortcut could not be made.",
-                      File.Exists(path) ? "success" : "error");
+                // doesn't throw is not taken as proof that the shortcut exists; the setting keeps
+                // what is there.
+                var made = File.Exists(path);
+                if (place == ShortcutPlace.Desktop) ctx.Settings.Desktop = made;
+                else ctx.Settings.StartMenu = made;
+                Toast(made ? "The shortcut is made." : "The shortcut could not be made.",
+                      made ? "success" : "error");
             }
         }
         catch (Exception e) { Log.Write("shortcut: " + e.Message); Toast($"The shortcut could not be changed: {H(e.Message)}", "error"); }

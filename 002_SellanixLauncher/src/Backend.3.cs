@@ -388,12 +388,13 @@ public sealed partial class Backend
     private void ShowGame()
     {
         if (!OperatingSystem.IsWindows()) return;
+        Process[] found = [];
         try
         {
             // Prefers the process this session started while it lives, otherwise the first process
-            // matching one of the game's names.
+            // matching one of the game's names; the ones looked up are let go again below.
             var proc = gameProc is { HasExited: false } p ? p
-                     : new Sellanix.Logic.Game(ctx).ProcessNames.SelectMany(Process.GetProcessesByName).FirstOrDefault();
+                     : (found = new Sellanix.Logic.Game(ctx).ProcessNames.SelectMany(Process.GetProcessesByName).ToArray()).FirstOrDefault();
             // A process with no main window yet, or a hidden one, has a zero handle, and there is
             // nothing to bring forward.
             if (proc is null || proc.MainWindowHandle == nint.Zero) return;
@@ -402,6 +403,7 @@ public sealed partial class Backend
             SetForegroundWindow(proc.MainWindowHandle);
         }
         catch (Exception ex) { Log.Write("show game: " + ex.Message); }
+        finally { foreach (var f in found) f.Dispose(); }
     }
 
     /// <summary>A fresh random key for the next prompt, kept in its slot.</summary>

@@ -318,9 +318,10 @@ public sealed partial class Backend
             SendMedia();
             return false;
         }
+        IGameSource? source = null;
         try
         {
-            IGameSource source = Sellanix.Core.GameFiles.GameSource.Open(path);
+            source = Sellanix.Core.GameFiles.GameSource.Open(path);
             var m = new GameMedia(source, Path.Combine(dataDir, "media"));
             var sw = Stopwatch.StartNew();
             // The logo and Saria's Song are extracted before the swap so the page can show art and
@@ -352,6 +353,8 @@ public sealed partial class Backend
         catch (Exception x)
         {
             Log.Write("media from " + path + ": " + x.Message);
+            // A source opened here and not put in use is closed again.
+            if (source is not null && media?.Source != source) ((IDisposable)source).Dispose();
             // On failure the previous media, if any, stays in use; the page is only told when
             // nothing is loaded.
             if (media is null) SendMedia();

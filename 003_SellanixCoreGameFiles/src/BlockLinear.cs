@@ -15,11 +15,11 @@ public static class BlockLinear
     /// </summary>
     private const int GobSizeXShift = 6, GobSizeYShift = 3, GobSizeShift = GobSizeXShift + GobSizeYShift;
 
-    // X bits 0-3 stay where they are; bit 4 moves to bit 6, bit 5 to bit 8.
-    private static int SwizzleX(int x) => (x & 15) | ((x & 16) << 2) | ((x & 32) << 3);
+    // X bits 0-3 stay where they are; bit 4 moves to bit 5, bit 5 to bit 8.
+    private static int SwizzleX(int x) => (x & 15) | ((x & 16) << 1) | ((x & 32) << 3);
 
-    // Y bits 0 and 1 move to bits 4 and 5, bit 2 to bit 7.
-    private static int SwizzleY(int y) => ((y & 3) << 4) | ((y & 4) << 5);
+    // Y bit 0 moves to bit 4, bits 1 and 2 to bits 6 and 7.
+    private static int SwizzleY(int y) => ((y & 1) << 4) | ((y & 6) << 5);
 
     /// <summary>The size, in bytes, of a block-linear texture's data.</summary>
     public static long Size(int width, int height, int bytesPerElement, int blockHeightLog2)

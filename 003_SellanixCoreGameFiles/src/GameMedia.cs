@@ -83,7 +83,7 @@ public sealed class GameMedia
     public byte[] Wav(string id) => System.IO.File.ReadAllBytes(WavFile(id));
 
     /// <summary>The cached PNG file of a texture, made when it is missing.</summary>
-    public string PngFile(string archive, string textureName) => Cached(Safe(textureName) + ".png",
+    public string PngFile(string archive, string textureName) => Cached(Safe(archive + "/" + textureName) + ".png",
         [archive, "Pack/ZsDic.pack.zs"], () =>
     {
         var a = Archive(archive);

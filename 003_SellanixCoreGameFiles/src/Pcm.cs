@@ -25,7 +25,8 @@ public sealed class Pcm
             foreach (short sample in Samples)
             {
                 // The peak is the largest absolute value, so with no samples it stays 0.
-                peak = Math.Max(peak, Math.Abs(sample));
+                // Widened first: the lowest sample, -32768, has no positive short.
+                peak = Math.Max(peak, Math.Abs((int)sample));
             }
             return peak;
         }

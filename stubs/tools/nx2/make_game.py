@@ -160,7 +160,6 @@ def build(opts):
     game_src = os.path.join(HERE, "game", "sellanix.c")
     subprocess.run(["gcc", "-O1", "-o", os.path.join(out, "bin", "sellanix"), game_src, "-ljpeg", "-lm"],
                    check=True)
-    shutil.copy2(os.path.join(out, "bin", "sellanix"), os.path.join(out, "sellanix"))
     began = time.time()
     for i, name in enumerate(changed):
         t = time.time()
@@ -169,7 +168,7 @@ def build(opts):
         os.makedirs(os.path.dirname(target), exist_ok=True)
         open(target, "wb").write(romfs[name])
         how = "again" if "--update" in opts or "--replace" in opts else "new"
-        say(f"@@file {name.replace(' ', '_')} {time.time() - t:.2f} {how}")
+        say(f"@@file {how} {time.time() - t:.2f} {name.replace(' ', '_')}")
         say(f"@@progress {(i + 1) / len(changed):.3f}")
         rate = (time.time() - began) / (i + 1)
         say(f"@@eta {int(rate * (len(changed) - i - 1))}")

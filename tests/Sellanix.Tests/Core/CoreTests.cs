@@ -99,6 +99,17 @@ public class PictureTests
     }
 
     [Fact]
+    public void A_block_linear_gob_comes_out_in_rows()
+    {
+        // One gob of 16-byte elements, 4 across and 8 rows down, numbered in the order they lie in it:
+        // each 32-byte half of a row lies beside the same half of the next row.
+        var gob = new byte[512];
+        for (int i = 0; i < 32; i++) gob[i * 16] = (byte)i;
+        var rows = BlockLinear.Deswizzle(gob, 4, 8, 16, 0);
+        Assert.Equal([0, 2, 16, 18, 1, 3, 17, 19, 4, 6, 20, 22], Enumerable.Range(0, 12).Select(e => (int)rows[e * 16]));
+    }
+
+    [Fact]
     public void A_caption_file_gives_the_jpeg_after_its_header()
     {
         // A JPEG's skeleton: SOI, an APP0 whose payload holds FF D9, a scan with stuffed and

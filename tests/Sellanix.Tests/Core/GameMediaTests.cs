@@ -27,5 +27,15 @@ public class GameMediaTests : IDisposable
             Assert.Equal(16000, wav.Rate);
             Assert.NotNull(wav.Loop);
         }
+        Assert.Equal(32768, new Pcm { Samples = [short.MinValue, 7] }.Peak);
+
+        // A texture of the same name in another archive is cached as a file of its own: neither
+        // removes the other's.
+        var archives = Path.Combine(dir, "game", "romfs", "UI", "Layout2Archive");
+        File.Copy(Path.Combine(archives, Path.GetFileName(GameMedia.TitleArchive)), Path.Combine(archives, "Other.bntx.zs"));
+        using var folder = GameSource.Open(Path.Combine(dir, "game"));
+        var both = new GameMedia(folder, Path.Combine(dir, "cache"));
+        var title = both.PngFile(GameMedia.LogoSet[0]);
+        Assert.True(File.Exists(both.PngFile("UI/Layout2Archive/Other.bntx.zs", GameMedia.LogoSet[0])) && File.Exists(title));
     }
 }

@@ -24,10 +24,14 @@ public class OtherScreenTests : IDisposable
     [Fact]
     public void Settings_rows_do_what_their_buttons_say()
     {
-        Directory.CreateDirectory(s.Root["Desktop"]);
         using var page = new Page(s.Ctx);
         page.Cmd("settings.list");
         Assert.Equal("Off", (string?)Row(page.State("settings"), "desktop")["value"]);
+        // With no desktop folder no shortcut is made, and none is recorded as wanted.
+        page.Cmd("setting", new { id = "desktop" });
+        page.Toast("The shortcut could not be made.");
+        Assert.False(s.Ctx.Settings.Desktop);
+        Directory.CreateDirectory(s.Root["Desktop"]);
         page.Cmd("setting", new { id = "desktop" });
         Assert.Equal("On", (string?)Row(page.State("settings", r => (string?)Row(r, "desktop")["value"] == "On"), "desktop")["value"]);
         Assert.True(File.Exists(s.Ctx.Platform.ShortcutPath(ShortcutPlace.Desktop)));

@@ -24,11 +24,14 @@ public class BuildTests : IDisposable
         Assert.Equal(["read", "lift", "compile", "finish", "shaders"], stages);
         var game = new Game(s.Ctx);
         Assert.Equal(Path.Combine(r.Folder!, "bin", "sellanix"), game.FindExe(r.Folder));
+        Assert.Contains(File.ReadAllLines(s.Root["data/applications/sellanix-online.desktop"]), l => l.StartsWith("Exec=") && l.Contains(game.FindExe(r.Folder)!));
         Assert.Equal(s.Tag, Game.BuiltVersion(r.Folder!));
         Assert.Equal("fr", Game.FolderLanguage(r.Folder!));
         Assert.Contains(BuildHistory.Load(s.Ctx.WorkFolder).Stages, p => p.Kind == "build" && p.Seconds.ContainsKey("compile"));
         Assert.Single(notices);
         Assert.Contains("@@done", runner.Details);
+        // Every compiled file the script reported (as "how, seconds, name") counts.
+        Assert.Equal(runner.Tracker.Plan!.Value.Changed, runner.Tracker.FilesBuilt);
 
         // A second build into the same folder is refused, unless it replaces the game there.
         var again = s.Build();

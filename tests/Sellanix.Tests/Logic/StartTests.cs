@@ -62,6 +62,8 @@ public class StartTests : IDisposable
         r.Lock!.Dispose();
         Assert.Equal(StartScreen.Launch, r.Screen);
         Assert.Equal(game, root.Context().Settings.GameFolder);
+        // Handed on to the installed copy, what was asked goes with it.
+        Assert.Equal(["--launch", game, "--fetched", "--play"], StartArgs.Parse(["--launch", game, "--fetched", "--play"]).PassOn(false));
     }
 }
 
@@ -82,6 +84,11 @@ public class SettingsAndShortcutTests : IDisposable
         var back = Make().Settings;
         Assert.Equal((root["games/one"], 100, "fr=1;x"), (back.GameFolder, back.MusicVolume, back.Language));
         Assert.Contains("MusicVolume=100", File.ReadAllText(root["config/sellanix-online/builder.ini"]));
+
+        // A setting written while the file cannot be read fails, and loses none of the others.
+        using (File.Open(root["config/sellanix-online/builder.ini"], FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.ThrowsAny<IOException>(() => ctx.Settings.MusicVolume = 50);
+        Assert.Equal(root["games/one"], Make().Settings.GameFolder);
     }
 
     [Fact]
