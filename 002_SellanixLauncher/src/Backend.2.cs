@@ -352,7 +352,7 @@ public sealed partial class Backend
             catch (OperationCanceledException) { WorkStopped(); }
             catch (Exception e) { WorkFailed("The build stopped", Failure.Of(e, false).Note, e); }
             finally { workCts = null; }
-        }).ContinueWith(_ => { host.Drop(true); FreeWork(); });
+        }).ContinueWith(_ => { FreeWork(); host.Drop(true); });
     }
 
     // ---------------------------------------------------------------------------------

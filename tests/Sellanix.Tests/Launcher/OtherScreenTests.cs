@@ -193,6 +193,9 @@ public class OtherScreenTests : IDisposable
         page.Cmd("mods.list", new { tab = "mine" });
         Assert.DoesNotContain("built again", (string?)page.State("mods", m => (string?)m["tab"] == "mine")["note"] ?? "");
         Assert.True(SpinWait.SpinUntil(() => page.Drops, 5000));
+        // The rebuild gave its work slot back: another one runs to its end.
+        page.Cmd("setting", new { id = "rebuild" });
+        page.Go("done", 60);
     }
 
     [Fact]
