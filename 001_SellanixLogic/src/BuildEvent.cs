@@ -7,18 +7,6 @@ namespace Sellanix.Logic;
 /// </summary>
 public abstract record BuildEvent
 {
-	/// <summary>
-	/// Every nested case chains to this when built. The base record holds no state, so it takes no
-	/// arguments, and subclasses must supply all of their own data.
-	/// </summary>
-	protected BuildEvent() { }
-	/// <summary>
-	/// This is the record copy constructor that each case's copy constructor chains to when a
-	/// `with` expression clones an event. Because the base has no fields, it copies nothing. In a
-	/// non-sealed record it has to stay public or protected.
-	/// </summary>
-	protected BuildEvent(BuildEvent original) { }
-
 	/// <summary>A pipeline stage started - "Now doing: compile".</summary>
 	public sealed record Stage(string Id, string Text) : BuildEvent;
 	/// <summary>The full-build percentage moved - "kind of 37% done now".</summary>

@@ -56,11 +56,7 @@ public sealed record GameOptionRow
     public required bool PresetExempt { get; init; }
 
     /// <summary>For a merged option, the entries it assembles.</summary>
-    public IReadOnlyList<GameOptionPart> Parts
-    {
-        get => field;
-        init;
-    }
+    public IReadOnlyList<GameOptionPart> Parts { get; init; }
 
     /// <summary>The catalogue's own shaping: for a merged option how its value is assembled from
     /// <see cref="Parts"/>.</summary>
@@ -71,11 +67,7 @@ public sealed record GameOptionRow
 
     /// <summary>The formatter. Receives the value being formatted, plus the snapshot of option values
     /// it is shown against, where there is one.</summary>
-    internal Func<int, IGameOptionValues?, string> Format
-    {
-        get => field;
-        init;
-    } = static (int v, IGameOptionValues? _) => v.ToString(System.Globalization.CultureInfo.InvariantCulture);
+    internal Func<int, IGameOptionValues?, string> Format { get; init; } = static (int v, IGameOptionValues? _) => v.ToString(System.Globalization.CultureInfo.InvariantCulture);
 
     /// <summary>Builds the row's choices.</summary>
     internal Func<IReadOnlyList<GameOptionChoice>>? ChoiceList { get; init; }

@@ -13,8 +13,6 @@ public sealed record NewInItem(string Title, string Text);
 /// <summary>The newest published release, read from the site's release list (releases.json).</summary>
 public sealed class Release
 {
-    public Release() { }
-
     public string Tag { get; set; } = "";
     public string Name { get; set; } = "";
     public string Body { get; set; } = "";
