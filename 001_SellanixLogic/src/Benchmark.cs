@@ -54,18 +54,18 @@ public sealed class Benchmark : IBenchmarkRunner
             lock (supportCache)
                 if (supportCache.TryGetValue(cacheKey, out bool cached))
                     return cached;
-            byte[] tied = "HOS_BENCHMARK"u8.ToArray();
+            byte[] name = "HOS_BENCHMARK"u8.ToArray();
             bool supports = false;
             using (var s = File.OpenRead(exe))
             {
                 var buf = new byte[4 * 1024 * 1024];
                 // 'have' is the count of bytes carried over; the next read fills the buffer after
                 // them.
-                int keep = tied.Length - 1, n, have = 0;
+                int keep = name.Length - 1, n, have = 0;
                 while (!supports && (n = s.Read(buf, have, buf.Length - have)) > 0)
                 {
                     int avail = have + n;
-                    supports = buf.AsSpan(0, avail).IndexOf(tied) >= 0;
+                    supports = buf.AsSpan(0, avail).IndexOf(name) >= 0;
                     // Never more than keep bytes are carried, so a match already checked can't be
                     // found twice, and the buffer always has room to read into.
                     have = Math.Min(keep, avail);
@@ -128,11 +128,11 @@ public sealed class Benchmark : IBenchmarkRunner
     public async Task<BenchRun> RunOnceAsync(string game, (int upscaler, string name)? upscaler,
         IProgress<BenchmarkProgress>? progress, CancellationToken token, bool helperTest = false)
     {
-        Game G = new (ctx);
-        string exe = G.FindExe(game) ?? throw new BenchmarkException("There is no built game in " + game + ".");
+        Game built = new (ctx);
+        string exe = built.FindExe(game) ?? throw new BenchmarkException("There is no built game in " + game + ".");
         if (!Ready(exe))
             throw new BenchmarkException("Your game was built before the benchmark existed: it comes with the next update.");
-        if (G.IsRunning(game))
+        if (built.IsRunning(game))
             throw new BenchmarkException("Close the game first: the benchmark starts it by itself.");
         if (new Saves(ctx).Newest(game) == null)
             throw new BenchmarkException("Play until your first save, then run it: the benchmark starts from your newest save.");
@@ -188,9 +188,9 @@ public sealed class Benchmark : IBenchmarkRunner
             psi.Environment["HOS_INPUT_SCRIPT_BACKGROUND"] = "1";
             psi.Environment["HOOKSHOT_NO_UPDATE_CHECK"] = "1";
             if (helperTest) psi.Environment["HOS_BENCH_HELPERS"] = "1";
-            string? game_env = ctx.Env("SELLANIX_BENCH_GAME_ENV");
-            if (!string.IsNullOrEmpty(game_env))
-                foreach (string kv in game_env.Split(';'))
+            string? gameEnv = ctx.Env("SELLANIX_BENCH_GAME_ENV");
+            if (!string.IsNullOrEmpty(gameEnv))
+                foreach (string kv in gameEnv.Split(';'))
                 {
                     // Only the first '=' splits, so a value may itself hold '='; an entry with no
                     // name before '=' is skipped.

@@ -57,14 +57,14 @@ public sealed class Downloader(SellanixContext ctx)
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(file))!);
         if (File.Exists(part))
         {
-            var um = Array.Empty<string>();
-            try { um = File.ReadAllLines(note); }
+            var noteLines = Array.Empty<string>();
+            try { noteLines = File.ReadAllLines(note); }
             catch (Exception) { }
             var n = new FileInfo(part).Length;
             // A part is resumed only if its note matches this url and size, the mark parses, and
             // it is not empty or already full size.
-            if (um.Length >= 3 && um[0] == url && um[1] == size.ToString()
-                && RangeConditionHeaderValue.TryParse(um[2], out same) && n > 0 && (size <= 0 || n < size))
+            if (noteLines.Length >= 3 && noteLines[0] == url && noteLines[1] == size.ToString()
+                && RangeConditionHeaderValue.TryParse(noteLines[2], out same) && n > 0 && (size <= 0 || n < size))
                 have = n;
             else // a leftover of another release, or one already whole: it does not belong to this copy
                 NewStart();
@@ -146,9 +146,9 @@ public sealed class Downloader(SellanixContext ctx)
                 {
                     // Only the bytes still to come must fit: with 100 MB total and 40 MB kept, 60
                     // MB is asked for.
-                    var short_ = ctx.SpaceProblem(name, total - have, file);
-                    if (short_ is not null)
-                        throw new NoRoomException(short_);
+                    var noRoom = ctx.SpaceProblem(name, total - have, file);
+                    if (noRoom is not null)
+                        throw new NoRoomException(noRoom);
                 }
                 // A new start drops any old part and writes a fresh note; a failure to write the
                 // note only costs the chance to resume.
@@ -206,7 +206,7 @@ public sealed class Downloader(SellanixContext ctx)
                             }
                         }
                     }
-                    catch (Exception eh)
+                    catch (Exception ex)
                     {
                         // The caller's cancel wins over every other cause, since both tokens may
                         // have fired.
@@ -219,10 +219,10 @@ public sealed class Downloader(SellanixContext ctx)
                                 + " seconds. Try again: it goes on from there.");
                         // A full disk is passed on as it is, so it is not shown as a lost
                         // connection the user can retry.
-                        if (ctx.Platform.IsDiskFull(eh))
+                        if (ctx.Platform.IsDiskFull(ex))
                             throw; // Left on its own, it is a full disk, not a connection that went away.
                         throw new CutOffException("The download of " + name + " was cut off after "
-                            + Mb(have) + of + " MB. Try again: it goes on from there.", eh);
+                            + Mb(have) + of + " MB. Try again: it goes on from there.", ex);
                     }
                 }
                 if (tooMuch)

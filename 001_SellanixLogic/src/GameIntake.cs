@@ -152,9 +152,9 @@ public sealed class GameIntake
         // A declared size of zero or less skips this test, so only a positive header size is
         // compared; the message gives sizes in MB, e.g. 3221225472 bytes shows as 3072.
         if(declared > 0 && stream.Length < declared) throw new InvalidDataException("the .nup file is incomplete: it is " + (stream.Length >> 20) + " MB, its header says " + (declared >> 20) + " MB. Download or copy it again (wait for the download to finish) and check that the drive had room");
-        var nca0 = new byte[0x30];
-        if(stream.ReadAtLeast(nca0, nca0.Length, false) < nca0.Length || nca0[0] != 'T' || nca0[1] != 'O' || nca0[2] != 'C' || nca0[3] != 1) throw new InvalidDataException("no table of contents");
-        uint count = BitConverter.ToUInt32(nca0, 4);
+        var toc = new byte[0x30];
+        if(stream.ReadAtLeast(toc, toc.Length, false) < toc.Length || toc[0] != 'T' || toc[1] != 'O' || toc[2] != 'C' || toc[3] != 1) throw new InvalidDataException("no table of contents");
+        uint count = BitConverter.ToUInt32(toc, 4);
         // Zero or more than 64 entries is taken as a bad table, which also keeps a damaged count
         // from starting a huge read loop.
         if(count == 0 || count > 64) throw new InvalidDataException("an odd number of titles (" + count + ")");

@@ -40,7 +40,7 @@ public sealed class GameOptionsFile : IGameOptionValues
     /// What the user changed, on the game's terms — never the file's spelling of it. A key set back
     /// to what is read takes its entry out.
     /// </summary>
-    private readonly Dictionary<string, int> @set = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, int> changes = new(StringComparer.Ordinal);
 
     private GameOptionsFile(string path, (int W, int H)? mainScreen)
     {
@@ -72,7 +72,7 @@ public sealed class GameOptionsFile : IGameOptionValues
         // write unchanged.
         var text = Exists ? File.ReadAllText(Path, Encoding.Latin1) : "";
         Parse(text);
-        @set.Clear();
+        changes.Clear();
         customSizeUsed = false;
     }
 
@@ -193,7 +193,7 @@ public sealed class GameOptionsFile : IGameOptionValues
                 Force("output_res", 7);
 
             {
-                var sz = lines.TryGetValue("stick_dead_zone", out var rz) ? Atoi(rz) : 0;
+                var sz = lines.TryGetValue("stick_dead_zone", out var zoneText) ? Atoi(zoneText) : 0;
                 // Only stick_dead_zone 1 to 5 indexes SharedZone; 0, a negative or anything above
                 // 5 gives -1.
                 var shared = sz is > 0 and < 6 ? (GameOptionsSchema.SharedZone)[sz] : -1;
@@ -229,13 +229,13 @@ public sealed class GameOptionsFile : IGameOptionValues
 
         if (vn < 7) Force("frame_pacing", 1);
 
-        if (vn < 9 && !WaitsForGame(lines) && lines.TryGetValue("output_res", out var oy0))
+        if (vn < 9 && !WaitsForGame(lines) && lines.TryGetValue("output_res", out var outputRes))
         {
             var uw = lines.TryGetValue("ultrawide", out var uwv) ? Math.Clamp(Atoi(uwv), 0, 3) : 0;
             if (vn < 6 && uw == 1) uw = NearestShape(mainScreen);
 
             var migrated = shape;
-            var v = GameOptionsSchema.OutputResRead(Atoi(oy0), migrated ? vn : 7, uw);
+            var v = GameOptionsSchema.OutputResRead(Atoi(outputRes), migrated ? vn : 7, uw);
             // On a migrated shape, read values 7 and 8 move up one, so 7 becomes 8 and 8 becomes
             // 9; the unsigned cast makes any value below 7 wrap high and fail the test.
             if (migrated && (uint)(v - 7) <= 1)
@@ -246,7 +246,7 @@ public sealed class GameOptionsFile : IGameOptionValues
             if ((vn < 8 || migrated) && lines.TryGetValue("handheld_profile", out var hp0) && Atoi(hp0) != 0)
                 v = 7;
 
-            if (v != Atoi(oy0))
+            if (v != Atoi(outputRes))
                 Force("output_res", v);
         }
 
@@ -283,7 +283,7 @@ public sealed class GameOptionsFile : IGameOptionValues
 
     // ---- reading ---------------------------------------------------------------------------
 
-    private int Value(string key) => @set.TryGetValue(key, out var v) ? v : read[key];
+    private int Value(string key) => changes.TryGetValue(key, out var v) ? v : read[key];
 
     /// <summary>
     /// What the user has, in terms of the game — defaults filled in, parts merged by the game's own
@@ -385,7 +385,7 @@ public sealed class GameOptionsFile : IGameOptionValues
     }
 
     /// <summary>What a save would write.</summary>
-    public IReadOnlyDictionary<string, int> Changes => @set;
+    public IReadOnlyDictionary<string, int> Changes => changes;
 
     /// <summary>
     /// Every keyed line that is not one of this version's value keys, with its text. Display only:
@@ -486,8 +486,8 @@ public sealed class GameOptionsFile : IGameOptionValues
     {
         // A GPU with the same index but another stored name stays recorded, so the name is
         // rewritten.
-        if (read[key] == v && !(key == "gpu_device" && GpuNameDiffers(v))) @set.Remove(key);
-        else @set[key] = v;
+        if (read[key] == v && !(key == "gpu_device" && GpuNameDiffers(v))) changes.Remove(key);
+        else changes[key] = v;
     }
 
     /// <summary>
@@ -524,7 +524,7 @@ public sealed class GameOptionsFile : IGameOptionValues
     public void Save()
     {
         // A save with nothing changed touches no file but still ends the custom size's session.
-        if (@set.Count == 0) { customSizeUsed = false; return; }
+        if (changes.Count == 0) { customSizeUsed = false; return; }
 
         var exists = File.Exists(Path);
         var text = exists ? File.ReadAllText(Path, Encoding.Latin1) : "";
@@ -532,39 +532,39 @@ public sealed class GameOptionsFile : IGameOptionValues
         // Line endings follow the file; a new or single-line file takes the platform's.
         var nl = text.Contains("\r\n") ? "\r\n" : text.Contains('\n') ? "\n" : OperatingSystem.IsWindows() ? "\r\n" : "\n";
 
-        var changed = new Dictionary<string, string>(StringComparer.Ordinal);
+        var stored = new Dictionary<string, string>(StringComparer.Ordinal);
         foreach (var line in current)
-            if (KeyOf(line) is { } k) changed[k] = Trim(line[(k.Length + 1)..]);
+            if (KeyOf(line) is { } k) stored[k] = Trim(line[(k.Length + 1)..]);
 
-        var hasVersion = changed.TryGetValue("options_version", out var had);
+        var hasVersion = stored.TryGetValue("options_version", out var had);
         // A file old enough to leave the ultrawide shape to the game is written without
         // migrations, handheld sync or a version stamp, unless the user set ultrawide; stamping it
         // would stop the game from deciding the shape.
-        var forApply = WaitsForGame(changed) && !@set.ContainsKey("ultrawide");
+        var forApply = WaitsForGame(stored) && !changes.ContainsKey("ultrawide");
 
         var write = new Dictionary<string, string>(StringComparer.Ordinal);
         if (exists && !forApply)
         {
             // What the game rewrites on its first load is written along.
-            foreach (var (k, v) in Migrated(changed))
+            foreach (var (k, v) in Migrated(stored))
                 write[k] = v.ToString(System.Globalization.CultureInfo.InvariantCulture);
 
-            if (!changed.ContainsKey("resolution") && changed.TryGetValue("dynamic_resolution", out var dyn))
+            if (!stored.ContainsKey("resolution") && stored.TryGetValue("dynamic_resolution", out var dyn))
                 write["resolution"] = (Atoi(dyn) == 0 ? 1 : 0).ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
 
-        foreach (var (k, v) in @set)
+        foreach (var (k, v) in changes)
             write[k] = v.ToString(System.Globalization.CultureInfo.InvariantCulture);
 
         // handheld_profile follows the output choice that is written.
-        if (!forApply && changed.ContainsKey("handheld_profile"))
+        if (!forApply && stored.ContainsKey("handheld_profile"))
         {
             var resAfter = write.TryGetValue("output_res", out var o) ? Atoi(o) : Get("output_res");
             // handheld_profile is 1 exactly when the output choice written is 7.
             write["handheld_profile"] = resAfter == 7 ? "1" : "0";
         }
 
-        if (@set.TryGetValue("gpu_device", out var g))
+        if (changes.TryGetValue("gpu_device", out var g))
             write["gpu_device_name"] = AsFileText((GameOptionsSchema.GpuNameOf(g) ?? "").Replace('\r', ' ').Replace('\n', ' '));
 
         // Width and height are written together.
@@ -574,7 +574,7 @@ public sealed class GameOptionsFile : IGameOptionValues
                 write[other] = Get(other).ToString(System.Globalization.CultureInfo.InvariantCulture);
 
         // A typed custom size that was used is cleared.
-        if (customSizeUsed && exists && changed.TryGetValue("output_custom_size", out var priorSize) && priorSize.Length > 0)
+        if (customSizeUsed && exists && stored.TryGetValue("output_custom_size", out var priorSize) && priorSize.Length > 0)
             write["output_custom_size"] = "";
 
         // A new file or an older schema is stamped with version 9.
@@ -606,10 +606,10 @@ public sealed class GameOptionsFile : IGameOptionValues
         foreach (var l in result) sb.Append(l).Append(nl);
         WriteWhole(Path, Encoding.Latin1.GetBytes(sb.ToString()));
         Exists = true;
-        // Parsing the text just written, not the disk, makes read match the saved file; @set is
+        // Parsing the text just written, not the disk, makes read match the saved file; changes is
         // cleared after this, so Put compares later edits against the new values.
         Parse(sb.ToString());
-        @set.Clear();
+        changes.Clear();
         customSizeUsed = false;
     }
 

@@ -87,10 +87,10 @@ public sealed class LinuxPlatform : PlatformBase {
 		// The first `user` folder that already holds saves — the data home's, then the game folder's —
 		// otherwise the one under the XDG data home.
 		var home = Path.Combine(this.DataHome, "sellanix-online", "user");
-		var game2 = Path.Combine(game, "user");
+		var gameUser = Path.Combine(game, "user");
 		// Order matters: a data-home user folder with saves beats the game folder's, and with no
 		// saves anywhere the data home's folder is returned even if it doesn't exist yet.
-		foreach (var candidate in new[] { home, game2 }) if (Directory.Exists(Path.Combine(candidate, "save"))) return candidate;
+		foreach (var candidate in new[] { home, gameUser }) if (Directory.Exists(Path.Combine(candidate, "save"))) return candidate;
 		return home;
 	}
 

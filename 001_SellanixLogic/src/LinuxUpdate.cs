@@ -88,9 +88,9 @@ public static class LinuxUpdate
         var parts = new List<(string Sha, long Bytes, string Dir, string Url,
             List<string>? Files)>();
         var current = -1;
-        foreach (var number in text.Replace("\r", "").Split('\n'))
+        foreach (var raw in text.Replace("\r", "").Split('\n'))
         {
-            var line = number.Trim();
+            var line = raw.Trim();
             if (line.Length == 0 || line.StartsWith('#'))
             {
                 continue;

@@ -381,12 +381,12 @@ public sealed class ModManager
     {
         Refuse(mods);
         if (!Directory.Exists(mod.Path)) throw new ModsException(mod.Name + " is no longer in the mods folder.");
-        var rest = Path.Combine(mods, ".removed");
+        var removed = Path.Combine(mods, ".removed");
         try
         {
-            MakeFolder(mods, rest);
+            MakeFolder(mods, removed);
             // A folder made of marks alone is set aside under the name "mod".
-            var target = Free(rest, mod.Folder.TrimStart('-', '_') is { Length: > 0 } n ? n : "mod");
+            var target = Free(removed, mod.Folder.TrimStart('-', '_') is { Length: > 0 } n ? n : "mod");
             MoveFolder(mods, mod.Path, target);
             if (mod.Built) MarkChanged(Path.GetDirectoryName(Full(mods))!);
             ctx.Log.Write("mods: " + mod.Name + " removed to " + target);
@@ -486,11 +486,11 @@ public sealed class ModManager
     }
 
     // Staging folders left behind by an earlier run are removed once they are a day old.
-    static readonly Regex SwapWord = new("^" + Regex.Escape(".adding-") + "[0-9a-f]{8}$");
+    static readonly Regex StagingName = new("^" + Regex.Escape(".adding-") + "[0-9a-f]{8}$");
     void Sweep(string mods)
     {
         foreach (var dir in Folders(mods))
-            try { if (SwapWord.IsMatch(Path.GetFileName(dir)) && DateTime.UtcNow - Directory.GetLastWriteTimeUtc(dir) > TimeSpan.FromDays(1)) Delete(mods, dir); }
+            try { if (StagingName.IsMatch(Path.GetFileName(dir)) && DateTime.UtcNow - Directory.GetLastWriteTimeUtc(dir) > TimeSpan.FromDays(1)) Delete(mods, dir); }
             catch (Exception) { }
     }
     void Delete(string mods, string dir)

@@ -166,7 +166,7 @@ public sealed class Saves
     /// Desktop and Start Menu shortcuts are read for their targets as well.</summary>
     public List<SaveSet> FindEmulatorSaves()
     {
-        var a = new Ga
+        var a = new Gathered
         {
             found = new List<SaveSet>(),
             seen = new HashSet<string>(OperatingSystem.IsWindows() ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal),
@@ -239,7 +239,7 @@ public sealed class Saves
 
     static readonly string[] Emulators = { "eden", "EvilOOT", "yuzu", "suyu", "sudachi", "citron", "torzu", "eglantine", "Ryujinx" };
 
-    static void Put(string name, string dir, ref Ga a)
+    static void Put(string name, string dir, ref Gathered a)
     {
         try
         {
@@ -252,7 +252,7 @@ public sealed class Saves
         catch (Exception) { }
     }
 
-    static void From(string name, string root, ref Ga a)
+    static void From(string name, string root, ref Gathered a)
     {
         var save = Path.Combine(root, "nand", "user", "save", "0000000000000000");
         if (!Directory.Exists(save)) return;
@@ -260,21 +260,21 @@ public sealed class Saves
     }
 
     /// <summary>Ryujinx's layout: bis/user/save/&lt;id&gt;/0/.</summary>
-    static void RyujinxBis(string name, string root, ref Ga a)
+    static void RyujinxBis(string name, string root, ref Gathered a)
     {
         var bis = Path.Combine(root, "bis", "user", "save");
         if (!Directory.Exists(bis)) return;
         foreach (var d in SafeDirs(bis)) Put(name, Path.Combine(d, "0"), ref a);
     }
 
-    static void Game(string game, ref Ga a)
+    static void Game(string game, ref Gathered a)
     {
         var save = NaviSave(game);
         if (save != null) Put("NX2navi", save, ref a);
     }
 
     /// <summary>a launcher's own game folder, and the one its launcher.json names</summary>
-    static void Siblings(string launcher, ref Ga a)
+    static void Siblings(string launcher, ref Gathered a)
     {
         Game(Path.Combine(launcher, "game"), ref a);
         var dir = NaviGameDir(launcher);
@@ -312,12 +312,12 @@ public sealed class Saves
             Environment.GetFolderPath(Environment.SpecialFolder.Programs),
             Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms),
         };
-        var Sh = Type.GetTypeFromProgID("WScript.Shell");
-        if (Sh is null) return found;
+        var shellType = Type.GetTypeFromProgID("WScript.Shell");
+        if (shellType is null) return found;
         object? shell = null;
         try
         {
-            shell = Activator.CreateInstance(Sh);
+            shell = Activator.CreateInstance(shellType);
             foreach (var d in dirs.Where(p => p.Length > 0 && Directory.Exists(p)))
             {
                 IEnumerable<string> lnks;
@@ -330,7 +330,7 @@ public sealed class Saves
                 {
                     try
                     {
-                        var sc = Sh.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, shell, new object[] { lnk })!;
+                        var sc = shellType.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, shell, new object[] { lnk })!;
                         var target = sc.GetType().InvokeMember("TargetPath", System.Reflection.BindingFlags.GetProperty, null, sc, null) as string;
                         // Each shortcut object is released at once so COM references do not pile
                         // up across hundreds of shortcuts.
@@ -382,8 +382,8 @@ public sealed class Saves
     /// <summary>The name of a running emulator, client or Sellanix that could write saves, or null.</summary>
     public string? RunningGame()
     {
-        var WANT = new[] { "Sellanix", "hookshot", "EvilOOT", "eden", "yuzu", "suyu", "sudachi", "citron", "torzu", "Ryujinx", "ocarina" };
-        foreach (var p in ctx.Platform.FindProcesses(WANT))
+        var wanted = new[] { "Sellanix", "hookshot", "EvilOOT", "eden", "yuzu", "suyu", "sudachi", "citron", "torzu", "Ryujinx", "ocarina" };
+        foreach (var p in ctx.Platform.FindProcesses(wanted))
             // under a test override only a process a test can have started may count; the
             // developer's real emulators must never block a simulated run
             if (ctx.TestRoot is null || (p.Exe is not null && SellanixContext.Inside(ctx.TestRoot, p.Exe)))
@@ -534,7 +534,7 @@ public sealed class Saves
         return backup;
     });
 
-    struct Ga
+    struct Gathered
     {
         public HashSet<string> seen;
         public List<SaveSet> found;

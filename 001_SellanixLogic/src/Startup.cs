@@ -148,15 +148,15 @@ public static class Startup
         {
             // Uninstalling needs the lock, so a running copy blocks it; that copy is called
             // forward instead.
-            var gone = InstanceLock.TryTake(self, ctx.TestRoot);
-            if (gone is null)
+            var taken = InstanceLock.TryTake(self, ctx.TestRoot);
+            if (taken is null)
             {
                 ctx.Log.Write("not uninstalled: Sellanix is open for " + self);
                 InstanceLock.CallForward(self, ctx.TestRoot);
                 return new() { Args = a, Screen = StartScreen.Exit, ExitCode = 1,
                     Message = a.Quiet ? null : "Sellanix is open. Close it, then uninstall again." };
             }
-            return new() { Args = a, Screen = StartScreen.Uninstall, Lock = gone };
+            return new() { Args = a, Screen = StartScreen.Uninstall, Lock = taken };
         }
 
         if (a.InstallTo is not null)

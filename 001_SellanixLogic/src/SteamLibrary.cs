@@ -63,12 +63,12 @@ public static class SteamVdf
         // A depth limit keeps a malformed file from driving the recursion deep enough to overflow
         // the stack.
         if (depth > 16) throw Bad("its maps are nested too deep");
-        var out_ = new List<Node>();
+        var nodes = new List<Node>();
         while (true)
         {
             if (at >= b.Length) throw Bad("it is cut off");
             var node = new Node { Start = at, Type = b[at++] };
-            if (node.Type == 8) return out_;               // the brace that closes this map
+            if (node.Type == 8) return nodes;               // the brace that closes this map
             int z = Array.IndexOf(b, (byte)0, at);
             if (z < 0) throw Bad("it is cut off");
             node.Name = Encoding.UTF8.GetString(b, at, z - at);
@@ -85,7 +85,7 @@ public static class SteamVdf
             // beyond it.
             if (at > b.Length) throw Bad("it is cut off");
             node.End = at;
-            out_.Add(node);
+            nodes.Add(node);
         }
     }
  
@@ -396,7 +396,7 @@ public sealed class SteamLibrary
             else if (c == '/' && i + 1 < text.Length && text[i + 1] == '/') { while (i < text.Length && text[i] != '\n') i++; }
             else if (c == '"')
             {
-                var quoted = new System.Text.StringBuilder("\"");
+                var quoted = new StringBuilder("\"");
                 for (i++; i < text.Length && text[i] != '"'; i++) { if (text[i] == '\\' && i + 1 < text.Length) i++; quoted.Append(text[i]); }
                 words.Add(quoted.ToString());
             }
@@ -562,12 +562,12 @@ public sealed class SteamLibrary
         if (!Directory.Exists(Path.GetDirectoryName(user.Config)))
             throw new SteamException(
                 "Steam has no folder for that account. Start Steam, sign in once, close it, then try again.");
-        byte[] you = Bytes(user.Shortcuts);
+        byte[] old = Bytes(user.Shortcuts);
         string quoted = Quoted(gameExe);
-        string icon = Path.Combine(user.Grid, SteamVdf.Id(quoted, "Sellanix Online") + "_icon.png");
+        string icon = Path.Combine(user.Grid, SteamVdf.Id(quoted, SteamVdf.Name) + "_icon.png");
         bool wasThere;
         uint id;
-        byte[] fresh = SteamVdf.With(you, quoted, Quoted(Path.GetDirectoryName(gameExe) ?? ""),
+        byte[] fresh = SteamVdf.With(old, quoted, Quoted(Path.GetDirectoryName(gameExe) ?? ""),
             pictures.ContainsKey("icon") ? icon : gameExe, out id, out wasThere);
         // This checks that the grid folder lies within the account's settings folder before the
         // folder is created.
@@ -576,7 +576,7 @@ public sealed class SteamLibrary
         var others = new List<uint>();
         // The old ids are read from the file as it stood before, so pictures kept under an earlier
         // id can follow the shortcut.
-        if (wasThere) SteamVdf.Without(you, quoted, out others);
+        if (wasThere) SteamVdf.Without(old, quoted, out others);
         // Pictures left under the ids of a copy taken over move to the new id, or are dropped
         // where the new id already has one; a picture is written only where none is kept.
         foreach (var (kind, suffix, _, _) in SteamVdf.Pictures)
@@ -596,7 +596,7 @@ public sealed class SteamLibrary
             if (pictures.TryGetValue(kind, out var bytes) && (!wasThere || !File.Exists(path)))
                 WriteWhole(user, path, bytes);
         }
-        Replace(user, you, fresh);
+        Replace(user, old, fresh);
         ctx.Log.Write("steam: the shortcut was " + (wasThere ? "set to " + gameExe : "added")
                                                  + " for the account Steam was last signed in with");
         return !wasThere;
@@ -606,11 +606,11 @@ public sealed class SteamLibrary
     public bool Remove(SteamUser user, string gameExe) => Guarded(() =>
     {
         if (Running(user.Root)) throw new SteamException(CloseFirst);
-        byte[] you = Bytes(user.Shortcuts);
-        byte[] fresh = SteamVdf.Without(you, Quoted(gameExe), out var ids);
+        byte[] old = Bytes(user.Shortcuts);
+        byte[] fresh = SteamVdf.Without(old, Quoted(gameExe), out var ids);
         // With nothing removed, the file is not touched and no pictures are deleted.
         if (ids.Count == 0) return false;
-        Replace(user, you, fresh);
+        Replace(user, old, fresh);
         foreach (uint id in ids)
             foreach (var (_, suffix, _, _) in SteamVdf.Pictures)
             {
