@@ -37,7 +37,7 @@ public sealed record HelperHalves(double OffFps, double OffLow, double OnFps, do
     public IReadOnlyList<double> OnTimes { get; init; } = [];
 
     /// <summary>1 = helpers at least 3% faster on the average, -1 = at least 3% slower, 0 = within noise.</summary>
-    public int Verdict => OnFps >= OffFps * 1.03 ? 1 : OffFps >= OnFps * 1.03 ? -1 : 0;
+    public int Verdict => OnFps >= OffFps * Benchmark.HelperMargin ? 1 : OffFps >= OnFps * Benchmark.HelperMargin ? -1 : 0;
 }
 
 /// <summary>Result of a whole benchmark run — one averaged place per row.</summary>

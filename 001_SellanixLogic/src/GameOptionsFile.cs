@@ -579,7 +579,7 @@ public sealed class GameOptionsFile : IGameOptionValues
 
         // A new file or an older schema is stamped with version 9.
         var stamp = !forApply && (!exists || !hasVersion || Atoi(had!) < 9);
-        if (stamp) write["options_version"] = 9.ToString();
+        if (stamp) write["options_version"] = "9";
 
         var result = new List<string>(current.Count + write.Count);
         var done = new HashSet<string>(StringComparer.Ordinal);

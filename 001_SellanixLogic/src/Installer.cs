@@ -46,7 +46,7 @@ public sealed class Installer
             {
                 store.SetUninstall("DisplayName", Identity.ProductName);
                 store.SetUninstall("DisplayIcon", exe + ",0");
-                store.SetUninstall("DisplayVersion", "v0.8.5.2.1");
+                store.SetUninstall("DisplayVersion", BuildInfo.Version);
                 store.SetUninstall("Publisher", Identity.Publisher);
                 store.SetUninstall("InstallLocation", dir);
                 store.SetUninstall("UninstallString", "\"" + exe + "\" --uninstall");
@@ -74,7 +74,7 @@ public sealed class Installer
         {
             ctx.Log.Write("shortcuts: " + e.Message);
         }
-        ctx.Log.Write("installed v0.8.5.2.1 to " + dir);
+        ctx.Log.Write("installed " + BuildInfo.Version + " to " + dir);
         return exe;
     }
 

@@ -105,27 +105,27 @@ public sealed class Release
                 assets.Add(new ReleaseAsset(name, url, size, sha));
                 // Names compare without regard to case, and a later asset with the same name
                 // replaces the earlier one's URL, size and digest.
-                if (Named(name, "SellanixSetup.exe")) {
+                if (Named(name, BuildInfo.SetupAsset)) {
                     release.SetupUrl = url;
                     release.SetupSize = size;
                     release.SetupSha256 = sha;
                 }
-                if (Named(name, "Sellanix-Tools.zip")) {
+                if (Named(name, BuildInfo.ToolsAsset)) {
                     release.ToolsUrl = url;
                     release.ToolsSize = size;
                     release.ToolsSha256 = sha;
                 }
-                if (Named(name, "Sellanix-Tools-code.zip")) {
+                if (Named(name, BuildInfo.ToolsCodeAsset)) {
                     release.ToolsCodeUrl = url;
                     release.ToolsCodeSize = size;
                     release.ToolsCodeSha256 = sha;
                 }
-                if (Named(name, "Sellanix-Tools-base.zip")) {
+                if (Named(name, BuildInfo.ToolsBaseAsset)) {
                     release.ToolsBaseUrl = url;
                     release.ToolsBaseSize = size;
                     release.ToolsBaseSha256 = sha;
                 }
-                if (Named(name, "sellanix-linux.txt")) {
+                if (Named(name, BuildInfo.LinuxListAsset)) {
                     release.LinuxListUrl = url;
                 }
                 // Any AppImage starting "Sellanix" and ending "-x86_64.AppImage" matches, so with

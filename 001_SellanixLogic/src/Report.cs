@@ -95,7 +95,7 @@ public static class Report
         var where = result?.StoppedAt is { } last && BuildStages.Find(last) is { } here ? "\"" + here.Text + "\"" : "its start";
         var lines = new[]
         {
-            "Sellanix v0.8.5.2.1, tools " + (toolsVersion ?? "none") + ", " + Environment.OSVersion.VersionString,
+            "Sellanix " + BuildInfo.Version + ", tools " + (toolsVersion ?? "none") + ", " + Environment.OSVersion.VersionString,
             result != null || failure == null
                 ? "The build stopped at " + where + " after " + BuildClock.Span(result?.Elapsed ?? TimeSpan.Zero) + ": " + (result?.Failure ?? failure ?? "no reason given")
                 : "It stopped before the build itself: " + failure,

@@ -162,7 +162,7 @@ public static class Startup
         if (a.InstallTo is not null)
         {
             var path = new Installer(ctx).Run(Path.GetFullPath(a.InstallTo), !a.NoDesktop, !a.NoStartMenu);
-            ctx.Log.Write("installed v0.8.5.2.1 to " + Path.GetDirectoryName(path) + " (silent)");
+            ctx.Log.Write("installed " + BuildInfo.Version + " to " + Path.GetDirectoryName(path) + " (silent)");
             if (ctx.Allowed(path)) Installer.Start(path, [])?.Dispose();
             return new() { Args = a, Screen = StartScreen.Exit, ExitCode = 0 };
         }

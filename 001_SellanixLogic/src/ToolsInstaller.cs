@@ -69,11 +69,11 @@ public sealed class ToolsInstaller(SellanixContext ctx)
     static List<LinuxPart> WindowsParts(Release r)
     {
         if (r.ToolsUrl is not null)
-            return [new LinuxPart(UpdateTrust.RequireSha256(r, "Sellanix-Tools.zip", r.ToolsSha256), r.ToolsSize, ".", r.ToolsUrl, null!)];
+            return [new LinuxPart(UpdateTrust.RequireSha256(r, BuildInfo.ToolsAsset, r.ToolsSha256), r.ToolsSize, ".", r.ToolsUrl, null!)];
         if (r.ToolsCodeUrl is null || r.ToolsBaseUrl is null)
             throw new NoReleaseException($"The release {r.Tag} carries no tools.");
-        return [new LinuxPart(UpdateTrust.RequireSha256(r, "Sellanix-Tools-base.zip", r.ToolsBaseSha256), r.ToolsBaseSize, ".", r.ToolsBaseUrl, null!),
-                new LinuxPart(UpdateTrust.RequireSha256(r, "Sellanix-Tools-code.zip", r.ToolsCodeSha256), r.ToolsCodeSize, ".", r.ToolsCodeUrl, null!)];
+        return [new LinuxPart(UpdateTrust.RequireSha256(r, BuildInfo.ToolsBaseAsset, r.ToolsBaseSha256), r.ToolsBaseSize, ".", r.ToolsBaseUrl, null!),
+                new LinuxPart(UpdateTrust.RequireSha256(r, BuildInfo.ToolsCodeAsset, r.ToolsCodeSha256), r.ToolsCodeSize, ".", r.ToolsCodeUrl, null!)];
     }
 
     async Task<(string, IReadOnlyList<LinuxPart>)> LinuxPartsAsync(HttpClient http, Release release, CancellationToken token)

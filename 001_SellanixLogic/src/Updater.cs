@@ -47,7 +47,7 @@ namespace Sellanix.Logic
         {
             var release = await Release.LatestAsync(ctx, http, token).ConfigureAwait(false);
             ctx.Log.Write($"latest release {release.Tag} (setup {(release.SetupUrl != null)}, " +
-                $"tools {(release.ToolsUrl != null)}); this launcher v0.8.5.2.1, tools {tools.InstalledVersion ?? "none"}");
+                $"tools {(release.ToolsUrl != null)}); this launcher {BuildInfo.Version}, tools {tools.InstalledVersion ?? "none"}");
             // The check still returns the release; LauncherNewer is what keeps a skipped tag from
             // being fetched.
             if (ctx.Settings.SetupSkip == release.Tag)
@@ -88,7 +88,7 @@ namespace Sellanix.Logic
         public bool LauncherNewer(Release r)
         {
             // A tag that once failed to start here is never offered again, even when it is newer.
-            return ctx.IsWindows && !BuildInfo.IsDev && UpdateTrust.Newer(r.Tag, "v0.8.5.2.1")
+            return ctx.IsWindows && !BuildInfo.IsDev && UpdateTrust.Newer(r.Tag, BuildInfo.Version)
                 && r.SetupUrl is not null && ctx.Settings.SetupSkip != r.Tag;
         }
 
@@ -153,8 +153,8 @@ namespace Sellanix.Logic
             if (r.SetupUrl is null) throw new InvalidOperationException($"The release {r.Tag} has no SellanixSetup.exe.");
             // A tag that is not newer, or does not parse, is refused before anything is
             // downloaded.
-            if (!LauncherMayBecome(r.Tag, "v0.8.5.2.1")) throw new UntrustedReleaseException($"The release {r.Tag} is not newer than this launcher (v0.8.5.2.1): it is not installed over it.");
-            var setupHash = UpdateTrust.RequireSha256(r, "SellanixSetup.exe", r.SetupSha256);
+            if (!LauncherMayBecome(r.Tag, BuildInfo.Version)) throw new UntrustedReleaseException($"The release {r.Tag} is not newer than this launcher ({BuildInfo.Version}): it is not installed over it.");
+            var setupHash = UpdateTrust.RequireSha256(r, BuildInfo.SetupAsset, r.SetupSha256);
 
             var dir = ctx.InstalledDir ?? ctx.SelfDir;
             var fresh = Path.Combine(dir, "SellanixSetup.new.exe");
@@ -232,14 +232,14 @@ namespace Sellanix.Logic
             // process that just ended.
             var moved = await Task.Run(() => Handover.Restore(ctx.Platform, old, self, 20), CancellationToken.None).ConfigureAwait(false);
             ctx.Log.Write(moved
-                ? $"launcher v0.8.5.2.1 is back under its name, and {r.Tag} will not be fetched again"
-                : "launcher v0.8.5.2.1 could not be put back under its name");
+                ? $"launcher {BuildInfo.Version} is back under its name, and {r.Tag} will not be fetched again"
+                : $"launcher {BuildInfo.Version} could not be put back under its name");
             // The tag is skipped only when the old launcher is really back, so a failed restore
             // can still be retried.
             if (moved) ctx.Settings.SetupSkip = r.Tag;
             throw new NotStartedException(moved
-                ? $"Sellanix Online {r.Tag} could not start on this PC ({why}), so v0.8.5.2.1 is back in its place. Try again goes on with this one."
-                : $"Sellanix Online {r.Tag} could not start on this PC ({why}), and v0.8.5.2.1 could not be put back in its place. Keep this window open and download Sellanix Online again from https://downloads.example.");
+                ? $"Sellanix Online {r.Tag} could not start on this PC ({why}), so {BuildInfo.Version} is back in its place. Try again goes on with this one."
+                : $"Sellanix Online {r.Tag} could not start on this PC ({why}), and {BuildInfo.Version} could not be put back in its place. Keep this window open and download Sellanix Online again from https://downloads.example.");
         }
     }
 
