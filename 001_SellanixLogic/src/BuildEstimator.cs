@@ -38,8 +38,7 @@ public static class BuildEstimator
         PastBuild? whole = history.Builds.LastOrDefault(b => b.Kind == kind)
             ?? (update ? null : history.Builds.LastOrDefault());
 
-        (TimeSpan fLow, TimeSpan fHigh) = FullBuildRange(threads);
-        TimeSpan min = fLow, max = fHigh;
+        (TimeSpan min, TimeSpan max) = FullBuildRange(threads);
         // An update keeps the full build's upper bound but assumes it can be as short as 5
         // minutes.
         if (update) min = TimeSpan.FromMinutes(5);

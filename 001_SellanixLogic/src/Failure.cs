@@ -11,7 +11,7 @@ public sealed record Failure(FailureKind Kind, /* The bold heading on the progre
             || (e is TaskCanceledException && !cancelled);
         // Cancellation is checked first, so a cancelled run always reads "Stopped" whatever the
         // exception.
-        var failure = cancelled ? new Failure(FailureKind.Cancelled, "Stopped", "Nothing was changed.")
+        return cancelled ? new Failure(FailureKind.Cancelled, "Stopped", "Nothing was changed.")
             : offline ? new Failure(FailureKind.Offline, "The Sellanix Online site could not be reached", "Check your internet connection, then try again.")
             : e is NoRoomException
                 ? new Failure(FailureKind.NoRoom, "Not enough room on the disk", e.Message)
@@ -24,6 +24,5 @@ public sealed record Failure(FailureKind Kind, /* The bold heading on the progre
                             : e is NoReleaseException
                                 ? new Failure(FailureKind.NoRelease, "There is no Sellanix Online release yet", e.Message)
                                 : new Failure(FailureKind.Other, "Something went wrong", e.Message);
-        return failure;
     }
 }

@@ -196,7 +196,7 @@ public sealed class GameOptionsFile : IGameOptionValues
                 var sz = lines.TryGetValue("stick_dead_zone", out var zoneText) ? Atoi(zoneText) : 0;
                 // Only stick_dead_zone 1 to 5 indexes SharedZone; 0, a negative or anything above
                 // 5 gives -1.
-                var shared = sz is > 0 and < 6 ? (GameOptionsSchema.SharedZone)[sz] : -1;
+                var shared = sz is > 0 and < 6 ? GameOptionsSchema.SharedZone[sz] : -1;
                 foreach (var zk in (string[])["left_stick_dead_zone", "right_stick_dead_zone"])
                 {
                     var z = lines.TryGetValue(zk, out var zv) ? GameOptionsSchema.Get(zk).AsRead(Atoi(zv)) : -1;
@@ -234,16 +234,15 @@ public sealed class GameOptionsFile : IGameOptionValues
             var uw = lines.TryGetValue("ultrawide", out var uwv) ? Math.Clamp(Atoi(uwv), 0, 3) : 0;
             if (vn < 6 && uw == 1) uw = NearestShape(mainScreen);
 
-            var migrated = shape;
-            var v = GameOptionsSchema.OutputResRead(Atoi(outputRes), migrated ? vn : 7, uw);
+            var v = GameOptionsSchema.OutputResRead(Atoi(outputRes), shape ? vn : 7, uw);
             // On a migrated shape, read values 7 and 8 move up one, so 7 becomes 8 and 8 becomes
             // 9; the unsigned cast makes any value below 7 wrap high and fail the test.
-            if (migrated && (uint)(v - 7) <= 1)
+            if (shape && (uint)(v - 7) <= 1)
                 v++;
 
             // A set handheld_profile overrides the derived output choice with 7, matching the
             // handheld branch above.
-            if ((vn < 8 || migrated) && lines.TryGetValue("handheld_profile", out var hp0) && Atoi(hp0) != 0)
+            if ((vn < 8 || shape) && lines.TryGetValue("handheld_profile", out var hp0) && Atoi(hp0) != 0)
                 v = 7;
 
             if (v != Atoi(outputRes))

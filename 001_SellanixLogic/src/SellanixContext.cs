@@ -26,9 +26,8 @@ public sealed class SellanixContext
         SelfPath = Path.GetFullPath(selfPath
           ?? Environment.ProcessPath
           ?? Path.Combine(AppContext.BaseDirectory, "SellanixSetup.exe"));
-        var ini = platform.Settings;
         // Settings read NoWrites through a delegate, so setting NoWrites later still takes effect.
-        Settings = new Settings(ini, () => NoWrites);
+        Settings = new Settings(platform.Settings, () => NoWrites);
         FreeBytes = platform.FreeBytes;
         // Log is made last because it is given this context, whose other members are set by then.
         Log = new Log(this);
