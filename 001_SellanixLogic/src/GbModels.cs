@@ -3,7 +3,7 @@ namespace Sellanix.Logic;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
-/// <summary>one entry of a game bananas listing</summary>
+/// <summary>one entry of a GameBanana listing</summary>
 public sealed record GbMod(
     int Id,
     bool Wip,
@@ -16,15 +16,15 @@ public sealed record GbMod(
     long Updated,
     string ThumbUrl)
 {
-    /// <returns>true when Sellanix can install it</returns>
+    /// <returns>true when it is a kit, a program of its own that is installed beside the game</returns>
     public bool IsKit => Kits.Find(Wip, Id) != null;
 }
 
-/// <summary>one downloadable file of a mod -- real game bananas names, so
+/// <summary>one downloadable file of a mod -- real GameBanana names, so
 /// Sellanix picks by the name, not by where it happens to be in the list</summary>
 public sealed record GbFile(int Id, string Name, string Description, string Url, long Bytes, long Added);
 
-/// <summary>A mod's files and how it explains itself, in game bananas' own words.</summary>
+/// <summary>A mod's files and how it explains itself, in GameBanana's own words.</summary>
 public sealed record GbDetails(
     int Id,
     bool Wip,

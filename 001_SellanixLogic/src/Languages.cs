@@ -4,7 +4,7 @@ namespace Sellanix.Logic;
 
 /// <summary>
 /// A language the launcher offers. Code is the name the game reads; the
-/// pilot sees the English and native names.
+/// player sees the English and native names.
 /// </summary>
 public sealed record GameLanguage(string Code, string EnglishName, string NativeName);
 

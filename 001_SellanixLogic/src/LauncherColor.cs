@@ -33,7 +33,7 @@ readonly object keeping = new();
 
 public LauncherColorChoice(Settings settings) { this.settings = settings; }
 
-/// <summary>The color a window paints: the pilot's own choice for this run, or
+/// <summary>The color a window paints: the player's own choice for this run, or
 /// what was kept.</summary>
 public string Current => chosen ?? settings.Color;
 

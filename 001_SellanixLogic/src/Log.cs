@@ -39,7 +39,7 @@ public sealed class Log
             {
                 var path = FilePath;
                 Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-                // Once the file passes 4 MiB it is dropped and started over, so the log keeps no
+                // Once the file passes 2 MiB it is dropped and started over, so the log keeps no
                 // more than about that plus one line.
                 if (File.Exists(path) && new FileInfo(path).Length > 2 << 20)
                 {

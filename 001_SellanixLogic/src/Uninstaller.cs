@@ -9,7 +9,7 @@ public sealed record UninstallPlan(IReadOnlyList<string> Removes,
 /// <summary>
 /// Takes Sellanix out of the computer. It removes the shortcuts, the build's
 /// work folder, the uninstall entry and the launcher's settings. It keeps the
-/// pilot's game folders and saves.
+/// player's game folders and saves.
 ///
 /// On Windows the Setup program's own files are deleted by a windowless
 /// command line that waits for the Setup program to exit first, because its
@@ -174,6 +174,6 @@ public sealed class Uninstaller
             foreach (var f in OwnFolders) c += $" & rmdir /s /q \"{Path.Combine(d, f)}\" 2>nul";
         // Plain rmdir without /s fails on a folder that still holds anything, so the folder goes
         // only when empty.
-        return c + $" & rmdir \"{d}\" 2>nul";   // empty only: the pilot's own files stay.
+        return c + $" & rmdir \"{d}\" 2>nul";   // empty only: the player's own files stay.
     }
 }
