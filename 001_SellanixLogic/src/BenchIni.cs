@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 using System.Text;
 
 namespace Sellanix.Logic;
@@ -53,22 +54,22 @@ public static class GameJob
         if (!OperatingSystem.IsWindows()) return;
         var job = CreateJobObject(IntPtr.Zero, null);
         var info = new JobObjectExtendedLimitInformation { BasicLimitInformation = new() { LimitFlags = KillOnJobClose } };
-        var size = System.Runtime.InteropServices.Marshal.SizeOf<JobObjectExtendedLimitInformation>();
-        var ptr = System.Runtime.InteropServices.Marshal.AllocHGlobal(size);
+        var size = Marshal.SizeOf<JobObjectExtendedLimitInformation>();
+        var ptr = Marshal.AllocHGlobal(size);
         try
         {
-            System.Runtime.InteropServices.Marshal.StructureToPtr(info, ptr, false);
+            Marshal.StructureToPtr(info, ptr, false);
             // The job's handle is never closed here: it closes with the program, and takes the game with it.
             if (job != IntPtr.Zero && SetInformationJobObject(job, ExtendedLimitInformation, ptr, (uint)size))
                 AssignProcessToJobObject(job, process.Handle);
         }
-        finally { System.Runtime.InteropServices.Marshal.FreeHGlobal(ptr); }
+        finally { Marshal.FreeHGlobal(ptr); }
     }
 
     const int ExtendedLimitInformation = 9;
     const uint KillOnJobClose = 0x2000;
 
-    [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
+    [StructLayout(LayoutKind.Sequential)]
     struct JobObjectBasicLimitInformation
     {
         public long PerProcessUserTimeLimit, PerJobUserTimeLimit;
@@ -79,7 +80,7 @@ public static class GameJob
         public uint PriorityClass, SchedulingClass;
     }
 
-    [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
+    [StructLayout(LayoutKind.Sequential)]
     struct JobObjectExtendedLimitInformation
     {
         public JobObjectBasicLimitInformation BasicLimitInformation;
@@ -87,12 +88,12 @@ public static class GameJob
         public UIntPtr ProcessMemoryLimit, JobMemoryLimit, PeakProcessMemoryUsed, PeakJobMemoryUsed;
     }
 
-    [System.Runtime.InteropServices.DllImport("kernel32", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+    [DllImport("kernel32", CharSet = CharSet.Unicode)]
     static extern IntPtr CreateJobObject(IntPtr attributes, string? name);
 
-    [System.Runtime.InteropServices.DllImport("kernel32")]
+    [DllImport("kernel32")]
     static extern bool SetInformationJobObject(IntPtr job, int infoClass, IntPtr info, uint length);
 
-    [System.Runtime.InteropServices.DllImport("kernel32")]
+    [DllImport("kernel32")]
     static extern bool AssignProcessToJobObject(IntPtr job, IntPtr process);
 }

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 using System.Text.Json;
 
 namespace Sellanix.Logic;
@@ -476,23 +477,23 @@ public sealed class Benchmark : IBenchmarkRunner
         try
         {
             // dmSize has to be set before the call. Mode -1 asks Windows for the current settings.
-            var dm = new DEVMODE { dmSize = (short)System.Runtime.InteropServices.Marshal.SizeOf<DEVMODE>() };
+            var dm = new DEVMODE { dmSize = (short)Marshal.SizeOf<DEVMODE>() };
             return EnumDisplaySettings(null!, -1, ref dm) ? dm.dmDisplayFrequency : 0;
         }
         catch { return 0; }
     }
 
-    [System.Runtime.InteropServices.DllImport("user32", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+    [DllImport("user32", CharSet = CharSet.Unicode)]
     private static extern bool EnumDisplaySettings(string device, int mode, ref DEVMODE dm);
 
-    [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     private struct DEVMODE
     {
-        [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.ByValTStr, SizeConst = 32)] public string dmDeviceName;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string dmDeviceName;
         public short dmSpecVersion, dmDriverVersion, dmSize, dmDriverExtra;
         public int dmFields, dmPositionX, dmPositionY, dmDisplayOrientation, dmDisplayFixedOutput;
         public short dmColor, dmDuplex, dmYResolution, dmTTOption, dmCollate;
-        [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.ByValTStr, SizeConst = 32)] public string dmFormName;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string dmFormName;
         public short dmLogPixels; public int dmBitsPerPel, dmPelsWidth, dmPelsHeight, dmDisplayFlags, dmDisplayFrequency;
     }
 

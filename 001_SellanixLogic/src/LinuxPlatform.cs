@@ -295,7 +295,7 @@ public sealed class LinuxPlatform : PlatformBase {
 	/// <summary>See <see cref="PlatformBase.HasOtherName"/>. nlink sits at byte 16 of struct stat on x86-64;
 	/// off x86-64 answer false.</summary>
 	public override bool HasOtherName(string file) {
-		if (RuntimeInformation.ProcessArchitecture is not System.Runtime.InteropServices.Architecture.X64) return false;
+		if (RuntimeInformation.ProcessArchitecture is not Architecture.X64) return false;
 		try {
 			var buffer = new byte[256];
 			// A count above 1 means another hard link shares the file; the 256-byte buffer is

@@ -1,3 +1,5 @@
+using System.Text.RegularExpressions;
+
 namespace Sellanix.Logic;
 
 /// <summary>
@@ -35,9 +37,9 @@ public static class Report
             // A leading slash is kept in the pattern only when the folder has one, so a rooted
             // path matches as a rooted path.
             var pattern = (folder.StartsWith("\\") || folder.StartsWith("/") ? @"[\\/]+" : "")
-                + string.Join(@"[\\/]+", parts.Select(System.Text.RegularExpressions.Regex.Escape)) + @"(?![\p{L}\p{N}])";
-            text = System.Text.RegularExpressions.Regex.Replace(text, pattern, "%USERPROFILE%",
-                System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+                + string.Join(@"[\\/]+", parts.Select(Regex.Escape)) + @"(?![\p{L}\p{N}])";
+            text = Regex.Replace(text, pattern, "%USERPROFILE%",
+                RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
         }
         return text;
     }

@@ -1,4 +1,6 @@
 #pragma warning disable CS1591
+using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
@@ -330,11 +332,11 @@ public sealed class Saves
                 {
                     try
                     {
-                        var sc = shellType.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, shell, new object[] { lnk })!;
-                        var target = sc.GetType().InvokeMember("TargetPath", System.Reflection.BindingFlags.GetProperty, null, sc, null) as string;
+                        var sc = shellType.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { lnk })!;
+                        var target = sc.GetType().InvokeMember("TargetPath", BindingFlags.GetProperty, null, sc, null) as string;
                         // Each shortcut object is released at once so COM references do not pile
                         // up across hundreds of shortcuts.
-                        System.Runtime.InteropServices.Marshal.FinalReleaseComObject(sc);
+                        Marshal.FinalReleaseComObject(sc);
                         if (target != null && target.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) && File.Exists(target)) found.Add(target);
                     }
                     catch (Exception) { }
@@ -344,7 +346,7 @@ public sealed class Saves
         catch (Exception) { }
         finally
         {
-            if (shell != null) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(shell);
+            if (shell != null) Marshal.FinalReleaseComObject(shell);
         }
         return found;
     }

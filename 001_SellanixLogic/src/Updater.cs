@@ -37,7 +37,7 @@ namespace Sellanix.Logic
         /// <summary>
         /// How long a new launcher may take to show itself before the hand-over is called off.
         /// </summary>
-        public System.TimeSpan HandoverLimit { get; set; } = System.TimeSpan.FromSeconds(30);
+        public TimeSpan HandoverLimit { get; set; } = TimeSpan.FromSeconds(30);
 
         /// <summary>Set while the session is ending: a launcher that did not start is then not put back.</summary>
         public bool SessionEnding { get; set; }
