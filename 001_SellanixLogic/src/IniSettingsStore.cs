@@ -16,7 +16,7 @@ internal sealed class IniSettingsStore : ISettingsStore {
 	private readonly object gate = new();
 
 	/// <summary>The key a setting is stored under in the file. An unknown name keeps its name.</summary>
-	private static string KeyOf(string name) => name switch { "GameFolder" => "out", "Language" => "language", "Dlss" => "dlss", _ => name };
+	private static string KeyOf(string name) => name switch { SettingNames.GameFolder => "out", SettingNames.Language => "language", SettingNames.Dlss => "dlss", _ => name };
 
 	/// <summary>
 	/// A missing file reads as no settings. Other read errors read as none too, except for Set, which must not
