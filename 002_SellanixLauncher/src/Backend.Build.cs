@@ -383,11 +383,11 @@ public sealed partial class Backend
 
         // A local copy of the release is taken so the Push closure and the download keep the
         // release seen here.
-        var release2 = release;
+        var offered = release;
         // Prefers the whole-set size; when it is zero, falls back to code plus base. The shift by
         // 20 turns bytes into whole MB, e.g. 1,610,612,736 bytes gives 1536.
-        var sizeMb = (release2.ToolsSize > 0 ? release2.ToolsSize : release2.ToolsCodeSize + release2.ToolsBaseSize) >> 20;
-        var eyebrow = workKind == "update" ? $"Updating to {release2.Tag}" : "Building your game";
+        var sizeMb = (offered.ToolsSize > 0 ? offered.ToolsSize : offered.ToolsCodeSize + offered.ToolsBaseSize) >> 20;
+        var eyebrow = workKind == "update" ? $"Updating to {offered.Tag}" : "Building your game";
         var lastPush = DateTime.MinValue;
 
         void Push(ToolsStep step, double frac)
@@ -407,7 +407,7 @@ public sealed partial class Backend
         Push(ToolsStep.Downloading, 0);
         Go("work");
 
-        await ti.UpdateAsync(http, release2, token);
+        await ti.UpdateAsync(http, offered, token);
         Sfx("success");
     }
 

@@ -65,9 +65,9 @@ public sealed partial class Backend
             // The game's own save folder if there is one, otherwise the game folder.
             var game = GameDir;
             if (game is null) { Toast("There is no game folder yet. Build the game first.", null); return; }
-            var aFile = new Sellanix.Logic.Saves(ctx).SellanixFolder(game);
+            var saveFolder = new Sellanix.Logic.Saves(ctx).SellanixFolder(game);
             // Falls back to the game folder when the game has not made its own save folder yet.
-            OpenPlace(Directory.Exists(aFile) ? aFile : game);
+            OpenPlace(Directory.Exists(saveFolder) ? saveFolder : game);
         });
         On("saves.backups", _ =>
         {

@@ -14,15 +14,15 @@ public sealed partial class Backend
 {
     public void OnMessage(string json, string[] files)
     {
-        JsonNode? M;
-        try { M = JsonNode.Parse(json); }
+        JsonNode? m;
+        try { m = JsonNode.Parse(json); }
         catch
         {
             Log.Write("bad message " + (json.Length > 200 ? json.Substring(0, 200) + "..." : json));
             return;
         }
         // Anything that is not an object with a string "t" is not a command and is dropped.
-        if (M is not JsonObject || M["t"] is not JsonValue tv || !tv.TryGetValue<string>(out var t))
+        if (m is not JsonObject || m["t"] is not JsonValue tv || !tv.TryGetValue<string>(out var t))
         {
             Log.Write("bad message (not a command)");
             return;
@@ -35,7 +35,7 @@ public sealed partial class Backend
                     Guarded("ready", () => Task.Run(OnReady));
                     break;
                 case "win":
-                    switch ((string?)M["a"])
+                    switch ((string?)m["a"])
                     {
                         case "min": host.Minimize(); break;
                         case "max": host.ToggleMaximize(); break;
@@ -43,21 +43,21 @@ public sealed partial class Backend
                     }
                     break;
                 case "log":
-                    Log.Write("page: " + (string?)M["s"]);
+                    Log.Write("page: " + (string?)m["s"]);
                     break;
                 case "pick":
-                    OnPick((string?)M["kind"] == "folder");
+                    OnPick((string?)m["kind"] == "folder");
                     break;
                 case "drop":
                     if (files.Length != 0) Intake(files[0]);
                     break;
                 case "cmd":
-                    string c = (string?)M["c"] ?? "";
+                    string c = (string?)m["c"] ?? "";
                     // A colour message is handled here and can still reach a registered handler
                     // below.
-                    if (c == "color") ColorArrived(M);
+                    if (c == "color") ColorArrived(m);
                     if (cmds.TryGetValue(c, out var h))
-                        Task.Run(() => { try { h(M, files); } catch (Exception e) { Log.Write("cmd " + c + ": " + e); Toast("Something went wrong: " + H(e.Message), "error"); } });
+                        Task.Run(() => { try { h(m, files); } catch (Exception e) { Log.Write("cmd " + c + ": " + e); Toast("Something went wrong: " + H(e.Message), "error"); } });
                     else Log.Write("unhandled cmd " + c);
                     break;
             }
@@ -141,9 +141,9 @@ public sealed partial class Backend
 
     private void RegisterGameOpts()
     {
-        On("gopt.choose", M =>
+        On("gopt.choose", m =>
         {
-            string key = (string?)M["key"] ?? "";
+            string key = (string?)m["key"] ?? "";
             if (!CanChangeGame(out var file) || GameOptionsSchema.ByKey(key) is not { } row) return;
             int now = file.Get(key);
             string text = H(row.Help ?? "") + (row.Restart ? "<br><span style=\"color:var(--text3)\">Takes effect the next time the game starts.</span>" : "");
@@ -166,19 +166,19 @@ public sealed partial class Backend
             }
             Choice(row.Name, text, "gopt.set", choices.Select(c => (c.Value.ToString(), c.Label, (string?)null, c.Value == now)), "Choose", key);
         });
-        On("gopt.set", M =>
+        On("gopt.set", m =>
         {
             // Replies from the choice dialog carry the key in ctx; direct calls may send key
             // instead.
-            string key = (string?)M["ctx"] ?? (string?)M["key"] ?? "";
-            string? id = (string?)M["id"] ?? M["value"]?.ToString();
+            string key = (string?)m["ctx"] ?? (string?)m["key"] ?? "";
+            string? id = (string?)m["id"] ?? m["value"]?.ToString();
             if (!int.TryParse(id, out int v)) return;
             SetGameOption(key, v);
         });
-        On("gopt.value", M =>
+        On("gopt.value", m =>
         {
-            string key = (string?)M["key"] ?? "";
-            if (M["value"] is { } value && int.TryParse(value.ToString(), out int v))
+            string key = (string?)m["key"] ?? "";
+            if (m["value"] is { } value && int.TryParse(value.ToString(), out int v))
                 SetGameOption(key, v);
         });
     }

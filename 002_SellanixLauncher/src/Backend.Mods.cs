@@ -73,7 +73,7 @@ public sealed partial class Backend
                 string key = CardKey(c);
                 gbDetails.TryGetValue(key, out GbDetails? d);
                 bool kit = Kits.Find(c.Wip, c.Id) is not null;
-                InstalledMod? mine_ = installed.FirstOrDefault(i =>
+                InstalledMod? have = installed.FirstOrDefault(i =>
                     i.Id == c.Id && i.Wip == c.Wip);
 
                 string state;
@@ -82,9 +82,9 @@ public sealed partial class Backend
                 // starting once it is installed. Update is only worked out when details are
                 // cached, so a card whose details were never fetched shows on or off even if a
                 // newer file exists.
-                if (mine_ is null && d is not null && d.Files.Count == 0) state = "page";
-                else if (kit) state = mine_ is null ? "kit" : "start";
-                else if (mine_ is null) state = "get";
+                if (have is null && d is not null && d.Files.Count == 0) state = "page";
+                else if (kit) state = have is null ? "kit" : "start";
+                else if (have is null) state = "get";
                 else if (d is not null && game is not null
                     && new GameBananaInstaller(ctx).State(game, c, d).Newer) state = "update";
                 else state = mine.Any(m => Ours(m, c) && m.On) ? "on" : "off";
@@ -106,7 +106,7 @@ public sealed partial class Backend
                     ["img"] = c.ThumbUrl is { } t && t.StartsWith("https://", StringComparison.Ordinal) ? t : null,
                     ["desc"] = d is null ? null : Describe(d, kit),
                     ["page"] = c.Page is { } p && p.StartsWith("https://", StringComparison.Ordinal) ? p : null,
-                    ["removable"] = !kit && mine_ is not null && state != "busy",
+                    ["removable"] = !kit && have is not null && state != "busy",
                 });
             }
             // An empty list is worth a note only once the first page has arrived and no fetch

@@ -247,10 +247,10 @@ public sealed partial class Backend
 		}
 
 		// Clear what an earlier run left in the mods folder, unless a seed is being made now.
-		var tune = GameDir;
+		var game = GameDir;
 		// Leftovers are skipped while randoMaking is nonzero, so the files of a seed being made
 		// are not cleared.
-		if (tune is not null && Volatile.Read(ref randoMaking) == 0) Rando.LeftOvers(Mods.FolderOf(tune));
+		if (game is not null && Volatile.Read(ref randoMaking) == 0) Rando.LeftOvers(Mods.FolderOf(game));
 
 		await RandoLoadSchema();
 		SendRando(withSchema: true);

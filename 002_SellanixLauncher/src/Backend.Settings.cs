@@ -87,8 +87,8 @@ public sealed partial class Backend
 
     private string VersionsLine(string? game)
     {
-        var game2 = game is null ? "not built" : Game.BuiltVersion(game) ?? "unknown";
-        return $"launcher v0.8.5.2.1 · tools {new Tools(ctx).InstalledVersion ?? "none"} · game {game2}";
+        var built = game is null ? "not built" : Game.BuiltVersion(game) ?? "unknown";
+        return $"launcher v0.8.5.2.1 · tools {new Tools(ctx).InstalledVersion ?? "none"} · game {built}";
     }
 
     private bool HasShortcut(ShortcutPlace place)

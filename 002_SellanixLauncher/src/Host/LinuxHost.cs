@@ -37,13 +37,13 @@ public sealed class LinuxHost : IHost
                 Task.Run(() => Message?.Invoke("{\"t\":\"win\",\"a\":\"close\"}", []));
                 return true;
             });
-        String icon = Path.Combine(AppContext.BaseDirectory, "sellanix.png");
+        string icon = Path.Combine(AppContext.BaseDirectory, "sellanix.png");
         if (File.Exists(icon)) win.SetIconFile(icon);
     }
 
     Stream Serve(object sender, string scheme, string url, out string contentType)
     {
-        String path = url[(url.IndexOf("://", StringComparison.Ordinal) + 3)..];
+        string path = url[(url.IndexOf("://", StringComparison.Ordinal) + 3)..];
         path = path[(path.IndexOf('/') is var i && i >= 0 ? i : path.Length)..];
         var hit = content.Get(path);
         // A miss still returns an empty text/plain stream rather than null, so every request to
@@ -52,12 +52,12 @@ public sealed class LinuxHost : IHost
         contentType = "text/plain"; return new MemoryStream(Array.Empty<byte>());
     }
 
-    readonly List<String> early = new();
+    readonly List<string> early = new();
 
     void OnMessage(string json)
     {
         // Messages posted before the page reports {"t":"ready"} wait in the queue until then.
-        var files = new List<String>();
+        var files = new List<string>();
         if (drops)
             foreach (Match m in Regex.Matches(json, "\"file://([^\"]+)\"")) files.Add(Uri.UnescapeDataString(m.Groups[1].Value));
         // The queue is flushed in arrival order only on the first ready; a later ready finds it
@@ -114,7 +114,7 @@ public sealed class LinuxHost : IHost
 
     public string? PickFolder(string title)
     {
-        String[]? f = win.ShowOpenFolder(title, null, false);
+        string[]? f = win.ShowOpenFolder(title, null, false);
         return f is { Length: > 0 } ? f[0] : null;
     }
 }
