@@ -468,7 +468,7 @@ public sealed partial class Backend
             // "done".
             var (cls, right) = build is null ? ("", p is not null ? BuildClock.About(p.Low, p.High) : "")
                 : k < cur || build.Value.Tracker.DoneFolder is not null ? ("d", build.Value.Tracker.StageSeconds.TryGetValue(row.Id, out var s) ? BuildClock.Span(TimeSpan.FromSeconds(s)) : "done")
-                : k == cur ? ("n", build.Value.Tracker.Plan is { } plan && row.Id == "compile" ? $"{build.Value.Tracker.FilesBuilt} of {plan.Item1} files"
+                : k == cur ? ("n", build.Value.Tracker.Plan is { } plan && row.Id == "compile" ? $"{build.Value.Tracker.FilesBuilt} of {plan.Changed} files"
                                    : build.Value.Tracker.StageProgress > 0 ? $"{(int)(build.Value.Tracker.StageProgress * 100)} %" : "now")
                 : ("", p is not null ? BuildClock.About(p.Low, p.High) : "");
             // The graphics card's name is added only to a shaders row still to come that already

@@ -110,7 +110,7 @@ public sealed partial class Backend
             if ((string?)m["id"] != "yes" || !Answered(ref uninstallKey, m)) return;
             Log.Write("uninstall from Settings");
             try { new Sellanix.Logic.Uninstaller(ctx).Run(); }
-            catch (Exception e) { Log.Write("uninstall: " + e); Toast("Sellanix could not be removed: " + Backend.H(e.Message), "error"); return; }
+            catch (Exception e) { Log.Write("uninstall: " + e); Toast("Sellanix could not be removed: " + H(e.Message), "error"); return; }
             // The window closes only after the uninstall returned; on failure the app stays open
             // and says why.
             host.Close();
@@ -252,7 +252,7 @@ public sealed partial class Backend
                 ["button"] = "Update",
                 ["act"] = "update"
             };
-            home.Add(new JsonObject { ["html"] = "<b>Play " + Backend.H(version?.TrimStart('v') ?? "it") + " first</b>", ["act"] = "playold" });
+            home.Add(new JsonObject { ["html"] = "<b>Play " + H(version?.TrimStart('v') ?? "it") + " first</b>", ["act"] = "playold" });
             home.Add(new JsonObject { ["html"] = "See all changes", ["act"] = "open:changes" });
             state["pill"] = new JsonObject { ["text"] = "Update ready", ["dot"] = "amber", ["act"] = "update" };
         }
@@ -287,10 +287,10 @@ public sealed partial class Backend
         // If a randomizer seed is on, say so.
         var seedOn = folder is null ? null : RandoSeedOn(folder);
         if (seedOn is not null)
-            home.Add(new JsonObject { ["html"] = "<b>&#9670; Randomizer seed " + Backend.H(seedOn) + "</b> is on", ["act"] = "go:rando" });
+            home.Add(new JsonObject { ["html"] = "<b>&#9670; Randomizer seed " + H(seedOn) + "</b> is on", ["act"] = "go:rando" });
         ((JsonObject)state["home"]!)["links"] = home;
         // What is new in the latest release.
-        var notes = (System.Collections.Generic.IReadOnlyList<Sellanix.Logic.NewInItem>?)release?.NewIn;
+        var notes = release?.NewIn;
         if (notes is { Count: > 0 })
         {
             var items = new JsonArray();
@@ -299,7 +299,7 @@ public sealed partial class Backend
             {
                 ["title"] = "New in " + release!.Tag.TrimStart('v'),
                 ["items"] = items,
-                ["more"] = (bool?)(release.PageUrl != null) ?? false
+                ["more"] = release.PageUrl != null
             };
         }
         AddSettingsState(state);

@@ -147,7 +147,7 @@ public sealed partial class Backend
             if (!CanChangeGame(out var file) || GameOptionsSchema.ByKey(key) is not { } row) return;
             int now = file.Get(key);
             string text = H(row.Help ?? "") + (row.Restart ? "<br><span style=\"color:var(--text3)\">Takes effect the next time the game starts.</span>" : "");
-            IEnumerable<GameOptionChoice> choices = file.ChoicesOf(key).AsEnumerable();
+            IEnumerable<GameOptionChoice> choices = file.ChoicesOf(key);
             if (key == "dlss")
             {
                 bool dlss = Gpus.HasNvidia() && new Game(ctx).HasDlss(GameDir);
@@ -314,7 +314,7 @@ public sealed partial class Backend
             media = null;
             mediaFrom = null;
             // The source is disposed after the field is cleared so no new reader picks it up.
-            if (gone is not null) ((IDisposable)gone.Source).Dispose();
+            if (gone is not null) gone.Source.Dispose();
             SendMedia();
             return false;
         }
@@ -338,7 +338,7 @@ public sealed partial class Backend
             // The version tells the page its cached art and sounds are stale and must be fetched
             // again.
             mediaVersion++;
-            if (old is not null) ((IDisposable)old.Source).Dispose();
+            if (old is not null) old.Source.Dispose();
             Task.Run(() =>
             {
                 try
@@ -354,7 +354,7 @@ public sealed partial class Backend
         {
             Log.Write("media from " + path + ": " + x.Message);
             // A source opened here and not put in use is closed again.
-            if (source is not null && media?.Source != source) ((IDisposable)source).Dispose();
+            if (source is not null && media?.Source != source) source.Dispose();
             // On failure the previous media, if any, stays in use; the page is only told when
             // nothing is loaded.
             if (media is null) SendMedia();

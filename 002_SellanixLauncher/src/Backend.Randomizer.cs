@@ -22,9 +22,8 @@ public sealed partial class Backend
         RandoCheckSoon();
         var preset = sc.Presets.First(x => x.Id == id);
         var gap = sc.Gaps(preset.Settings);
-        // Each gap is shown as "name is value (setting needs a newer OOTRR)", from Item1, Item3
-        // and Item2 in that order.
-        Toast("Settings: <b>" + H(preset.Name) + "</b>" + (gap.Count == 0 ? "" : " · " + H(string.Join("; ", gap.Select(g => g.Item1 + " is " + g.Item3 + " (" + g.Item2 + " needs a newer OOTRR)")))));
+        // Each gap is shown as "label is default (value needs a newer OOTRR)".
+        Toast("Settings: <b>" + H(preset.Name) + "</b>" + (gap.Count == 0 ? "" : " · " + H(string.Join("; ", gap.Select(g => g.Label + " is " + g.Default + " (" + g.Value + " needs a newer OOTRR)")))));
         SendRando(false);
     }
 
@@ -32,7 +31,7 @@ public sealed partial class Backend
     {
         // Unknown keys leave the cosmetics as they were; a missing value for music, sfx or colors
         // becomes "off", and the title is on only for exactly "on".
-        var c = randoChoices!.Cosmetics;
+        var c = randoChoices.Cosmetics;
         randoChoices.Cosmetics = (key switch
         {
             "music" => c with { Music = value ?? "off" },
@@ -45,7 +44,7 @@ public sealed partial class Backend
         SendRando(false);
     }
 
-    // A settings string is read into the options; what the server says about it is shown, not guessed at.
+    // A settings string is read into the options; what OOTRR says about it is shown, not guessed at.
     private async Task RandoDecode(string? text)
     {
         var sc = randoSchema;
@@ -117,7 +116,7 @@ public sealed partial class Backend
     private async Task RandoMakeOne(RandoSchema s, string game)
     {
         // A seed number the user left blank is picked here.
-        if (randoChoices!.Seed.Length == 0)
+        if (randoChoices.Seed.Length == 0)
         {
             randoChoices.Seed = Randomizer.RandomSeed();
         }
@@ -126,7 +125,7 @@ public sealed partial class Backend
         {
             // The options are deep-cloned under the lock so a preset, a decode or an edit arriving
             // while the seed is made cannot change the values being sent.
-            values = (JsonObject)randoValues!.DeepClone();
+            values = (JsonObject)randoValues.DeepClone();
         }
         // Checks share randoCheckGate, so this one waits for any check already running instead of
         // racing it.
@@ -180,16 +179,16 @@ public sealed partial class Backend
                 }, cts.Token, madePreset);
 
                 // Other seeds that are on and change some of the same files are named.
-                var same = done.Shared.Where(x => x.Item3).ToList();
+                var same = done.Shared.Where(x => x.Wins).ToList();
                 var shown = "<b>&#9670;</b> Seed <b>" + H(done.Seed.Seed) + "</b> is on · start a <b>new game</b> in an empty file";
                 if (same.Count > 0)
                 {
-                    shown += " · " + H(string.Join(", ", same.Select(x => x.Item1))) + " " + (same.Count == 1 ? "changes" : "change") + " some of the same files and " + (same.Count == 1 ? "wins" : "win") + " them (Mods page)";
+                    shown += " · " + H(string.Join(", ", same.Select(x => x.Name))) + " " + (same.Count == 1 ? "changes" : "change") + " some of the same files and " + (same.Count == 1 ? "wins" : "win") + " them (Mods page)";
                 }
                 Toast(shown, "success");
                 Sfx("success");
                 // A new seed number for next time, unless the user has typed another meanwhile.
-                if (randoChoices!.Seed == seedId)
+                if (randoChoices.Seed == seedId)
                 {
                     randoChoices.Seed = Randomizer.RandomSeed();
                 }

@@ -16,12 +16,12 @@ public sealed partial class Backend
 		OnAsync("rando.open", _ => RandoOpen());
 		OnAsync("rando.install", _ => RandoInstallAsk());
 		// Only the "go" button starts the download; any other answer ends with nothing done.
-		OnAsync("rando.install.go", m => (string?)m!["id"] == "go" ? RandoInstall() : Task.CompletedTask);
-		On("rando.set", m => RandoSet((string?)m!["id"], m!["value"]));
-		On("rando.pick", m => RandoSet((string?)m!["ctx"], JsonValue.Create((string?)m!["id"])));
-		On("rando.preset", m => RandoPreset((string?)m!["id"]));
-		On("rando.preset.pick", m => RandoPreset((string?)m!["id"]));
-		On("rando.cos.pick", m => RandoCos((string?)m!["ctx"], (string?)m!["id"]));
+		OnAsync("rando.install.go", m => (string?)m["id"] == "go" ? RandoInstall() : Task.CompletedTask);
+		On("rando.set", m => RandoSet((string?)m["id"], m["value"]));
+		On("rando.pick", m => RandoSet((string?)m["ctx"], JsonValue.Create((string?)m["id"])));
+		On("rando.preset", m => RandoPreset((string?)m["id"]));
+		On("rando.preset.pick", m => RandoPreset((string?)m["id"]));
+		On("rando.cos.pick", m => RandoCos((string?)m["ctx"], (string?)m["id"]));
 		On("rando.reset", _ =>
 		{
 			if (randoSchema is { } s)
@@ -32,34 +32,34 @@ public sealed partial class Backend
 			}
 			SendRando();
 		});
-		On("rando.seed", m => RandoSeedText((string?)m!["text"] ?? ""));
+		On("rando.seed", m => RandoSeedText((string?)m["text"] ?? ""));
 		On("rando.reseed", _ =>
 		{
 			randoChoices.Seed = Randomizer.RandomSeed();
 			RandoKeep();
 			SendRando();
 		});
-		On("rando.cos", m => RandoCos((string?)m!["key"], (string?)m!["value"]));
-		OnAsync("rando.decode", m => RandoDecode((string?)m!["text"] ?? ""));
+		On("rando.cos", m => RandoCos((string?)m["key"], (string?)m["value"]));
+		OnAsync("rando.decode", m => RandoDecode((string?)m["text"] ?? ""));
 		OnAsync("rando.make", _ => RandoMake());
 		// Cancel can throw when the source has already been disposed; that is ignored because
 		// stopping is all that is wanted.
 		On("rando.stop", _ => { try { randoCts?.Cancel(); } catch { } });
-		On("rando.use", m => RandoSeedDo((string?)m!["id"], "use"));
+		On("rando.use", m => RandoSeedDo((string?)m["id"], "use"));
 		On("rando.off", _ => RandoAllOff());
-		On("rando.remove", m => RandoSeedDo((string?)m!["id"], "remove"));
-		On("rando.copy", m => RandoSeedDo((string?)m!["id"], "copy"));
-		On("rando.folder", m => RandoSeedDo((string?)m!["id"], "folder"));
+		On("rando.remove", m => RandoSeedDo((string?)m["id"], "remove"));
+		On("rando.copy", m => RandoSeedDo((string?)m["id"], "copy"));
+		On("rando.folder", m => RandoSeedDo((string?)m["id"], "folder"));
 		On("rando.spoiler", m =>
 		{
-			var id = (string?)m!["id"];
+			var id = (string?)m["id"];
 			if (RandoFind(id) is null) return;
 			Ask("Open the spoiler log?", "<p>It lists where every item of this seed is, and one way through the game. Open it only if you want to know.</p>",
 				"rando.spoiler.go", [("no", "Keep it closed", false), ("go", "Open it", true)], id);
 		});
 		On("rando.spoiler.go", m =>
 		{
-			if ((string?)m!["id"] == "go") RandoSeedDo((string?)m!["ctx"], "spoiler");
+			if ((string?)m["id"] == "go") RandoSeedDo((string?)m["ctx"], "spoiler");
 		});
 		On("rando.page", _ => OpenLink("https://github.com/ootrando/ootrr"));
 	}
@@ -77,7 +77,7 @@ public sealed partial class Backend
 			["tool"] = new JsonObject
 			{
 				["have"] = tool.Have,
-				["version"] = "0.8.2",
+				["version"] = Randomizer.Version,
 				["size"] = Size(tool.File.Size),
 				["busy"] = randoToolBusy,
 				["frac"] = randoToolFrac,
@@ -332,7 +332,7 @@ public sealed partial class Backend
 			randoToolLine = "Reading its settings";
 			SendRando();
 			await RandoLoadSchema();
-			Toast("<b>&#9670;</b> The randomizer is ready · OOTRR " + H("0.8.2"), "success");
+			Toast("<b>&#9670;</b> The randomizer is ready · OOTRR " + H(Randomizer.Version), "success");
 			Sfx("success");
 		}
 		catch (Exception ex) when (ex is OotrrException or HttpRequestException or IOException or UnauthorizedAccessException or InvalidOperationException or TaskCanceledException or NoRoomException or InvalidDataException)
@@ -362,7 +362,7 @@ public sealed partial class Backend
 			var raw = (value as JsonValue)?.TryGetValue<string>(out var s) == true ? s : value?.ToJsonString() ?? "";
 			Toast(set.IsLive(raw)
 				? "That value does not fit " + H(set.Label) + "."
-				: "OOTRR " + H("0.8.2") + " cannot apply <b>" + H(RandoSchema.Show(set, value)) + "</b> for " + H(set.Label) + " yet.", "error");
+				: "OOTRR " + H(Randomizer.Version) + " cannot apply <b>" + H(RandoSchema.Show(set, value)) + "</b> for " + H(set.Label) + " yet.", "error");
 			SendRando();
 			return;
 		}

@@ -88,7 +88,7 @@ public sealed partial class Backend
     private string VersionsLine(string? game)
     {
         var built = game is null ? "not built" : Game.BuiltVersion(game) ?? "unknown";
-        return $"launcher v0.8.5.2.1 · tools {new Tools(ctx).InstalledVersion ?? "none"} · game {built}";
+        return $"launcher {BuildInfo.Version} · tools {new Tools(ctx).InstalledVersion ?? "none"} · game {built}";
     }
 
     private bool HasShortcut(ShortcutPlace place)
@@ -252,7 +252,7 @@ public sealed partial class Backend
         // be overwritten.
         if (steam.Running(root))
         {
-            Toast(H("Close Steam first. Steam writes its own list of shortcuts when it closes, and would take this change away again."), "error");
+            Toast(H(SteamLibrary.CloseFirst), "error");
             return;
         }
         var target = steam.ShortcutTarget(game);
@@ -279,7 +279,7 @@ public sealed partial class Backend
                 // kind is drawn on a clear canvas, and all the others are drawn on a dark one.
                 var fill = kind == "icon" ? 0.92 : kind == "logo" ? 0.96 : 0.72;
                 var canvas = Compose(apx, aw, ah, w, h, fill, kind == "logo");
-                data[kind] = Png.Encode(canvas, w, h, System.IO.Compression.CompressionLevel.Fastest);
+                data[kind] = Png.Encode(canvas, w, h, CompressionLevel.Fastest);
             }
         }
         catch (Exception e) { Log.Write("steam art: " + e.Message); }
@@ -359,7 +359,7 @@ public sealed partial class Backend
     {
         var lines = new List<string>
         {
-            "Sellanix " + VersionsLine(game) + ", " + System.Environment.OSVersion.VersionString,
+            "Sellanix " + VersionsLine(game) + ", " + Environment.OSVersion.VersionString,
             "Game folder: " + (game ?? ctx.Settings.GameFolder ?? "none") +
                 (game is not null ? " (language " + (Game.FolderLanguage(game) ?? "unknown") +
                     (new Game(ctx).HasDlss(game) ? ", with NVIDIA DLSS" : "") + ")" : ""),
@@ -374,12 +374,12 @@ public sealed partial class Backend
             lines.Add($"Mods: {mine.Count} ({mine.Count(m => m.On)} on)" + (mine.Count == 0 ? "" : ": " +
                 string.Join(", ", mine.Select(m => (m.On ? "" : "off ") + m.Rel))));
         }
-        var home = System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile);
+        var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         // The user's profile path is passed to Report.NoName so it can be taken out of the whole
         // text, and that includes the last 200 log lines.
-        return Report.NoName(string.Join(System.Environment.NewLine, lines) + System.Environment.NewLine +
-            System.Environment.NewLine + "---- setup.log's last lines ----" + System.Environment.NewLine +
-            Report.Tail(ctx.Log.ReadAll(), 200), new[] { home });
+        return Report.NoName(string.Join(Environment.NewLine, lines) + Environment.NewLine +
+            Environment.NewLine + "---- setup.log's last lines ----" + Environment.NewLine +
+            Report.Tail(ctx.Log.ReadAll(), Report.Lines), new[] { home });
     }
 
     // ---- Remastered textures.
@@ -426,7 +426,7 @@ public sealed partial class Backend
         // removed.
         if (!TexturePack.Enabled && pack.Have(game, null) != TexturePackHave.Installed)
         {
-            Toast("The remastered textures download is turned off in this build.", "error");
+            Toast(TexturePack.TurnedOff, "error");
             return;
         }
         try { packManifest = await pack.ManifestAsync(http, CancellationToken.None); }

@@ -82,7 +82,7 @@ public sealed partial class Backend
     private void RegisterBench()
     {
         On("bench", _ => BenchAsk());
-        OnAsync("bench.go", m => (string?)m!["id"] switch { "go" => RunBench(false), "helpers" => RunBench(false, helperTest: true), _ => Task.CompletedTask });
+        OnAsync("bench.go", m => (string?)m["id"] switch { "go" => RunBench(false), "helpers" => RunBench(false, helperTest: true), _ => Task.CompletedTask });
         OnAsync("bench.compare", _ => RunBench(compare: true));
         On("benchstop", _ => { try { benchCts?.Cancel(); } catch { } });
         On("benchapply", _ => ApplyBench());
@@ -196,7 +196,7 @@ public sealed partial class Backend
         // from the scenes as they would be with that answer applied.
         var help = Benchmark.RecommendHelpers(old, first.Scenes); // the helper thread test's own answer first
         var shown = help == null ? first.Scenes : Benchmark.AsRecommended(first.Scenes, help.To);
-        var recs = Benchmark.Recommend(old, shown, second?.Scenes, second == null ? ((int, string)?)null : benchSecond, Benchmark.DisplayHz());
+        var recs = Benchmark.Recommend(old, shown, second?.Scenes, second == null ? null : benchSecond, Benchmark.DisplayHz());
         if (help != null) recs.Add(help);
         benchRecs = recs;
         // A helper toggle is only shown when there is no second run, so the two columns never mix
@@ -317,7 +317,7 @@ public sealed partial class Backend
         On("forget", _ => { source = null; UseMedia(GameDir); });
         On("choose", m =>
         {
-            switch ((string?)m!["id"])
+            switch ((string?)m["id"])
             {
                 case "lang":
                 {
@@ -340,22 +340,22 @@ public sealed partial class Backend
                     break;
             }
         });
-        On("lang", m => { var l = Languages.Find((string?)m!["id"]); if (l is not null) { ctx.Settings.Language = l.Code; SendReveal(); } });
+        On("lang", m => { var l = Languages.Find((string?)m["id"]); if (l is not null) { ctx.Settings.Language = l.Code; SendReveal(); } });
         // The licence is only accepted for a "yes" that answers this very question, matched
         // through dlssKey.
-        On("dlssanswer", m => { if ((string?)m!["id"] == "yes" && Answered(ref dlssKey, m)) new Dlss(ctx).Accept(); SendReveal(); });
+        On("dlssanswer", m => { if ((string?)m["id"] == "yes" && Answered(ref dlssKey, m)) new Dlss(ctx).Accept(); SendReveal(); });
         On("screen", _ => { });
-        On("open", m => OpenThing((string?)m!["arg"] ?? ""));
+        On("open", m => OpenThing((string?)m["arg"] ?? ""));
         On("report", _ => Copy(Report.ForBuild(ctx, lastResult, runner?.Details ?? "", new Sellanix.Logic.Tools(ctx).InstalledVersion, lastFailure)));
         // The page sends volumes from 0 to 1; they are stored as percentages, 0.4 and 0.7 by
         // default, so 0.4 becomes 40.
-        On("sound", m => { ctx.Settings.MusicVolume = (int)Math.Round(((double?)m!["music"] ?? 0.4) * 100); ctx.Settings.SoundVolume = (int)Math.Round(((double?)m!["sfx"] ?? 0.7) * 100); ctx.Settings.Muted = (bool?)m!["muted"] ?? false; });
+        On("sound", m => { ctx.Settings.MusicVolume = (int)Math.Round(((double?)m["music"] ?? 0.4) * 100); ctx.Settings.SoundVolume = (int)Math.Round(((double?)m["sfx"] ?? 0.7) * 100); ctx.Settings.Muted = (bool?)m["muted"] ?? false; });
         colorChoice = new Sellanix.Logic.LauncherColorChoice(ctx.Settings);
         On("color", _ => colorChoice.Keep());
-        On("closeanswer", m => { if ((string?)m!["id"] == "yes") { StopEverything(); host.Close(); } });
+        On("closeanswer", m => { if ((string?)m["id"] == "yes") { StopEverything(); host.Close(); } });
         // Any answer but "yes" just closes the window; "yes" only uninstalls when it answers this
         // very question.
-        On("uninstallanswer", m => { if ((string?)m!["id"] != "yes") host.Close(); else if (Answered(ref uninstallKey, m)) { new Sellanix.Logic.Uninstaller(ctx).Run(); host.Close(); } });
+        On("uninstallanswer", m => { if ((string?)m["id"] != "yes") host.Close(); else if (Answered(ref uninstallKey, m)) { new Sellanix.Logic.Uninstaller(ctx).Run(); host.Close(); } });
         ctx.Platform.NotificationRequested += (_, n) => { Log.Write("notice: " + n.Title + " · " + n.Text); host.Attention(n.Title, n.Text); };
     }
 
