@@ -13,14 +13,14 @@ namespace Sellanix.Launcher;
 /// <summary>Everything the window needs, as small commands the UI sends and JSON it draws from.</summary>
 public sealed partial class Backend
 {
-    private readonly HttpClient http = Sellanix.Logic.Downloader.CreateHttp();
+    private readonly HttpClient http = Downloader.CreateHttp();
     private readonly StringBuilder logOut = new();
 
     private readonly Dictionary<string, Action<JsonNode, string[]>> cmds = new();
 
     // Mod Hub: what it last said, so the tab a mod was opened from can be said again on Back.
     private readonly object gameOptsGate = new();
-    private readonly Lazy<HttpClient> gbHttp = new(Sellanix.Logic.GameBanana.Create);
+    private readonly Lazy<HttpClient> gbHttp = new(GameBanana.Create);
     private readonly object modsGate = new();
     private string modsTab = "browse", modsQuery = "";
     private List<GbMod> gbCards = new();
@@ -65,7 +65,7 @@ public sealed partial class Backend
             // The game's own save folder if there is one, otherwise the game folder.
             var game = GameDir;
             if (game is null) { Toast("There is no game folder yet. Build the game first.", null); return; }
-            var saveFolder = new Sellanix.Logic.Saves(ctx).SellanixFolder(game);
+            var saveFolder = new Saves(ctx).SellanixFolder(game);
             // Falls back to the game folder when the game has not made its own save folder yet.
             OpenPlace(Directory.Exists(saveFolder) ? saveFolder : game);
         });
@@ -105,11 +105,11 @@ public sealed partial class Backend
         // Acts only on "yes" carrying the key of the prompt that asked, so a stale or repeated
         // reply does nothing.
         On("settings.dlss", m => { if ((string?)m["id"] == "yes" && Answered(ref dlssKey, m))
-            { new Sellanix.Logic.Dlss(ctx).Accept(); Toast("NVIDIA DLSS is included from the next build.", "success"); SendSettings(false); } });
+            { new Dlss(ctx).Accept(); Toast("NVIDIA DLSS is included from the next build.", "success"); SendSettings(false); } });
         On("settings.uninstall", m => {
             if ((string?)m["id"] != "yes" || !Answered(ref uninstallKey, m)) return;
             Log.Write("uninstall from Settings");
-            try { new Sellanix.Logic.Uninstaller(ctx).Run(); }
+            try { new Uninstaller(ctx).Run(); }
             catch (Exception e) { Log.Write("uninstall: " + e); Toast("Sellanix could not be removed: " + H(e.Message), "error"); return; }
             // The window closes only after the uninstall returned; on failure the app stays open
             // and says why.
@@ -149,7 +149,7 @@ public sealed partial class Backend
         if (release is null)
         { Toast("Could not reach the update server. You can still play.", "error"); return; }
         var rel = release;
-        var up = new Sellanix.Logic.Updater(ctx);
+        var up = new Updater(ctx);
         var plan = up.Plan(start.Args, rel);
         retry = () => UpdateNow(folder);
         workKind = "update";
@@ -200,10 +200,10 @@ public sealed partial class Backend
         var folder = GameDir;
         var state = new JsonObject();
         var files = new JsonArray();
-        var running = folder is not null && new Sellanix.Logic.Game(ctx).IsRunning(folder);
+        var running = folder is not null && new Game(ctx).IsRunning(folder);
         if (folder is not null)
         {
-            foreach (var s in new Sellanix.Logic.Saves(ctx).Slots(folder)
+            foreach (var s in new Saves(ctx).Slots(folder)
                          .Where(s => s.Used && s.Caption is not null)
                          .OrderByDescending(s => s.Written))
                 files.Add(new JsonObject
@@ -219,8 +219,8 @@ public sealed partial class Backend
                 });
         }
         state["files"] = files;
-        var version = folder is null ? null : Sellanix.Logic.Game.BuiltVersion(folder);
-        var update = release is null ? null : new Sellanix.Logic.Updater(ctx).State(release);
+        var version = folder is null ? null : Game.BuiltVersion(folder);
+        var update = release is null ? null : new Updater(ctx).State(release);
         var home = new JsonArray();
         if (folder is null)
         {
@@ -346,7 +346,7 @@ public sealed partial class Backend
         var folder = GameDir;
         if (folder is null) { Go("welcome"); return; }
         if (Volatile.Read(ref workBusy) != 0) { Go("work"); return; }
-        var game = new Sellanix.Logic.Game(ctx);
+        var game = new Game(ctx);
         if (game.IsRunning(folder)) { Go("playing"); ShowGame(); return; }
         gameProc = game.Play(folder);
         if (gameProc is null)
@@ -372,7 +372,7 @@ public sealed partial class Backend
             var folder = GameDir;
             // The check is by folder, not by the process this session started, so a game launched
             // some other way keeps the launcher in its playing state too.
-            if (folder is not null && new Sellanix.Logic.Game(ctx).IsRunning(folder)) return;
+            if (folder is not null && new Game(ctx).IsRunning(folder)) return;
             // The callback disposes its own timer; runningTimer is nulled so a later WatchGame or
             // check does not reuse a disposed one.
             runningTimer?.Dispose();
@@ -394,7 +394,7 @@ public sealed partial class Backend
             // Prefers the process this session started while it lives, otherwise the first process
             // matching one of the game's names; the ones looked up are let go again below.
             var proc = gameProc is { HasExited: false } p ? p
-                     : (found = new Sellanix.Logic.Game(ctx).ProcessNames.SelectMany(Process.GetProcessesByName).ToArray()).FirstOrDefault();
+                     : (found = new Game(ctx).ProcessNames.SelectMany(Process.GetProcessesByName).ToArray()).FirstOrDefault();
             // A process with no main window yet, or a hidden one, has a zero handle, and there is
             // nothing to bring forward.
             if (proc is null || proc.MainWindowHandle == nint.Zero) return;
@@ -440,7 +440,7 @@ public sealed partial class Backend
     private byte[]? SavePicture(int slot)
     {
         var game = GameDir;
-        var path = game is null ? null : new Sellanix.Logic.Saves(ctx).Slots(game).FirstOrDefault(x => x.FileNumber == slot)?.Caption;
+        var path = game is null ? null : new Saves(ctx).Slots(game).FirstOrDefault(x => x.FileNumber == slot)?.Caption;
         return path is null ? null : Caption.JpegFromFile(path);
     }
 

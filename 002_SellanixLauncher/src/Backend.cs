@@ -94,7 +94,7 @@ public sealed partial class Backend
     // The idle state of the whole section: the result of the last run, and whether the game is up to date.
     private JsonObject BenchState()
     {
-        var dir = GameDir; var exe = dir == null ? null : new Sellanix.Logic.Game(ctx).FindExe(dir);
+        var dir = GameDir; var exe = dir == null ? null : new Game(ctx).FindExe(dir);
         var ready = exe != null && new Benchmark(ctx).Ready(exe);
         // A game built before the benchmark existed cannot run it, so the last result is replaced
         // by a note about the next update; with no game folder at all, the usual text stays.
@@ -109,7 +109,7 @@ public sealed partial class Backend
         // While a run is going, asking again only returns to its screen instead of starting
         // another.
         if (benchCts != null) { Go("brun"); return; }
-        var exe = new Sellanix.Logic.Game(ctx).FindExe(dir);
+        var exe = new Game(ctx).FindExe(dir);
         if (exe == null || !new Benchmark(ctx).Ready(exe)) { Toast("The benchmark comes with the next update: your game was built before it existed.", "error"); return; }
         Ask("Find my best settings",
             "<p>The game opens full screen, loads your newest save by itself and flies through four places: Hyrule Field, Castle Town Market, Kokiri Forest and Lake Hylia. Its own panel shows where it is and the frame rate.</p>"
@@ -147,7 +147,7 @@ public sealed partial class Backend
         var cts = benchCts = new CancellationTokenSource();
         try
         {
-            var save = new Sellanix.Logic.Saves(ctx).Newest(g);
+            var save = new Saves(ctx).Newest(g);
             var pic = save != null ? SavePicUrl(save) : null; var t0 = DateTime.UtcNow;
             void Running(string step) => Send(new JsonObject { ["t"] = "bench", ["phase"] = "running", ["step"] = step,
                 ["pic"] = pic, ["elapsed"] = Clock(DateTime.UtcNow - t0) });
@@ -221,12 +221,12 @@ public sealed partial class Backend
         }
         var recsArr = new JsonArray(); foreach (var c in benchRecs) recsArr.Add(new JsonObject
         { ["name"] = c.Label, ["from"] = BenchLabel(c.Key, c.From, benchRecs), ["to"] = BenchLabel(c.Key, c.To, benchRecs, true), ["same"] = !c.Changes });
-        var gpu = first.Gpu ?? Sellanix.Logic.Gpus.Main()?.Name;
+        var gpu = first.Gpu ?? Gpus.Main()?.Name;
         Send(new JsonObject
         {
             ["t"] = "bench", ["phase"] = "done", ["places"] = places, ["recs"] = recsArr,
             ["verdict"] = Benchmark.Summary(first.Scenes, second?.Scenes, second == null ? null : benchSecond?.Name) + Benchmark.SkippedNote(first.Skipped) + Benchmark.HelperNote(first),
-            ["eb"] = "Benchmark finished · " + Sellanix.Logic.BuildClock.Span(first.Took + (second?.Took ?? TimeSpan.Zero)) + (gpu == null ? "" : " · " + gpu),
+            ["eb"] = "Benchmark finished · " + BuildClock.Span(first.Took + (second?.Took ?? TimeSpan.Zero)) + (gpu == null ? "" : " · " + gpu),
             ["compare"] = second == null && benchSecond != null ? "Compare with " + benchSecond.Value.Name : null,
             ["second"] = second != null ? benchSecond?.Name : helpersToggle ? "Helpers on" : null, ["first"] = helpersToggle ? "Helpers off" : first.Scenes.Any(s => s.Helpers != null) ? "Your settings, helpers off" : null,
             ["apply"] = benchRecs.Any(c => c.Changes)
@@ -252,7 +252,7 @@ public sealed partial class Backend
         // Nothing to apply without a game or a finished run, so it just opens the settings page.
         if (g == null || benchRecs == null) { Go("settings"); return; }
         // The settings are not written while the game runs, since it keeps its own settings then.
-        if (new Sellanix.Logic.Game(ctx).IsRunning(g)) { Toast("Close the game first: it keeps its own settings while it runs.", "error"); return; }
+        if (new Game(ctx).IsRunning(g)) { Toast("Close the game first: it keeps its own settings while it runs.", "error"); return; }
         new Benchmark(ctx).Apply(g, benchRecs);
         Log.Write("benchmark: applied " + string.Join(", ", benchRecs.Where(c => c.Changes).Select(c => c.Key + "=" + c.To)));
         // Applying again adds another "· applied".
@@ -346,16 +346,16 @@ public sealed partial class Backend
         On("dlssanswer", m => { if ((string?)m["id"] == "yes" && Answered(ref dlssKey, m)) new Dlss(ctx).Accept(); SendReveal(); });
         On("screen", _ => { });
         On("open", m => OpenThing((string?)m["arg"] ?? ""));
-        On("report", _ => Copy(Report.ForBuild(ctx, lastResult, runner?.Details ?? "", new Sellanix.Logic.Tools(ctx).InstalledVersion, lastFailure)));
+        On("report", _ => Copy(Report.ForBuild(ctx, lastResult, runner?.Details ?? "", new Tools(ctx).InstalledVersion, lastFailure)));
         // The page sends volumes from 0 to 1; they are stored as percentages, 0.4 and 0.7 by
         // default, so 0.4 becomes 40.
         On("sound", m => { ctx.Settings.MusicVolume = (int)Math.Round(((double?)m["music"] ?? 0.4) * 100); ctx.Settings.SoundVolume = (int)Math.Round(((double?)m["sfx"] ?? 0.7) * 100); ctx.Settings.Muted = (bool?)m["muted"] ?? false; });
-        colorChoice = new Sellanix.Logic.LauncherColorChoice(ctx.Settings);
+        colorChoice = new LauncherColorChoice(ctx.Settings);
         On("color", _ => colorChoice.Keep());
         On("closeanswer", m => { if ((string?)m["id"] == "yes") { StopEverything(); host.Close(); } });
         // Any answer but "yes" just closes the window; "yes" only uninstalls when it answers this
         // very question.
-        On("uninstallanswer", m => { if ((string?)m["id"] != "yes") host.Close(); else if (Answered(ref uninstallKey, m)) { new Sellanix.Logic.Uninstaller(ctx).Run(); host.Close(); } });
+        On("uninstallanswer", m => { if ((string?)m["id"] != "yes") host.Close(); else if (Answered(ref uninstallKey, m)) { new Uninstaller(ctx).Run(); host.Close(); } });
         ctx.Platform.NotificationRequested += (_, n) => { Log.Write("notice: " + n.Title + " · " + n.Text); host.Attention(n.Title, n.Text); };
     }
 
