@@ -16,7 +16,7 @@ repo=$(dirname "$here")
 run="$repo/run"
 mkdir -p "$run"
 
-dotnet build "$repo/002_SellanixLauncher/SellanixLauncher.csproj" -v q -nologo -o "$run/app" >"$run/build.log" 2>&1 \
+dotnet build "$repo/SellanixLauncher/SellanixLauncher.csproj" -v q -nologo -o "$run/app" >"$run/build.log" 2>&1 \
     || { cat "$run/build.log"; exit 1; }
 
 # Photino's library, built for glibc 2.38 and GCC 13, loads on older systems with its two version
