@@ -69,7 +69,7 @@ public static class BlockLinear
         // This is the byte size of one row of blocks: gobs across times gobs per block times 512.
         // For example, 40-byte rows with log2 4 give 1 << 13 = 8192.
         int blockSize = gobsPerBlockRow << (GobSizeShift + blockHeightLog2);
-        int mirrorMask = blockHeight - 1;
+        int gobInBlockMask = blockHeight - 1;
         int gobShift = GobSizeShift + blockHeightLog2;
 
         for (int y = 0; y < height; y++)
@@ -77,7 +77,7 @@ public static class BlockLinear
             int ySwizzle = SwizzleY(y);
             int gobY = y >> GobSizeYShift;
             // This combines which row of blocks y falls in with which gob inside that block.
-            int blockOffset = (gobY >> blockHeightLog2) * blockSize + ((gobY & mirrorMask) << GobSizeShift);
+            int blockOffset = (gobY >> blockHeightLog2) * blockSize + ((gobY & gobInBlockMask) << GobSizeShift);
 
             Span<byte> row = output.AsSpan(y * rowBytes, rowBytes);
             for (int x = 0; x < rowBytes; x += bytesPerElement)

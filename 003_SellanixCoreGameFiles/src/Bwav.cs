@@ -95,15 +95,15 @@ public static class Bwav
     static void Channel(byte[] b, long info, int[] left, int[] right, long frames)
     {
         // The pan value: 0 adds to the left only, 1 to the right only, anything else to both.
-        int codec = U16(b, info), channels = U16(b, info + 2);
+        int codec = U16(b, info), pan = U16(b, info + 2);
         long n = Math.Min(U32(b, info + 8), frames), at = U32(b, info + 48);
         if (codec == 0)
         {
             for (long f = 0; f < n; f++)
             {
                 int v = (short)U16(b, at + 2 * f);
-                if (channels != 1) left[f] += v;
-                if (channels != 0) right[f] += v;
+                if (pan != 1) left[f] += v;
+                if (pan != 0) right[f] += v;
             }
             return;
         }
@@ -129,8 +129,8 @@ public static class Bwav
             // Adding 1024 rounds to nearest before the fixed point is dropped.
             int sample = (int)Math.Max(short.MinValue, Math.Min(short.MaxValue, (sum + 1024) >> 11));
             prev = a; a = sample;
-            if (channels != 1) left[f] += sample;
-            if (channels != 0) right[f] += sample;
+            if (pan != 1) left[f] += sample;
+            if (pan != 0) right[f] += sample;
         }
     }
 
@@ -228,7 +228,7 @@ public static class Bwav
             Tag(44 + data, "smpl");
             int c = 44 + data;
             // The chunk size leaves out its eight-byte header: 68 - 8 = 60.
-            Put(c + 4, 60, 4);
+            Put(c + 4, SmplChunkSize - 8, 4);
             Put(c + 16, pcm.Rate > 0 ? (int)(1_000_000_000L / pcm.Rate) : 0, 4); // sample period in ns
             Put(c + 20, 60, 4);
             Put(c + 36, 1, 4);   // one loop

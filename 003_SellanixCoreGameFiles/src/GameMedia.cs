@@ -84,7 +84,7 @@ public sealed class GameMedia
 
     /// <summary>The cached PNG file of a texture, made when it is missing.</summary>
     public string PngFile(string archive, string textureName) => Cached(Safe(archive + "/" + textureName) + ".png",
-        [archive, "Pack/ZsDic.pack.zs"], () =>
+        [archive, Zs.DictionaryPack], () =>
     {
         var a = Archive(archive);
         var t = a.Find(textureName)
@@ -101,9 +101,9 @@ public sealed class GameMedia
     public string WavFile(string id)
     {
         // Only ids of Sounds can be made.
-        if (!Sounds.TryGetValue(id, out var stream))
+        if (!Sounds.TryGetValue(id, out var streams))
             throw new KeyNotFoundException($"No sound called {id} (known: {string.Join(", ", Sounds.Keys)})");
-        var paths = stream.Select(StreamPath).ToArray();
+        var paths = streams.Select(StreamPath).ToArray();
         return Cached(Safe(id) + ".wav", paths, () =>
         {
             var tracks = new Pcm[paths.Length];
@@ -116,7 +116,7 @@ public sealed class GameMedia
 
     /// <summary>The textures an archive of the game holds.</summary>
     public IReadOnlyList<BntxTexture> Textures(
-        string archive = "UI/Layout2Archive/Title.Product.100.Nin_Ounce_NVN2.bntx.zs")
+        string archive = TitleArchive)
         => Archive(archive).Textures;
 
     /// <summary>Drops the archives read so far.</summary>

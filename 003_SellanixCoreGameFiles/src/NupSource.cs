@@ -120,13 +120,13 @@ public sealed class NupSource : IGameSource, IDisposable
             // refused, and validated once, here, not on every read.
             if ((long)((ulong)first + count) > (stringsAt - kidsAt) / 4 || count > dirCount + fileCount)
                 throw new InvalidDataException("the package's index lists children outside its table");
-            var node = new uint[count];
-            index.ReadArray(kidsAt + 4L * first, node, 0, (int)count);
-            var map = new Dictionary<string, uint>((int)count, StringComparer.Ordinal);
-            foreach (var n in node)
-                if (n < dirCount + fileCount) map.TryAdd(NodeName(n), n);
-            children[dir] = map;
-            return map;
+            var nodes = new uint[count];
+            index.ReadArray(kidsAt + 4L * first, nodes, 0, (int)count);
+            var byName = new Dictionary<string, uint>((int)count, StringComparer.Ordinal);
+            foreach (var n in nodes)
+                if (n < dirCount + fileCount) byName.TryAdd(NodeName(n), n);
+            children[dir] = byName;
+            return byName;
         }
     }
 
@@ -180,8 +180,8 @@ public sealed class NupSource : IGameSource, IDisposable
     public string? Stamp(string romfsPath)
     {
         if (!FindFile(romfsPath, out var fileIndex)) return null;
-        var file = filesAt + 80L * fileIndex;
-        return $"{length}-{written.Ticks}-{index.ReadUInt64(file + 16)}-{index.ReadUInt64(file + 8)}";
+        var record = filesAt + 80L * fileIndex;
+        return $"{length}-{written.Ticks}-{index.ReadUInt64(record + 16)}-{index.ReadUInt64(record + 8)}";
     }
 
     public byte[] Read(string romfsPath)

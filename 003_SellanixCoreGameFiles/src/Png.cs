@@ -67,7 +67,7 @@ public static class Png
 
     /// <summary>A PNG's width, height and pixels, four bytes each in the file's channel order
     /// (alpha 255 for RGB files), in top-down row order.</summary>
-    public static (int Width, int Height, byte[] Bgra) Decode(byte[] png)
+    public static (int Width, int Height, byte[] Rgba) Decode(byte[] png)
     {
         if (png.Length < 33 || !png.AsSpan(0, 8).SequenceEqual(Signature))
             throw new InvalidDataException("not a PNG file");
