@@ -28,23 +28,23 @@ public static class Bwav
         // The sixteen bytes of header must be there before the channel count at 14 and the rate
         // and length at 20 and 24 are read.
         if (b.Length < 16 || b[0] != 'B' || b[1] != 'W' || b[2] != 'A' || b[3] != 'V')
-            throw new System.IO.InvalidDataException("not a BWAV file");
+            throw new InvalidDataException("not a BWAV file");
         int n = U16(b, 14);
         // Each channel has a 76-byte info block after the header; all of them must fit before any
         // is read.
         if (n < 1 || n > 2 || 16 + n * 76 > b.Length)
-            throw new System.IO.InvalidDataException($"BWAV with {n} channels (one or two are decoded)");
+            throw new InvalidDataException($"BWAV with {n} channels (one or two are decoded)");
 
         long rate = U32(b, 20), length = U32(b, 24);
         // A length over an hour at the given rate is refused, so a broken header cannot ask for a
         // huge buffer.
         if (rate is < 8000 or > 96000 || length == 0 || length > rate * 3600)
-            throw new System.IO.InvalidDataException($"BWAV with a rate of {rate} and {length} samples");
+            throw new InvalidDataException($"BWAV with a rate of {rate} and {length} samples");
         // Every channel is checked before any is decoded, so a cut-off file throws instead of
         // being read past its end.
         for (int c = 0; c < n; c++)
             if (!Whole(b, 16 + c * 76, length))
-                throw new System.IO.InvalidDataException(
+                throw new InvalidDataException(
                     $"BWAV channel {c} is cut off or of an unknown codec ({U16(b, 16 + c * 76)})");
         // Int sums, so two channels on the same side add without wrapping before the clamp.
         var l = new int[length];
@@ -249,13 +249,13 @@ public static class Bwav
     }
 
     /// <summary>Reads a 16-bit stereo PCM WAV, taking the rate from its header and the loop from its <c>smpl</c> chunk.</summary>
-    /// <exception cref="System.IO.InvalidDataException">Not a WAV, or one without data.</exception>
-    /// <exception cref="System.NotSupportedException">A WAV that is not 16-bit stereo.</exception>
+    /// <exception cref="InvalidDataException">Not a WAV, or one without data.</exception>
+    /// <exception cref="NotSupportedException">A WAV that is not 16-bit stereo.</exception>
     public static Pcm FromWav(byte[] wav)
     {
         // Only the first bytes of "RIFF" and "WAVE" are checked.
         if (wav.Length < 12 || wav[0] != 'R' || wav[8] != 'W')
-            throw new System.IO.InvalidDataException("not a WAV file");
+            throw new InvalidDataException("not a WAV file");
         int rate = 0, at = 12;
         short[]? samples = null;
         (int Start, int End)? loop = null;
@@ -267,7 +267,7 @@ public static class Bwav
             if (tag == "fmt ")
             {
                 if (U16(wav, at + 8 + 2) != 2 || U16(wav, at + 8 + 14) != 16)
-                    throw new System.NotSupportedException("only 16-bit stereo WAV files are read");
+                    throw new NotSupportedException("only 16-bit stereo WAV files are read");
                 rate = (int)U32(wav, at + 8 + 4);
             }
             else if (tag == "data" && samples == null)
@@ -282,7 +282,7 @@ public static class Bwav
             at += 8 + n + (n & 1);
         }
         if (samples == null)
-            throw new System.IO.InvalidDataException("WAV without data");
+            throw new InvalidDataException("WAV without data");
         // A loop ending past the last stereo frame is dropped.
         if (loop is var (start, e) && e > samples.Length / 2) loop = null;
         return new Pcm { Rate = rate, Samples = samples, Loop = loop };

@@ -8,8 +8,8 @@ public static partial class Caption
     public static byte[] JpegFromFile(string captionSavPath)
     {
         // The file is opened so the game may still write or delete it meanwhile.
-        using var f = new System.IO.FileStream(captionSavPath, System.IO.FileMode.Open,
-            System.IO.FileAccess.Read, System.IO.FileShare.Read | System.IO.FileShare.Write | System.IO.FileShare.Delete);
+        using var f = new FileStream(captionSavPath, FileMode.Open,
+            FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete);
         var b = new byte[f.Length];
         f.ReadExactly(b);
         return Jpeg(b);

@@ -1,4 +1,5 @@
 using System.Buffers;
+using System.IO.Compression;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
@@ -64,7 +65,7 @@ public sealed class GameMedia
     public GameMedia(IGameSource source, string cacheDir)
     {
         this.source = source;
-        this.cacheDir = System.IO.Path.GetFullPath(cacheDir);
+        this.cacheDir = Path.GetFullPath(cacheDir);
         zs = new Zs(source);
     }
 
@@ -72,15 +73,15 @@ public sealed class GameMedia
     public IGameSource Source => source;
 
     /// <summary>A texture of the logo, from its archive.</summary>
-    /// <exception cref="System.Collections.Generic.KeyNotFoundException">the game's archive has no texture of that name.</exception>
+    /// <exception cref="KeyNotFoundException">the game's archive has no texture of that name.</exception>
     public byte[] Png(string textureName) => Png(TitleArchive, textureName);
 
     /// <summary>A texture of some archive of the game, as PNG bytes.</summary>
     public byte[] Png(string archive, string textureName)
-        => System.IO.File.ReadAllBytes(PngFile(archive, textureName));
+        => File.ReadAllBytes(PngFile(archive, textureName));
 
     /// <summary>A sound of <see cref="Sounds"/>, as WAV bytes.</summary>
-    public byte[] Wav(string id) => System.IO.File.ReadAllBytes(WavFile(id));
+    public byte[] Wav(string id) => File.ReadAllBytes(WavFile(id));
 
     /// <summary>The cached PNG file of a texture, made when it is missing.</summary>
     public string PngFile(string archive, string textureName) => Cached(Safe(archive + "/" + textureName) + ".png",
@@ -90,7 +91,7 @@ public sealed class GameMedia
         var t = a.Find(textureName)
             ?? throw new KeyNotFoundException($"The game's {archive} has no texture {textureName}");
         return Sellanix.Core.GameFiles.Png.Encode(a.DecodeRgba(t), t.Width, t.Height,
-            System.IO.Compression.CompressionLevel.Fastest);
+            CompressionLevel.Fastest);
     });
 
     /// <summary>That texture of the logo.</summary>
@@ -134,30 +135,30 @@ public sealed class GameMedia
         var key = new StringBuilder(version).Append('|').Append(fileName);
         foreach (var i in inputs)
             key.Append('|').Append(i).Append('=')
-                .Append(source.Stamp(i) ?? throw new System.IO.FileNotFoundException(
+                .Append(source.Stamp(i) ?? throw new FileNotFoundException(
                     $"The game has no {i} ({source.Describe})", i));
         // Eight bytes of the hash give sixteen hex digits.
         var id = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(key.ToString())), 0, 8).ToLowerInvariant();
-        string b = System.IO.Path.GetFileNameWithoutExtension(fileName);
-        string x = System.IO.Path.GetExtension(fileName);
-        var path = System.IO.Path.Combine(cacheDir, b + "-" + id + x);
+        string b = Path.GetFileNameWithoutExtension(fileName);
+        string x = Path.GetExtension(fileName);
+        var path = Path.Combine(cacheDir, b + "-" + id + x);
         lock (gates.GetOrAdd(path, _ => new object()))
         {
-            if (System.IO.File.Exists(path)) return path;
+            if (File.Exists(path)) return path;
             var bytes = make();
-            System.IO.Directory.CreateDirectory(cacheDir);
+            Directory.CreateDirectory(cacheDir);
             // Written under another name first and moved into place, so no reader sees half a
             // file.
             var part = path + "." + Environment.ProcessId + ".part";
-            System.IO.File.WriteAllBytes(part, bytes);
-            System.IO.File.Move(part, path, true);
+            File.WriteAllBytes(part, bytes);
+            File.Move(part, path, true);
             // Older files of the same name and key length are removed; one still in use is left.
-            foreach (var old in System.IO.Directory.EnumerateFiles(cacheDir, b + "-*" + x))
+            foreach (var old in Directory.EnumerateFiles(cacheDir, b + "-*" + x))
                 if (!string.Equals(old, path, StringComparison.OrdinalIgnoreCase)
-                         && System.IO.Path.GetFileName(old).Length == System.IO.Path.GetFileName(path).Length)
+                         && Path.GetFileName(old).Length == Path.GetFileName(path).Length)
                 {
-                    try { System.IO.File.Delete(old); }
-                    catch (System.IO.IOException) { }
+                    try { File.Delete(old); }
+                    catch (IOException) { }
                     catch (UnauthorizedAccessException) { }
                 }
             return path;

@@ -9,11 +9,11 @@ public static class ImageLimits
 
     /// <param name="width">The texture's.</param>
     /// <param name="height">The texture's.</param>
-    /// <exception cref="System.IO.InvalidDataException">Not a size a texture is.</exception>
+    /// <exception cref="InvalidDataException">Not a size a texture is.</exception>
     public static void Check(int width, int height)
     {
         // A side must be 1 to 16384.
         if (width <= 0 || height <= 0 || width > MaxSide || height > MaxSide)
-            throw new System.IO.InvalidDataException($"a texture of {width} x {height}, which no texture of the game is");
+            throw new InvalidDataException($"a texture of {width} x {height}, which no texture of the game is");
     }
 }
