@@ -65,7 +65,7 @@ public sealed class Bntx
                 TileMode: U16(at + 0x12),
                 BlockHeightLog2: (int)U32(at + 0x34) & 7,
                 DataOffset: (long)U64(dataPointer),
-                ImageSize: (long)U32(at + 0x50),
+                ImageSize: U32(at + 0x50),
                 ChannelSources: data[(int)(at + 0x58) .. (int)(at + 0x5C)]);
             textures.Add(texture);
             byName.TryAdd(name, texture);                // the first texture with a name wins
