@@ -115,21 +115,21 @@ public sealed class InstanceLock : IDisposable
     private bool TakeMutex()
     {
         var name = Name(folder, testRoot);
-        Mutex g;
+        Mutex mutex;
         // Access denied means a mutex by this name exists under other rights, so another instance
         // counts as holding it.
-        try { g = new Mutex(false, name); }
+        try { mutex = new Mutex(false, name); }
         catch (UnauthorizedAccessException) { return false; }
         catch (Exception) { return true; }
         try
         {
             // A zero timeout only tests the mutex; a false result means another live process holds
             // it.
-            if (!g.WaitOne(0)) { g.Dispose(); return false; }
+            if (!mutex.WaitOne(0)) { mutex.Dispose(); return false; }
         }
         catch (AbandonedMutexException) { }
-        catch (Exception) { g.Dispose(); return true; }
-        held = g;
+        catch (Exception) { mutex.Dispose(); return true; }
+        held = mutex;
         // The event starts unset and is reset at once, so a call left over from a dead instance
         // does not fire straight after the take.
         try { call = new EventWaitHandle(false, EventResetMode.AutoReset, name + "-show"); call.Reset(); } catch (Exception) { call = null; }
